@@ -1,0 +1,4 @@
+namespace SoldaTo.Client.Windows.Desktop.ElleVio.Services.FileServiceBLL {
+    public class FileService : IFileService {
+    }
+}
