@@ -46,9 +46,9 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.Window.MainWindow.Initialize
                 // falls through to its own catch.
                 try
                 {
-                    if (!Directory.Exists(RALTEZAGlobals.SoldaToClientLogs))
+                    if (!Directory.Exists(MWDGlobals.SoldaToClientLogs))
                     {
-                        Directory.CreateDirectory(RALTEZAGlobals.SoldaToClientLogs);
+                        Directory.CreateDirectory(MWDGlobals.SoldaToClientLogs);
                     }
                 }
                 catch (Exception)
@@ -58,7 +58,7 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.Window.MainWindow.Initialize
                 var nameParts = WindowsIdentity.GetCurrent().Name.Split('\\');
                 var name = string.Join(".", nameParts);
 
-                var logPath = $@"{RALTEZAGlobals.SoldaToClientLogs}\Log_{DateTime.Now:yyyyMMdd}_{name}.log";
+                var logPath = $@"{MWDGlobals.SoldaToClientLogs}\Log_{DateTime.Now:yyyyMMdd}_{name}.log";
 
                 try
                 {
