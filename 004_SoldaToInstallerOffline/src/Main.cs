@@ -278,7 +278,7 @@ However in no event shall Subscriber be entitled to a refund of any prepaid or o
                 {
                     // The argument order here differs from SilentInstall's parameters:
                     // showRecentFilesAndFolders comes before the office option.
-                    installer.SetRaltezaCommandLineArgumentsForSilentInstall(_serverUrl, _userMode, _driveLetter, _mapAtStartUp, _rememberMe, _showRecentFilesAndFolders, _openOfficeFilesWithRALTEZAClient, _showExplorer, _enableDlp, _createShortcut, _addExplorerMenu, _cacheExpiresIn, _cacheItemsExpireIn, _timeoutRequestIn);
+                    installer.SetMwdCommandLineArgumentsForSilentInstall(_serverUrl, _userMode, _driveLetter, _mapAtStartUp, _rememberMe, _showRecentFilesAndFolders, _openOfficeFilesWithRALTEZAClient, _showExplorer, _enableDlp, _createShortcut, _addExplorerMenu, _cacheExpiresIn, _cacheItemsExpireIn, _timeoutRequestIn);
                 }
                 else
                 {
@@ -359,7 +359,7 @@ However in no event shall Subscriber be entitled to a refund of any prepaid or o
                 // installationResult reports failure.
                 if (isSilent)
                 {
-                    installer.ConfigureRALTEZAClient(_serverUrl, _userMode, _driveLetter, _mapAtStartUp, _rememberMe, _showRecentFilesAndFolders, _showExplorer, _addExplorerMenu, _cacheExpiresIn, _cacheItemsExpireIn, _timeoutRequestIn);
+                    installer.ConfigureMWDClient(_serverUrl, _userMode, _driveLetter, _mapAtStartUp, _rememberMe, _showRecentFilesAndFolders, _showExplorer, _addExplorerMenu, _cacheExpiresIn, _cacheItemsExpireIn, _timeoutRequestIn);
                     // An empty URL skips the logo download. The "None" default still has length 4
                     // and is passed on.
                     if (_serverUrl.Length > 0)
@@ -368,10 +368,10 @@ However in no event shall Subscriber be entitled to a refund of any prepaid or o
                     }
                 }
                 // Logo image
-                var raltezaLogoFullPath = Path.Combine(RALTEZAGlobals.SoldaToLogo, "logoImage.png");
-                if (!Directory.Exists(RALTEZAGlobals.SoldaToLogo))
+                var raltezaLogoFullPath = Path.Combine(MWDGlobals.SoldaToLogo, "logoImage.png");
+                if (!Directory.Exists(MWDGlobals.SoldaToLogo))
                 {
-                    Directory.CreateDirectory(RALTEZAGlobals.SoldaToLogo);
+                    Directory.CreateDirectory(MWDGlobals.SoldaToLogo);
 
                 }
                 // A zero-byte file is created when no logo exists, so GrantAccess below has a path

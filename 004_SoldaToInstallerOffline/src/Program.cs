@@ -136,14 +136,14 @@ namespace SoldaTo.Installer.Offline
                 {                   
                     if (ArgsHaveParam(args, "/uninstallprompt"))
                     {
-                        ProgressBar.Enabled = false;                        
+                        BLL.ProgressBar.Enabled = false;                        
                         Trace.TraceInformation("Uninstall");
                         var installer = new BLL.Installer(silentInstall);
                         installer.Uninstall(true);
                     }
                     else
                     {
-                        ProgressBar.Enabled = true;
+                        BLL.ProgressBar.Enabled = true;
                         Main f = new Main(silentInstall);
                         f.LogPath = logDir;
 
