@@ -1,0 +1,87 @@
+// Stand-in for the SoldaTo file server (not the real product): the pages a browser or the client
+// opens outside the API (sign-in page with its logo, logo image, public share links).
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Web;
+
+namespace SoldaTo.Stubs.Server
+{
+    public class Pages
+    {
+        private readonly ServerState _state;
+
+        public Pages(ServerState state)
+        {
+            _state = state;
+        }
+
+        public Func<Call, object> Find(string path)
+        {
+            path = path.TrimEnd('/').ToLowerInvariant();
+            if (path == "/account/login" || path == "/account/loginmappedsso")
+            {
+                return Login;
+            }
+            if (path == "/account/loginresponse.aspx")
+            {
+                return c => Html("<p>Signed in as " + HttpUtility.HtmlEncode(c["username"]) + ".</p>");
+            }
+            if (path == "/images/soldato-corplogo.png")
+            {
+                return c => new Page("image/png", ServerRoutes.Logo());
+            }
+            if (path.StartsWith("/share/"))
+            {
+                return c => SharedFile(c, path.Substring("/share/".Length));
+            }
+            return null;
+        }
+
+        /// <summary>The sign-in page (with the logo inline); a POST of username/password signs in and
+        /// goes on to /Account/LoginResponse.aspx?username=...&amp;session=...</summary>
+        private object Login(Call c)
+        {
+            string error = "";
+            if (c.Request.HttpMethod == "POST")
+            {
+                var form = HttpUtility.ParseQueryString(Encoding.UTF8.GetString(c.Body));
+                string name = form["username"] ?? "";
+                var account = _state.Settings.Users.FirstOrDefault(u => string.Equals(u.UserName, name, StringComparison.OrdinalIgnoreCase) && u.Password == form["password"]);
+                if (account != null)
+                {
+                    string sessionId = Guid.NewGuid().ToString("N");
+                    _state.Server.Sessions[sessionId] = account;
+                    c.Redirect = "/Account/LoginResponse.aspx?username=" + HttpUtility.UrlEncode(account.UserName) + "&session=" + sessionId;
+                    return Html("<p>Signed in.</p>");
+                }
+                error = "<p class=\"error\">Incorrect username or password!</p>";
+            }
+            return Html("<img id=\"LogoImage\" alt=\"logo\" src=\"data:image/png;base64," + Convert.ToBase64String(ServerRoutes.Logo()) + "\" />" + error
+                + "<form method=\"post\"><input name=\"username\" /><input name=\"password\" type=\"password\" /><button type=\"submit\">Sign in</button></form>");
+        }
+
+        /// <summary>/share/{token}?password=...: the shared file while the link holds.</summary>
+        private object SharedFile(Call c, string token)
+        {
+            if (!_state.ShareLinks.TryGetValue(token, out var link) || !File.Exists(link.Target)
+                || (link.ExpiresOnUtc.HasValue && link.ExpiresOnUtc < DateTime.UtcNow)
+                || (link.MaxDownloads > 0 && link.Downloads >= link.MaxDownloads) || !link.AllowDownload)
+            {
+                throw new ServerError(404, "The share link is not valid.");
+            }
+            if (!string.IsNullOrEmpty(link.Password) && c["password"] != link.Password)
+            {
+                throw new ServerError(403, "The share link needs its password.");
+            }
+            link.Downloads++;
+            return File.ReadAllBytes(link.Target);
+        }
+
+        private static Page Html(string body)
+        {
+            return new Page("text/html; charset=utf-8", Encoding.UTF8.GetBytes("<!DOCTYPE html><html><head><title>SoldaTo</title></head><body>" + body + "</body></html>"));
+        }
+    }
+}
