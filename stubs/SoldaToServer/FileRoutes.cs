@@ -402,7 +402,11 @@ namespace SoldaTo.Stubs.Server
                             }
                         }
                     }
-                    File.Copy(upload.Temp, upload.Target, true);
+                    using (var source = File.OpenRead(upload.Temp))
+                    using (var target = new FileStream(upload.Target, FileMode.Create, FileAccess.Write, FileShare.ReadWrite))
+                    {
+                        source.CopyTo(target);
+                    }
                     if (upload.LastWriteTimeUtc.HasValue)
                     {
                         File.SetLastWriteTimeUtc(upload.Target, upload.LastWriteTimeUtc.Value);
@@ -478,6 +482,10 @@ namespace SoldaTo.Stubs.Server
                 ExpiresOnUtc = days > 0 ? DateTime.UtcNow.AddDays(days) : (DateTime?)null,
                 MaxDownloads = (int)c.Long("maxDownloads"),
             };
+            foreach (var previous in _state.ShareLinks.Where(l => l.Value.Target == local).ToList())
+            {
+                _state.ShareLinks.TryRemove(previous.Key, out _);
+            }
             string token = Guid.NewGuid().ToString("N");
             _state.ShareLinks[token] = link;
             return _state.Server.BaseUrl + "share/" + token;

@@ -72,7 +72,7 @@ namespace SoldaTo.Stubs.Server
             bool listed(string[] types) => types.Any(t => t.TrimStart('*', '.').ToLowerInvariant() == ext);
             if (listed(Settings.BlockedFileTypes) || (Settings.AllowedFileTypes.Length > 0 && !listed(Settings.AllowedFileTypes)))
             {
-                throw new ServerError("UserIsNotAuthorizedToPerformTheOperationException: the file type of '" + name + "' is blocked.");
+                throw new ServerError("UserIsNotAuthorizedToPerformTheOperationException: the file type of '" + Path.GetFileName(name) + "' is blocked.");
             }
         }
 
