@@ -10,5 +10,10 @@ namespace AlviZa.Common
         NoMessage = 1,
 
         CustomMessage = 2,
+
+        // The names the login message uses for the same values.
+        Default = StandardMessage,
+
+        None = NoMessage,
     }
 }

@@ -1,5 +1,8 @@
 namespace AlviZa.VirtualDriveBLL.VirtualDrivePrincipalService.Features.MaximumAllowedFileSizeFeature;
 
+/// <summary>
+/// Size limit checks, either by byte count or by file name.
+/// </summary>
 public interface IMaximumAllowedFileSize
 {
     bool FileExceedsMaximumFileSizeAllowed(long fileSize);
