@@ -4,7 +4,8 @@
 // Conventions (what the client code expects, see the route classes beside this file):
 // - Route: {base}/api/{v1|v2}/{controller}/{action}?{query}; controller and action are matched
 //   case-insensitively, v1 and v2 alike. An action ending in "Win" is the Windows-login variant of
-//   the same action: it takes `currentLogin` (DOMAIN\name) instead of `sessionId`.
+//   the same action: without a live `sessionId` it takes `currentLogin` (DOMAIN\name), accepted
+//   when the name is the WindowsLoginUser setting.
 // - Query values are UTF-8 URL-encoded; booleans True/False; times in the "o" format.
 // - Answer: JSON (Newtonsoft) of the result (bool, number, string, object, array); byte[] results
 //   (file reads, logo, speed test) are the raw bytes as application/octet-stream.
@@ -243,32 +244,28 @@ namespace SoldaTo.Stubs.Server
             }
         }
 
-        /// <summary>The session id of the call; "" under a Windows login.</summary>
-        public string SessionId => WindowsLogin ? "" : Text("sessionId");
+        /// <summary>The session id of the call ("" under a Windows login without one).</summary>
+        public string SessionId => Text("sessionId");
 
-        /// <summary>The caller: a live session, or under a Windows login the mapped user.</summary>
+        /// <summary>The caller: a live session, else (Windows login) the user `currentLogin` maps to.</summary>
         public UserAccount User
         {
             get
             {
-                if (WindowsLogin)
+                if (_server.Sessions.TryGetValue(SessionId, out var account))
+                {
+                    return account;
+                }
+                if (WindowsLogin && Query["currentLogin"] != null)
                 {
                     string name = Text("currentLogin");
                     name = name.Substring(name.LastIndexOf('\\') + 1);
                     var settings = _server.Settings;
-                    if (settings.WindowsLoginUser.Length > 0 && string.Equals(name, settings.WindowsLoginUser, StringComparison.OrdinalIgnoreCase))
+                    var user = settings.Users.FirstOrDefault(u => string.Equals(u.UserName, name, StringComparison.OrdinalIgnoreCase));
+                    if (user != null && string.Equals(name, settings.WindowsLoginUser, StringComparison.OrdinalIgnoreCase))
                     {
-                        var user = settings.Users.FirstOrDefault(u => string.Equals(u.UserName, name, StringComparison.OrdinalIgnoreCase));
-                        if (user != null)
-                        {
-                            return user;
-                        }
+                        return user;
                     }
-                    throw new ServerError(FileServer.SessionExpired);
-                }
-                if (_server.Sessions.TryGetValue(Text("sessionId"), out var account))
-                {
-                    return account;
                 }
                 throw new ServerError(FileServer.SessionExpired);
             }

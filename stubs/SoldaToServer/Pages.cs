@@ -1,8 +1,9 @@
 // Stand-in for the SoldaTo file server (not the real product): the pages a browser or the client
-// opens outside the API (sign-in page with its logo, logo image, public share links).
+// opens outside the API (sign-in page with its logo, logo image, viewer pages, public share links).
 using System;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Text;
 using System.Web;
 
@@ -31,6 +32,14 @@ namespace SoldaTo.Stubs.Server
             if (path == "/images/soldato-corplogo.png")
             {
                 return c => new Page("image/png", ServerRoutes.Logo());
+            }
+            if (path == "/view.aspx")
+            {
+                return View;
+            }
+            if (path == "/office.aspx")
+            {
+                return Office;
             }
             if (path.StartsWith("/share/"))
             {
@@ -77,6 +86,40 @@ namespace SoldaTo.Stubs.Server
             }
             link.Downloads++;
             return File.ReadAllBytes(link.Target);
+        }
+
+        /// <summary>view.aspx?id=dav2/&lt;path&gt;&amp;sess=&lt;session&gt;&amp;shs=&lt;Base64 HMAC-SHA256 of the session&gt;: the file, shown inline.</summary>
+        private object View(Call c)
+        {
+            string session = c.Text("sess");
+            using (var hmac = new HMACSHA256(Encoding.ASCII.GetBytes("YOUR_HASH_KEY")))
+            {
+                if (!_state.Server.Sessions.ContainsKey(session) || Convert.ToBase64String(hmac.ComputeHash(Encoding.ASCII.GetBytes(session))) != c.Text("shs"))
+                {
+                    throw new ServerError(403, FileServer.SessionExpired);
+                }
+            }
+            return Shown(c.Text("id"));
+        }
+
+        /// <summary>Office.aspx?id=&lt;file id&gt;&amp;src=&lt;path&gt;&amp;m=0&amp;openToken=&lt;one-time password&gt;&amp;token=&lt;session&gt;: the file, once per password.</summary>
+        private object Office(Call c)
+        {
+            if (!_state.OneTimePasswords.TryRemove(c.Text("openToken"), out string session) || session != c.Text("token") || !_state.Server.Sessions.ContainsKey(session))
+            {
+                throw new ServerError(403, "The one-time password is not valid.");
+            }
+            return Shown(c.Text("src"));
+        }
+
+        private Page Shown(string serverPath)
+        {
+            string local = _state.Local(serverPath);
+            if (!File.Exists(local))
+            {
+                throw new ServerError(404, "Could not find file '" + serverPath + "'.");
+            }
+            return new Page(MimeMapping.GetMimeMapping(local), File.ReadAllBytes(local));
         }
 
         private static Page Html(string body)
