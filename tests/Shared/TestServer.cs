@@ -9,7 +9,7 @@ namespace SoldaTo.Tests
     /// <summary>
     /// The server replacement on a free 127.0.0.1 port, serving a fresh scratch folder that holds one
     /// share ("Share", drive letter S) and knowing one user (UserName/Password). Settings may be changed
-    /// before the requests. Dispose stops it.
+    /// before the requests. Dispose stops it and removes the scratch folder.
     /// </summary>
     public sealed class TestServer : IDisposable
     {
@@ -47,6 +47,14 @@ namespace SoldaTo.Tests
         public void Dispose()
         {
             _server.Dispose();
+            try
+            {
+                Directory.Delete(RootFolder, true);
+            }
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+            {
+                // A file the test still holds open: the scratch folder stays.
+            }
         }
     }
 }
