@@ -4,12 +4,10 @@ using SoldaTo.Client.Windows.Desktop.ElleVio.Utilities;
 using AlviZa.LogServiceBLL;
 using AlviZa.MwdServerBLL;
 using AlviZa.MwdSystemBLL;
-using AlviZa.MwdUserBLL;
 using AlviZa.VirtualDriveBLL;
 using SoldaTo.Client.Windows.Desktop.Models;
 using SoldaTo.Client.Windows.Desktop.Models.ShareLinkMapperVM;
 using SoldaTo.Client.Windows.Desktop.Views;
-using SoldaTo.Client.Windows.MWDExtendedAttributes;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -18,6 +16,7 @@ using System.Net;
 using System.ServiceProcess;
 using System.Threading.Tasks;
 using System.Windows;
+using File = AlviZa.MwdServerBLL.File;
 
 namespace SoldaTo.Client.Windows.Desktop.BLL
 {
@@ -428,7 +427,7 @@ namespace SoldaTo.Client.Windows.Desktop.BLL
         /// </summary>
         public async Task<User>GetUser(string sessionId, string username)
         {
-            var result = await User.GetUser(sessionId, username);
+            var result = await User.GetUser(sessionId, username, MwdServerName);
             SessionId = sessionId;
             return result;
         }
