@@ -21,6 +21,7 @@ using AlviZa.IOServiceBLL.Services;
 using AlviZa.LogServiceBLL;
 using AlviZa.RaltezaServerBLL;
 using AlviZa.SoldaToServerBLL.DTO;
+using MwdShare = AlviZa.MwdServerBLL.MwdShare;
 using AlviZa.RemoteFileSystemServiceBLL;
 using AlviZa.UtilityServiceBLL;
 using AlviZa.VirtualDriveBLL;
@@ -42,6 +43,7 @@ using AlviZa.VirtualDriveBLL.VirtualDrivePrincipalService.Features.VirtualDriveB
 using AlviZa.VirtualDriveBLL.VirtualDrivePrincipalService.Features.VirtualDriveEventDispatcherFeature;
 using AlviZa.VirtualDriveBLL.VirtualDrivePrincipalService.Services.FileLockServiceBLL;
 using static AlviZa.VirtualDriveBLL.DriveConstants.VirtualDriveConstants;
+using CallbackController = AlviZa.VirtualDriveBLL.VirtualDrivePrincipalService.Features.CallbackController;
 
 namespace AlviZa.VirtualDriveBLL.VirtualDriveCallbacks.Callbacks
 {
@@ -2790,9 +2792,9 @@ namespace AlviZa.VirtualDriveBLL.VirtualDriveCallbacks.Callbacks
                                     // path branch.
                                     srcDrive = dstDrive = string.Empty;
                                 }
-                                else if (_virtualDriveConfiguration.ServerConfig.raltezaShares?.Length > 0)
+                                else if (_virtualDriveConfiguration.ServerConfig.mwdShares?.Length > 0)
                                 {
-                                    foreach (RaltezaShare ms in _virtualDriveConfiguration.ServerConfig.raltezaShares)
+                                    foreach (MwdShare ms in _virtualDriveConfiguration.ServerConfig.mwdShares)
                                     {
                                         if (srcDrive == null &&
                                             ms.DriveLetter.Equals(clipDrive, StringComparison.OrdinalIgnoreCase))

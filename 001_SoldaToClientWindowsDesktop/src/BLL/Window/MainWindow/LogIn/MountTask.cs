@@ -11,6 +11,7 @@ using System.Windows;
 
 namespace SoldaTo.Client.Windows.Desktop.BLL.Window.MainWindow.LogIn
 {
+    using VirtualDrive = AlviZa.VirtualDriveBLL.VirtualDrive; // 001's namespace BLL.VirtualDrive hides the class
     public class MountTaskResultModel
     {
         public bool Success { get; set; }

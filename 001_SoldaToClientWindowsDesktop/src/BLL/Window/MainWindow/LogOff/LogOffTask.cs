@@ -6,6 +6,7 @@ using SoldaTo.Client.Windows.Desktop.ElleVio.Task;
 
 namespace SoldaTo.Client.Windows.Desktop.BLL.Window.MainWindow.LogOff
 {
+    using VirtualDrive = AlviZa.VirtualDriveBLL.VirtualDrive; // 001's namespace BLL.VirtualDrive hides the class
     /// <summary>
     /// Ends the session in parallel: server logoff, registry cleanup and one unmount per drive all
     /// start together.

@@ -8,6 +8,7 @@ namespace AlviZa.VirtualDriveBLL.VirtualDriveCallbacks.Callbacks.EnumerateDirect
     using AlviZa.VirtualDriveBLL.Types;
     using AlviZa.VirtualDriveBLL.VirtualDrivePrincipalService;
     using AlviZa.VirtualDriveBLL.VirtualDrivePrincipalService.Features;
+    using VirtualDriveEventDispatcherFeature = AlviZa.VirtualDriveBLL.VirtualDrivePrincipalService.Features.VirtualDriveEventDispatcherFeature;
 
     /// <summary>
     /// Handles the CBFS directory listing callback. Each call reports at most one entry; the

@@ -9,6 +9,8 @@ using AlviZa.VirtualDriveBLL.Common;
 using AlviZa.VirtualDriveBLL.Types;
 using AlviZa.VirtualDriveBLL.VirtualDrivePrincipalService;
 using AlviZa.VirtualDriveBLL.VirtualDrivePrincipalService.Features;
+using ServerCallExceptionHandlerFeature = AlviZa.VirtualDriveBLL.VirtualDrivePrincipalService.Features.ServerCallExceptionHandlerFeature;
+using VirtualDriveEventDispatcherFeature = AlviZa.VirtualDriveBLL.VirtualDrivePrincipalService.Features.VirtualDriveEventDispatcherFeature;
 
 namespace AlviZa.VirtualDriveBLL.VirtualDriveCallbacks.Callbacks.GetFileInfo
 {

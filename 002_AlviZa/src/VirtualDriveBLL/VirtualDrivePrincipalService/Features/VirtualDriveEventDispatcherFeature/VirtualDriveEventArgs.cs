@@ -29,11 +29,16 @@ public enum VirtualDriveEventType
 {
     Information,
     Warning,
-    Error
+    Error,
+    StandardError,
+    Success
 }
 
 public enum VirtualDriveEventMessageWindowKind
 {
     TaskBar,
-    None
+    None,
+    MessageBox,
+    WPFWindow,
+    Popup
 }

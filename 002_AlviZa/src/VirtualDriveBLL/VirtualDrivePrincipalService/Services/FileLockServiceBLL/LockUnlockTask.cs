@@ -47,7 +47,7 @@ public class LockUnlockTask
             {
                 // The lock request does not wait for the server's reply, so a failed lock goes
                 // unnoticed here.
-                _remoteFileService.LockFile(op.FilePath, waitForResponse: false);
+                _remoteFileService.LockFile(op.FilePath, false);
             }
             else
             {

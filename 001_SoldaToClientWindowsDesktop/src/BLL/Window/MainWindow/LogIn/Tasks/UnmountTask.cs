@@ -7,6 +7,7 @@ using System.Windows;
 
 namespace SoldaTo.Client.Windows.Desktop.BLL.Window.MainWindow.LogIn.Tasks
 {
+    using VirtualDrive = AlviZa.VirtualDriveBLL.VirtualDrive; // 001's namespace BLL.VirtualDrive hides the class
     /// <summary>
     /// Unmounts the virtual drive on a pool thread. It returns false after showing the error when
     /// the unmount fails.
