@@ -29,8 +29,9 @@ namespace SoldaTo.Client.Windows.Desktop.ElleVio.ApplicationTasks.FileAssociatio
                 return false;
             }
 
+            // OriginalRegistryValue is the association the client set, the one to be replaced.
             foreach (var fileAssociation in _officeSettingsFile.FileAssociationList) {
-                _taskList.Add(new SetFileAssociationTask(fileAssociation.Extension, fileAssociation.AssociationName, fileAssociation.ApplicationPath));
+                _taskList.Add(new SetFileAssociationTask(fileAssociation.Extension, fileAssociation.AssociationName, fileAssociation.ApplicationPath, addNewAssociationOn: new[] { fileAssociation.OriginalRegistryValue }));
             }
 
             // Tasks run in list order. Their results and status are not looked at, so one

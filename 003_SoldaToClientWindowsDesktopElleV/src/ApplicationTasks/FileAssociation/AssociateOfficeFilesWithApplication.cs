@@ -49,8 +49,8 @@ namespace SoldaTo.Client.Windows.Desktop.ElleVio.ApplicationTasks.FileAssociatio
                 originalFileAssociation.OriginalRegistryValue = newFileAssociation.OriginalRegistryValue;
 
                 // Only completed tasks are recorded, so an extension whose task failed has no
-                // entry to restore.
-                if (task.Status == TaskStatus.Completed) {
+                // entry to restore; nor has one that had no association before.
+                if (task.Status == TaskStatus.Completed && originalFileAssociation.Extension != null) {
                     //update settings
                     _officeSettingsFile.FileAssociationList.Add(originalFileAssociation);
                 }
