@@ -16,11 +16,11 @@ namespace SoldaTo.Client.Windows.Desktop
         /// Must be set before Login is clicked or Return is pressed, because button_Click calls it
         /// without a check.
         /// </summary>
-        private RaltezaServer _ralteza;
+        private MwdServer _ralteza;
         private string _sessionId;
         private bool _result;
 
-        public RaltezaServer Ralteza
+        public MwdServer Ralteza
         {
             set
             {

@@ -83,7 +83,7 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.Window.MainWindow.Initialize
                 bool supportsMultipleDriveLetters = false;
                 try
                 {
-                    var server = new RaltezaServer(textBoxServerUrl.Text, false, _serverVersion);
+                    var server = new MwdServer(textBoxServerUrl.Text, false, _serverVersion);
 
                     // When initialization fails, the server's message is returned without showing
                     // a dialog; only exceptions show one.

@@ -14,11 +14,11 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.Window.MainWindow.LogOff
     public class LogOffTask : BaseTask<System.Threading.Tasks.Task<bool>>
     {
         private IApplicationController _applicationController;
-        private RaltezaServer _server;
+        private MwdServer _server;
         private List<VirtualDrive> _virtualDriveList;
         private bool _sessionIsExpired;
 
-        public LogOffTask(RaltezaServer server, List<VirtualDrive> virtualDriveList, IApplicationController applicationController, bool sessionExpired)
+        public LogOffTask(MwdServer server, List<VirtualDrive> virtualDriveList, IApplicationController applicationController, bool sessionExpired)
         {
             _virtualDriveList = virtualDriveList;
             _applicationController = applicationController;
