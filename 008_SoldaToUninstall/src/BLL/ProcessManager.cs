@@ -16,7 +16,7 @@ namespace SoldaTo.Uninstall.BLL
         {
             try
             {
-                return CloseApplication("SoldaTo.Client.Windows.Desktop");
+                return CloseApplication("MappedDrive.Client.Windows.Desktop");
             }
             catch (Exception ex)
             {
