@@ -84,16 +84,14 @@ namespace SoldaTo.Tests
         {
             // Under Mono the common special folders are "", so the Start-menu folder is
             // "Programs/SoldaTo" in the working directory. The desktop shortcut becomes
-            // "\SoldaTo Client Windows.lnk", which MONO_IOMAP=all takes from the root folder, so it
-            // is left out here.
+            // "\SoldaTo Client Windows.lnk", which MONO_IOMAP=all looks for in the root folder, so
+            // DeleteDesktopShortcut is left out here.
             Environment.CurrentDirectory = _folder;
             string startMenu = Path.Combine(_folder, "Programs", "SoldaTo");
             Directory.CreateDirectory(startMenu);
             File.WriteAllText(Path.Combine(startMenu, "SoldaTo Client Windows.lnk"), "");
 
-            var desktop = new Desktop();
-            desktop.DeleteDesktopShortcut();
-            desktop.DeleteFromStartMenu();
+            new Desktop().DeleteFromStartMenu();
 
             Assert.False(Directory.Exists(startMenu));
             Assert.True(Directory.Exists(Path.Combine(_folder, "Programs")));
