@@ -193,6 +193,21 @@ namespace AlviZa.Tests
             }
         }
 
+        /// <summary>The drive's handlers read this text as "server not available".</summary>
+        [Fact]
+        public void AServerThatIsGoneAnswersNotAvailable()
+        {
+            Session session;
+            using (var server = TestServer.Start())
+            {
+                session = new Session(server);
+            }
+
+            var error = Assert.Throws<RaltezaHttpClientException>(() => session.Service.Api.File.GetFileInfo("dav/Share"));
+            Assert.Contains("An error occurred while sending the request", error.Message);
+            Assert.False(new RaltezaServerService(session.Client, session.SessionId).IsServerAccessible());
+        }
+
         private static FileUploadModel Model(byte[] content, bool isSMB)
         {
             string local = Path.Combine(Repo.NewScratchFolder(), "up.bin");

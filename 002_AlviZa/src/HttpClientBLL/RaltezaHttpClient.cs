@@ -18,6 +18,7 @@ namespace AlviZa.HttpClientBLL
     public class RaltezaHttpClient
     {
         private const string SessionExpiredMessage = "Session is expired!";
+        private const string SendErrorMessage = "An error occurred while sending the request.";
 
         /// <summary>The inner client; its BaseAddress is the server's address.</summary>
         public HttpClient HttpClient { get; }
@@ -91,7 +92,20 @@ namespace AlviZa.HttpClientBLL
                     }
                 }
 
-                using (HttpResponseMessage response = await HttpClient.SendAsync(message, timeout.Token).ConfigureAwait(false))
+                HttpResponseMessage sent;
+                try
+                {
+                    sent = await HttpClient.SendAsync(message, timeout.Token).ConfigureAwait(false);
+                }
+                catch (HttpRequestException e)
+                {
+                    // The server could not be reached. The callers read the framework's text for
+                    // this as "server not available"; other runtimes word it otherwise.
+                    string text = e.Message.Contains(SendErrorMessage) ? e.Message : SendErrorMessage + " " + e.Message;
+                    throw new RaltezaHttpClientException(text, request.ToString(), 0, e);
+                }
+
+                using (HttpResponseMessage response = sent)
                 {
                     request.StatusCode = (int)response.StatusCode;
                     if (!response.IsSuccessStatusCode)

@@ -29,7 +29,7 @@ namespace AlviZa.WindowsApi
         bool HasUserCancelled();
         void SetProgress(int dwCompleted, int dwTotal);
         void SetProgress64(ulong ullCompleted, ulong ullTotal);
-        void SetLine(int dwLineNum, [MarshalAs(UnmanagedType.LPWStr)] string pwzString, [MarshalAs(UnmanagedType.VariantBool)] bool fCompactPath, IntPtr pvResevered);
+        void SetLine(int dwLineNum, [MarshalAs(UnmanagedType.LPWStr)] string pwzString, [MarshalAs(UnmanagedType.Bool)] bool fCompactPath, IntPtr pvResevered);
         void SetCancelMsg([MarshalAs(UnmanagedType.LPWStr)] string pwzCancelMsg, IntPtr pvResevered);
         void Timer(int dwTimerAction, IntPtr pvResevered);
     }
