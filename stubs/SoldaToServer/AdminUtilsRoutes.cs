@@ -17,7 +17,7 @@ namespace SoldaTo.Stubs.Server
         /// <summary>GetFreeSpace(rootPath = "Provider&lt;mwdsep&gt;Share"): the disk holding the share.</summary>
         public object GetFreeSpace(Call c)
         {
-            c.User.ToString();
+            c.Caller();
             string share = c.Text("rootPath");
             int separator = share.IndexOf("<mwdsep>", StringComparison.Ordinal);
             share = separator < 0 ? share : share.Substring(separator + "<mwdsep>".Length);
@@ -28,7 +28,7 @@ namespace SoldaTo.Stubs.Server
         /// <summary>AdminLog(message): a line in the server's log (its console).</summary>
         public object AdminLog(Call c)
         {
-            string line = DateTime.UtcNow.ToString("o") + " " + c.User.UserName + ": " + c.Text("message");
+            string line = DateTime.UtcNow.ToString("o") + " " + c.Caller().UserName + ": " + c.Text("message");
             Console.WriteLine(line);
             return line;
         }

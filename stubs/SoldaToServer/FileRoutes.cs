@@ -23,7 +23,7 @@ namespace SoldaTo.Stubs.Server
         /// <summary>The local path of a file inside a share, for a call by a signed-in user.</summary>
         private string FileIn(Call c, string name = "path")
         {
-            c.User.ToString();
+            c.Caller();
             ServerState.RequireInShare(c[name]);
             return _state.Local(c[name]);
         }
@@ -72,6 +72,18 @@ namespace SoldaTo.Stubs.Server
             return "dav/" + _state.ServerPath(local);
         }
 
+        /// <summary>BlockFile(filePath): the file may no longer be read (its entry says DownloadDisabled).</summary>
+        public object BlockFile(Call c)
+        {
+            string local = FileIn(c, "filePath");
+            if (!File.Exists(local))
+            {
+                return false;
+            }
+            _state.Blocked[local] = true;
+            return true;
+        }
+
         public object DeleteFile(Call c)
         {
             string local = FileIn(c);
@@ -83,12 +95,13 @@ namespace SoldaTo.Stubs.Server
             File.Delete(local);
             _state.Locks.TryRemove(local, out _);
             _state.Attributes.TryRemove(local, out _);
+            _state.Blocked.TryRemove(local, out _);
             return true;
         }
 
         public object GetFileInfo(Call c)
         {
-            c.User.ToString();
+            c.Caller();
             string local = _state.Local(c["path"]);
             return File.Exists(local) || Directory.Exists(local) ? _state.Entry(local) : null;
         }
@@ -105,7 +118,7 @@ namespace SoldaTo.Stubs.Server
         public object LockFile(Call c)
         {
             string local = FileIn(c);
-            var info = _state.Locks.GetOrAdd(local, _ => new FileLockInfo { SessionId = c.SessionId, UserName = c.User.UserName, Owner = "" });
+            var info = _state.Locks.GetOrAdd(local, _ => new FileLockInfo { SessionId = c.SessionId, UserName = c.Caller().UserName, Owner = "" });
             return info.SessionId == c.SessionId;
         }
 
@@ -114,7 +127,7 @@ namespace SoldaTo.Stubs.Server
         {
             string local = FileIn(c);
             bool coEdit = c.Bool("coEdit");
-            var info = _state.Locks.GetOrAdd(local, _ => new FileLockInfo { SessionId = c.SessionId, UserName = c.User.UserName, Owner = c.Text("owner"), CoEdit = coEdit });
+            var info = _state.Locks.GetOrAdd(local, _ => new FileLockInfo { SessionId = c.SessionId, UserName = c.Caller().UserName, Owner = c.Text("owner"), CoEdit = coEdit });
             if (info.SessionId == c.SessionId)
             {
                 info.CoEdit = coEdit;
@@ -191,6 +204,10 @@ namespace SoldaTo.Stubs.Server
         public object ReadFile(Call c)
         {
             string local = FileIn(c);
+            if (_state.Blocked.ContainsKey(local))
+            {
+                throw new ServerError("UserIsNotAuthorizedToPerformTheOperationException: '" + c["path"] + "' is blocked.");
+            }
             using (var stream = new FileStream(local, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
             {
                 long start = Math.Min(c.Long("startIndex"), stream.Length);
@@ -344,7 +361,7 @@ namespace SoldaTo.Stubs.Server
 
         private Upload Find(Call c)
         {
-            c.User.ToString();
+            c.Caller();
             if (!_uploads.TryGetValue(c.Text("fileId"), out var upload) || upload.SessionId != c.SessionId)
             {
                 throw new ServerError("The upload '" + c["fileId"] + "' is not known.");

@@ -247,28 +247,26 @@ namespace SoldaTo.Stubs.Server
         /// <summary>The session id of the call ("" under a Windows login without one).</summary>
         public string SessionId => Text("sessionId");
 
-        /// <summary>The caller: a live session, else (Windows login) the user `currentLogin` maps to.</summary>
-        public UserAccount User
+        /// <summary>The caller: a live session, else (Windows login) the user `currentLogin` maps to;
+        /// throws "Session is expired!" for anyone else.</summary>
+        public UserAccount Caller()
         {
-            get
+            if (_server.Sessions.TryGetValue(SessionId, out var account))
             {
-                if (_server.Sessions.TryGetValue(SessionId, out var account))
-                {
-                    return account;
-                }
-                if (WindowsLogin && Query["currentLogin"] != null)
-                {
-                    string name = Text("currentLogin");
-                    name = name.Substring(name.LastIndexOf('\\') + 1);
-                    var settings = _server.Settings;
-                    var user = settings.Users.FirstOrDefault(u => string.Equals(u.UserName, name, StringComparison.OrdinalIgnoreCase));
-                    if (user != null && string.Equals(name, settings.WindowsLoginUser, StringComparison.OrdinalIgnoreCase))
-                    {
-                        return user;
-                    }
-                }
-                throw new ServerError(FileServer.SessionExpired);
+                return account;
             }
+            if (WindowsLogin && Query["currentLogin"] != null)
+            {
+                string name = Text("currentLogin");
+                name = name.Substring(name.LastIndexOf('\\') + 1);
+                var settings = _server.Settings;
+                var user = settings.Users.FirstOrDefault(u => string.Equals(u.UserName, name, StringComparison.OrdinalIgnoreCase));
+                if (user != null && string.Equals(name, settings.WindowsLoginUser, StringComparison.OrdinalIgnoreCase))
+                {
+                    return user;
+                }
+            }
+            throw new ServerError(FileServer.SessionExpired);
         }
     }
 }

@@ -16,7 +16,7 @@ namespace SoldaTo.Stubs.Server
         /// <summary>The entries of a folder (path "" or "dav": the shares); hidden ones left out with skipHiddenFiles=True.</summary>
         public object GetChildren(Call c)
         {
-            c.User.ToString();
+            c.Caller();
             string local = _state.Local(c["path"]);
             if (!Directory.Exists(local))
             {
@@ -38,7 +38,7 @@ namespace SoldaTo.Stubs.Server
         /// <summary>CreateDirectory(path, name): the new folder `name` inside `path`.</summary>
         public object CreateDirectory(Call c)
         {
-            c.User.ToString();
+            c.Caller();
             string path = c.Text("path") + "/" + c.Text("name");
             ServerState.RequireInShare(path);
             string local = _state.Local(path);
@@ -52,7 +52,7 @@ namespace SoldaTo.Stubs.Server
 
         public object DeleteDirectory(Call c)
         {
-            c.User.ToString();
+            c.Caller();
             ServerState.RequireInShare(c["path"]);
             string local = _state.Local(c["path"]);
             if (!Directory.Exists(local))
@@ -69,7 +69,7 @@ namespace SoldaTo.Stubs.Server
 
         public object GetDirectoryInfo(Call c)
         {
-            c.User.ToString();
+            c.Caller();
             string local = _state.Local(c["path"]);
             return Directory.Exists(local) ? _state.Entry(local) : null;
         }
@@ -77,7 +77,7 @@ namespace SoldaTo.Stubs.Server
         /// <summary>MoveDirectory(sourcePath, destPath): renames or moves a folder.</summary>
         public object MoveDirectory(Call c)
         {
-            c.User.ToString();
+            c.Caller();
             ServerState.RequireInShare(c["sourcePath"]);
             ServerState.RequireInShare(c["destPath"]);
             string source = _state.Local(c["sourcePath"]), dest = _state.Local(c["destPath"]);
@@ -93,7 +93,7 @@ namespace SoldaTo.Stubs.Server
         /// <summary>IsDirectoryAccessible(folderPath).</summary>
         public object IsDirectoryAccessible(Call c)
         {
-            c.User.ToString();
+            c.Caller();
             return Directory.Exists(_state.Local(c["folderPath"] ?? c["path"]));
         }
     }

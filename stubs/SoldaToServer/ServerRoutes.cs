@@ -33,7 +33,7 @@ namespace SoldaTo.Stubs.Server
 
         public object GenerateOneTimePassword(Call c)
         {
-            c.User.ToString();
+            c.Caller();
             string password = Guid.NewGuid().ToString("N");
             _state.OneTimePasswords[password] = c.SessionId;
             return password;
@@ -73,7 +73,7 @@ namespace SoldaTo.Stubs.Server
 
         public object GetServerConfig(Call c)
         {
-            c.User.ToString();
+            c.Caller();
             return Config();
         }
 

@@ -16,6 +16,8 @@ namespace SoldaTo.Stubs.Server
         public readonly ConcurrentDictionary<string, FileLockInfo> Locks = new ConcurrentDictionary<string, FileLockInfo>(StringComparer.OrdinalIgnoreCase);
         /// <summary>Attributes set by the client, by local path (the disk keeps only some of them).</summary>
         public readonly ConcurrentDictionary<string, FileAttributes> Attributes = new ConcurrentDictionary<string, FileAttributes>(StringComparer.OrdinalIgnoreCase);
+        /// <summary>Files blocked from reading (BlockFile), by local path.</summary>
+        public readonly ConcurrentDictionary<string, bool> Blocked = new ConcurrentDictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
         /// <summary>One-time passwords and the session each was made for.</summary>
         public readonly ConcurrentDictionary<string, string> OneTimePasswords = new ConcurrentDictionary<string, string>();
         /// <summary>Public share links by token.</summary>
@@ -119,6 +121,7 @@ namespace SoldaTo.Stubs.Server
                 entry.LastWriteTimeUtc = info.LastWriteTimeUtc;
                 entry.LastAccessTimeUtc = info.LastAccessTimeUtc;
                 entry.IsLocked = Locks.ContainsKey(local);
+                entry.DownloadDisabled = Blocked.ContainsKey(local);
             }
             var share = Settings.Shares.FirstOrDefault(s => string.Equals(s.SharePath, serverPath.Split('/')[0], StringComparison.OrdinalIgnoreCase));
             entry.ProviderType = share?.ProviderType ?? "";
@@ -127,14 +130,15 @@ namespace SoldaTo.Stubs.Server
             return entry;
         }
 
-        /// <summary>Moves a lock and set attributes along with a moved file or folder.</summary>
+        /// <summary>Moves a lock, set attributes and a block along with a moved file or folder.</summary>
         public void Moved(string oldLocal, string newLocal)
         {
-            foreach (var key in Locks.Keys.Concat(Attributes.Keys).Where(k => k == oldLocal || k.StartsWith(oldLocal + Path.DirectorySeparatorChar)).ToList())
+            foreach (var key in Locks.Keys.Concat(Attributes.Keys).Concat(Blocked.Keys).Distinct().Where(k => k == oldLocal || k.StartsWith(oldLocal + Path.DirectorySeparatorChar)).ToList())
             {
                 string moved = newLocal + key.Substring(oldLocal.Length);
                 if (Locks.TryRemove(key, out var info)) Locks[moved] = info;
                 if (Attributes.TryRemove(key, out var attributes)) Attributes[moved] = attributes;
+                if (Blocked.TryRemove(key, out var blocked)) Blocked[moved] = blocked;
             }
         }
     }

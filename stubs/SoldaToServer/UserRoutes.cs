@@ -38,7 +38,7 @@ namespace SoldaTo.Stubs.Server
         /// <summary>The user of a session (a session made by the sign-in page).</summary>
         public object GetUser(Call c)
         {
-            var account = c.User;
+            var account = c.Caller();
             return Answer(account, c.SessionId);
         }
 
