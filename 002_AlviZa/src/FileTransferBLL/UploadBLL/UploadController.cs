@@ -1,4 +1,5 @@
 using System;
+using System.Buffers;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Threading.Tasks;
@@ -78,9 +79,20 @@ namespace AlviZa.FileTransferBLL.UploadBLL
                     IsSMB = info?.IsSMB == true || string.Equals(providerType, "SMB", StringComparison.OrdinalIgnoreCase),
                     IsOneDriveOrSharePoint = info?.IsOneDrive == true || info?.IsSharePoint == true
                 };
-                return FileUploadFactory.Create(model, serverVersion, _log, _writeFile, _copyFile, _uploadFile,
-                    _setFileSize, forceMsgFileUploader, _allowQueueUpload);
+                return FileUploadFactory.Create(model, serverVersion, _log, apiWriteFile5 ? WriteFromPool : _writeFile,
+                    _copyFile, _uploadFile, _setFileSize, forceMsgFileUploader, _allowQueueUpload);
             });
+        }
+
+        /// <summary>
+        /// The start/write/end protocol hands each buffer back to the shared ArrayPool when the call
+        /// ends, so its data must come from that pool.
+        /// </summary>
+        private void WriteFromPool(FileUploadModel model, byte[] data, long position, int count)
+        {
+            byte[] rented = ArrayPool<byte>.Shared.Rent(count);
+            Buffer.BlockCopy(data, 0, rented, 0, count);
+            _writeFile(model, rented, position, count);
         }
 
         public void RemoveCancelledUploads()

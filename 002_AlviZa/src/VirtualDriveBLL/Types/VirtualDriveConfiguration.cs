@@ -27,8 +27,9 @@ namespace AlviZa.VirtualDriveBLL.Types
 
         public IEnumerable<string> BlockedFileTypesList { get; set; }
         public IEnumerable<string> AllowedFileTypesList { get; set; }
-        public IEnumerable<string> VirtualDriveBlockedFileTypesList { get; set; }
-        public IEnumerable<string> OfflineFileTypesList { get; set; }
+        // These two are always read as lists.
+        public IEnumerable<string> VirtualDriveBlockedFileTypesList { get; set; } = new string[0];
+        public IEnumerable<string> OfflineFileTypesList { get; set; } = new string[0];
         public IEnumerable<string> AllowedSharesList { get; set; }
 
         /// <summary>Bytes; 0 means no limit.</summary>
