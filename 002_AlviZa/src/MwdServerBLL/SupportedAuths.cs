@@ -1,15 +1,12 @@
+using SoldaTo.Client.Windows.Desktop.ElleVio.Services.RaltezaServerBLL.ServerConfigurationBLL.Models;
+
 namespace SoldaTo.Client.Windows.Desktop.BLL
 {
     /// <summary>
-    /// The sign-in modes the server offers. In the client's BLL namespace, where its users look for
-    /// it; kept in AlviZa because the server call that answers it lives here.
+    /// The sign-in modes the server offers (ElleVio's SupportedAuthenticationsModel) under the name
+    /// the client's BLL code uses. Kept in AlviZa because the server call that answers it lives here.
     /// </summary>
-    public class SupportedAuths
+    public class SupportedAuths : SupportedAuthenticationsModel
     {
-        public bool ADFSEnabled { get; set; }
-        public bool ADFSRequired { get; set; }
-        public bool SAMLEnabled { get; set; }
-        public bool SAMLRequired { get; set; }
-        public bool UseCustomLoginProvider { get; set; }
     }
 }
