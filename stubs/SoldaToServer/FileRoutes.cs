@@ -460,6 +460,21 @@ namespace SoldaTo.Stubs.Server
             return true;
         }
 
+        /// <summary>GetFileUploadLink(path): a link the file's bytes are PUT to (with Content-Range), valid for an hour.</summary>
+        public object GetFileUploadLink(Call c)
+        {
+            string local = NewFile(c);
+            if (!_state.Settings.SupportsDirectUploads)
+            {
+                throw new ServerError("Direct uploads are not enabled.");
+            }
+            _state.RequireNotLockedByOther(local, c.SessionId);
+            string token = Guid.NewGuid().ToString("N");
+            var expires = DateTime.UtcNow.AddHours(1);
+            _state.UploadLinks[token] = new Upload { Target = local, SessionId = c.SessionId, Temp = Path.GetTempFileName(), ExpiresOnUtc = expires };
+            return new { Link = _state.Server.BaseUrl + "upload/" + token, ExpiresOnUtc = expires };
+        }
+
         /// <summary>GetPublicShareLinkSettings(path): the public link of the file, if any.</summary>
         public object GetPublicShareLinkSettings(Call c)
         {
@@ -516,6 +531,9 @@ namespace SoldaTo.Stubs.Server
         public string SessionId;
         public long Length = -1;
         public DateTime? LastWriteTimeUtc;
+        /// <summary>End of a direct upload's link, and the bytes it received.</summary>
+        public DateTime ExpiresOnUtc;
+        public long Received;
         /// <summary>null while open, then "Success" or the error of the end.</summary>
         public string Status;
     }

@@ -41,6 +41,10 @@ namespace SoldaTo.Stubs.Server
             {
                 return Office;
             }
+            if (path.StartsWith("/upload/"))
+            {
+                return c => Uploaded(c, path.Substring("/upload/".Length));
+            }
             if (path.StartsWith("/share/"))
             {
                 return c => SharedFile(c, path.Substring("/share/".Length));
@@ -120,6 +124,41 @@ namespace SoldaTo.Stubs.Server
                 throw new ServerError(404, "Could not find file '" + serverPath + "'.");
             }
             return new Page(MimeMapping.GetMimeMapping(local), File.ReadAllBytes(local));
+        }
+
+        /// <summary>PUT /upload/{token} with "Content-Range: bytes first-last/total": writes the range; the
+        /// range that completes the file puts it in place and answers its entry.</summary>
+        private object Uploaded(Call c, string token)
+        {
+            if (!_state.UploadLinks.TryGetValue(token, out var upload) || upload.ExpiresOnUtc < DateTime.UtcNow)
+            {
+                throw new ServerError(404, "The upload link is not valid.");
+            }
+            var range = System.Text.RegularExpressions.Regex.Match(c.Request.Headers["Content-Range"] ?? "", @"bytes (\d+)-(\d+)/(\d+)");
+            long first = range.Success ? long.Parse(range.Groups[1].Value) : 0;
+            long total = range.Success ? long.Parse(range.Groups[3].Value) : c.Body.Length;
+            _state.RequireSize(total);
+            lock (upload)
+            {
+                using (var stream = new FileStream(upload.Temp, FileMode.Open, FileAccess.Write, FileShare.ReadWrite))
+                {
+                    stream.Position = first;
+                    stream.Write(c.Body, 0, c.Body.Length);
+                }
+                upload.Received += c.Body.Length;
+                if (upload.Received < total)
+                {
+                    return new { upload.Received };
+                }
+                _state.UploadLinks.TryRemove(token, out _);
+                using (var source = File.OpenRead(upload.Temp))
+                using (var target = new FileStream(upload.Target, FileMode.Create, FileAccess.Write, FileShare.ReadWrite))
+                {
+                    source.CopyTo(target);
+                }
+                File.Delete(upload.Temp);
+            }
+            return _state.Entry(upload.Target);
         }
 
         private static Page Html(string body)

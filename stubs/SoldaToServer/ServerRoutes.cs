@@ -116,7 +116,7 @@ namespace SoldaTo.Stubs.Server
                 ApiWriteFile5Enabled = Settings.ApiWriteFile5Enabled,
                 AllowPasswordSaving = Settings.AllowPasswordSaving,
                 SupportsOneDriveSharePointShares = false,
-                SupportsDirectUploads = false,
+                SupportsDirectUploads = Settings.SupportsDirectUploads,
                 MaxFileSizeReminderDisabled = Settings.MaxFileSizeReminderDisabled,
                 AllRemindersOnLoginDisabled = Settings.AllRemindersOnLoginDisabled,
                 FileTypesMessageOption = Settings.FileTypesMessageOption,

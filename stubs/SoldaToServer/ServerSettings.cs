@@ -30,6 +30,8 @@ namespace SoldaTo.Stubs.Server
         public int FileTypesMessageOption { get; set; }
         public string FileTypesCustomMessage { get; set; } = "";
         public bool RequireSSL { get; set; }
+        /// <summary>Files may be sent straight to an upload link (file/GetFileUploadLink, then PUT).</summary>
+        public bool SupportsDirectUploads { get; set; }
         public bool SupportsMultipleDriveLetters { get; set; } = true;
         public bool RequiresEmailAsUsername { get; set; }
         public string ViewerSupportedFileTypes { get; set; } = ".pdf,.txt,.png,.jpg,.docx,.xlsx,.pptx";

@@ -18,6 +18,8 @@ namespace SoldaTo.Stubs.Server
         public readonly ConcurrentDictionary<string, FileAttributes> Attributes = new ConcurrentDictionary<string, FileAttributes>(StringComparer.OrdinalIgnoreCase);
         /// <summary>Files blocked from reading (BlockFile), by local path.</summary>
         public readonly ConcurrentDictionary<string, bool> Blocked = new ConcurrentDictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
+        /// <summary>Direct uploads by the token of their link.</summary>
+        public readonly ConcurrentDictionary<string, Upload> UploadLinks = new ConcurrentDictionary<string, Upload>();
         /// <summary>One-time passwords and the session each was made for.</summary>
         public readonly ConcurrentDictionary<string, string> OneTimePasswords = new ConcurrentDictionary<string, string>();
         /// <summary>Public share links by token.</summary>
@@ -122,6 +124,7 @@ namespace SoldaTo.Stubs.Server
                 entry.LastAccessTimeUtc = info.LastAccessTimeUtc;
                 entry.IsLocked = Locks.ContainsKey(local);
                 entry.DownloadDisabled = Blocked.ContainsKey(local);
+                entry.CanCreateUploadSession = isFile && Settings.SupportsDirectUploads;
             }
             var share = Settings.Shares.FirstOrDefault(s => string.Equals(s.SharePath, serverPath.Split('/')[0], StringComparison.OrdinalIgnoreCase));
             entry.ProviderType = share?.ProviderType ?? "";
