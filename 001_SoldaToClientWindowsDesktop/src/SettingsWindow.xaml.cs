@@ -1,6 +1,7 @@
 using SoldaTo.Client.Windows.Desktop.BLL;
 using SoldaTo.Client.Windows.Desktop.BLL.VirtualDrive;
 using SoldaTo.Client.Windows.Desktop.Properties;
+using Settings = SoldaTo.Client.Windows.Desktop.Properties.Settings; // not BLL.Settings, also imported here
 using System;
 using System.Configuration;
 using System.Windows;

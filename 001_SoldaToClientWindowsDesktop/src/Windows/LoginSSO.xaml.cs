@@ -174,7 +174,7 @@ namespace SoldaTo.Client.Windows.Desktop.Windows
 
         private void MainBrowser_LoadCompleted(object sender, NavigationEventArgs e)
         {
-			var doc = MainBrowser.Document as mshtml.HTMLDocument;
+			dynamic doc = MainBrowser.Document; // the page's HTML document, late bound (no mshtml interop assembly)
 			// Page text is matched against English server messages, so a localized error page is
 			// not recognised as a failure.
 			string webBody = doc.body.outerText ?? "";

@@ -6,6 +6,7 @@ using SoldaTo.Client.Windows.Desktop.ElleVio.Services;
 using SoldaTo.Client.Windows.Desktop.ElleVio.Task;
 using SoldaTo.Client.Windows.Desktop.SoldaToClientBLL.ViewModels;
 using SoldaTo.Client.Windows.Desktop.Properties;
+using Settings = SoldaTo.Client.Windows.Desktop.Properties.Settings; // not BLL.Settings, also imported here
 using SoldaTo.Client.Windows.Desktop.SoldaToClientBLL.CommandLineArgumentEngineBLL.Models;
 using SoldaTo.Client.Windows.Desktop.BLL;
 using SoldaTo.Client.Windows.Desktop.BLL.UserConfiguration;

@@ -1,7 +1,7 @@
 using SoldaTo.Client.Windows.Desktop.BLL;
 using SoldaTo.Client.Windows.Desktop.ElleVio.Task;
 using SoldaTo.Client.Windows.Desktop.Properties;
-using AlviZa.DataAccessBLL;
+using Settings = SoldaTo.Client.Windows.Desktop.Properties.Settings; // not BLL.Settings, also imported here
 using AlviZa.LogServiceBLL;
 using System;
 using System.Linq;

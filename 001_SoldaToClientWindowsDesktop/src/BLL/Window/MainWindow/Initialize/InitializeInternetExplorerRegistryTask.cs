@@ -54,8 +54,9 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.Window.MainWindow.Initialize
 
             var restartProcess = new System.Diagnostics.Process();
             restartProcess.StartInfo.FileName = AppGlobals.ApplicationExePath;
-            // The escape \n makes this argument a newline followed by "oMutex".
-            restartProcess.StartInfo.Arguments = "\noMutex";
+            // App skips the single-instance check for this argument, since this process still
+            // holds the mutex while it shuts down.
+            restartProcess.StartInfo.Arguments = "noMutex";
             restartProcess.Start();
 
             // This process exits right after the new one starts, so the returned value reaches

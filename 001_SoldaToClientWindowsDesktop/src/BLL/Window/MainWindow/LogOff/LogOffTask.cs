@@ -26,7 +26,7 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.Window.MainWindow.LogOff
             _sessionIsExpired = sessionExpired;
         }
 
-        public override System.Threading.Tasks.Task<bool> Run()
+        public override async System.Threading.Tasks.Task<bool> Run()
         {
             _applicationController?.ShowNotification(AlviZa.VirtualDriveBLL.VirtualDrivePrincipalService.Features.VirtualDriveEventDispatcherFeature
                 .VirtualDriveEventArgs.Create(
@@ -58,10 +58,10 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.Window.MainWindow.LogOff
                 }
             }
 
-            // The combined task is not awaited, so the returned true does not wait for or reflect
-            // the individual results.
-            System.Threading.Tasks.Task.WhenAll(tEndSessionList.ToArray());
-            return System.Threading.Tasks.Task.FromResult(true);
+            // Ends when the logoff, the clean-up and every unmount have; true does not reflect
+            // their individual results.
+            await System.Threading.Tasks.Task.WhenAll(tEndSessionList.ToArray());
+            return true;
         }
     }
 

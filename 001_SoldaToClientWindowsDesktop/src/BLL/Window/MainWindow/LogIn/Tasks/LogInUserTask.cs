@@ -1,6 +1,3 @@
-using Drive.Data.MWDModel;
-using Drive.ModernUI;
-using MWD.Client.Enums;
 using SoldaTo.Client.Windows.Desktop.BLL.Window.MainWindow.LogIn;
 using SoldaTo.Client.Windows.Desktop.ElleVio.Task;
 using SoldaTo.Client.Windows.Desktop.Properties;

@@ -1,4 +1,3 @@
-using Drive.Data.MwdViewModel;
 using SoldaTo.Client.Windows.Desktop.ElleVio.ApplicationSettings;
 using SoldaTo.Client.Windows.Desktop.ElleVio.Task;
 using AlviZa;
@@ -7,6 +6,7 @@ using AlviZa.MwdServerBLL;
 using AlviZa.MwdSystemBLL;
 using System;
 using System.IO;
+using File = System.IO.File; // not AlviZa.MwdServerBLL.File
 using System.Net.Cache;
 using System.Threading.Tasks;
 using System.Web;

@@ -1,7 +1,5 @@
 using AlviZa.LogServiceBLL;
 using AlviZa.MwdServerBLL;
-using SoldaTo.Client.Windows.Desktop.Enums;
-using SoldaTo.Client.Windows.Desktop.Helpers;
 using SoldaTo.Client.Windows.Desktop.Models;
 using SoldaTo.Client.Windows.Desktop.ElleVio.Task;
 using System;

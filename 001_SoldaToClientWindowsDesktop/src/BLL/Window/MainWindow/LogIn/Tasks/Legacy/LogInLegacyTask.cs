@@ -1,4 +1,3 @@
-using ModernUI.Widget.Control;
 using SoldaTo.Client.Windows.Desktop.ElleVio.Task;
 using AlviZa.MwdServerBLL;
 using System;
