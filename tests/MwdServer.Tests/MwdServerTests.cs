@@ -129,7 +129,9 @@ namespace SoldaTo.Tests
                 byte[] content = Encoding.UTF8.GetBytes("hello world");
 
                 Assert.True(mwd.FileCreateFile("Share/a.txt"));
-                Assert.Equal(content.Length, mwd.FileWriteFile2("Share/a.txt", 0, content.Length, content, false).Length);
+                var written = mwd.FileWriteFile2("Share/a.txt", 0, content.Length, content, false);
+                Assert.Equal(content.Length, written.Length);
+                Assert.True(written.LastWriteTimeUtc > DateTime.UtcNow.AddMinutes(-5));
                 Assert.Equal("world", Encoding.UTF8.GetString(mwd.FileReadFile("Share/a.txt", 6, 5)));
                 Assert.True(mwd.FileSetLength("Share/a.txt", 5));
                 Assert.Equal(5, mwd.FileGetFileInfo("Share/a.txt").Length);
