@@ -232,7 +232,7 @@ namespace SoldaTo.Client.Windows.Desktop
             {
                 foreach (var driveLetter in driveLetters)
                 {
-                    string id = Guid.NewGuid().ToString("B");
+                    string id = Guid.NewGuid().ToString();
                     RegistryFunc.CreateFolderInNavigationBar(id, "SoldaTo (" + driveLetter + ")", driveLetter + "\\", AppGlobals.ApplicationExePath);
                     Settings.Default.NavigationBarGUIDs += id + ";";
                 }

@@ -108,7 +108,7 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.Window.MainWindow.LogIn.Tasks
                         if (u.SecureDuoRequired)
                         {
                             var twoFactor = new TwoFactorUniversalDuo(_server, u.sAMAccountName);
-                            if (serverVersion > minDuo)
+                            if (serverVersion >= minDuo)
                             {
                                 {
                                     // When the prompt fails, the status is set to Aborted, but u
@@ -130,7 +130,7 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.Window.MainWindow.LogIn.Tasks
                                 return null;
                             }
                         }
-                        else if (majorWorkDriveDuo.Enabled && serverVersion > minDuo)
+                        else if (majorWorkDriveDuo.Enabled && serverVersion < minDuo)
                         {
                             MessageBox.Show("Your login was unsuccessful.  The SoldaTo server you are connecting to requires an upgrade to support the Duo universal prompt.  Please contact your administrator for assistance.", "MWD Client for Windows", MessageBoxButton.OK, MessageBoxImage.Hand);
                             return null;
@@ -219,6 +219,7 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.Window.MainWindow.LogIn.Tasks
                         string.IsNullOrEmpty(u.FQDN))
                     {
                         MessageBox.Show(string.Format($"Your UPN is empty in Active Directory, contact Administrator. Logging in using 'Use my current credentials' is not supported!"), "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                        return null;
                     }
                     else if(string.IsNullOrEmpty(u.SessionId) && !string.IsNullOrEmpty(u.sAMAccountName) && u.sAMAccountName.ToLower() == "correctcredentials" && u.ErrorMessage.StartsWith("Unable to login"))
                     {
