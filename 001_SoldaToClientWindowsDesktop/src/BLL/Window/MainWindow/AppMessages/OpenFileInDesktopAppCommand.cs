@@ -1,6 +1,4 @@
-using Drive.Data.MwdViewModel;
 using SoldaTo.Client.Windows.Desktop.ElleVio.OS.Registry;
-using SoldaTo.Client.Windows.Desktop.ViewModels.MainWindow;
 using AlviZa.LogServiceBLL;
 using AlviZa.VirtualDriveBLL.Services.FileLockServiceBLL;
 using AlviZa.VirtualDriveBLL.VirtualDrivePrincipalService.Services.FileLockServiceBLL;
@@ -46,7 +44,7 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.Window.MainWindow.AppMessages
             var isSupported = supportedExtensions.Contains(_extension);
             if (!isSupported)
             {
-                System.Windows.MessageBox.Show(string.Format("This file type is not available to Open In Desktop App"), "SoldaTo", MessageBoxButton.OK, MessageBoxImage.Hand);
+                ShowError(string.Format("This file type is not available to Open In Desktop App"));
                 return;
             }
 
@@ -94,8 +92,14 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.Window.MainWindow.AppMessages
             catch (Exception ex)
             {
                 Log.LogException(ex, nameof(OpenFileInDesktopAppCommand));
-                System.Windows.MessageBox.Show("Error: " + ex.Message, "SoldaTo", MessageBoxButton.OK, MessageBoxImage.Hand);
+                ShowError("Error: " + ex.Message);
             }
+        }
+
+        /// <summary>The message boxes are shown from here, so that Execute itself holds no window type and runs without WPF.</summary>
+        private static void ShowError(string message)
+        {
+            System.Windows.MessageBox.Show(message, "SoldaTo", MessageBoxButton.OK, MessageBoxImage.Hand);
         }
     }
 }

@@ -1,6 +1,3 @@
-using Drive.Data.MWDModel;
-using Drive.Data.MwdViewModel;
-using MWD.Client.Enums;
 using SoldaTo.Client.Windows.Desktop.ElleVio.ApplicationSettings;
 using SoldaTo.Client.Windows.Desktop.ElleVio.OS.WindowsAPI;
 using SoldaTo.Client.Windows.Desktop.Models;
@@ -65,6 +62,41 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.Window.MainWindow.AppMessages
 
                 return;
             }
+            string webUrl = GetWebUrl();
+            try
+            {
+                if (!string.IsNullOrWhiteSpace(webUrl))
+                {
+                    // Only the masked path and query are traced, which keeps the tokens out of the
+                    // log.
+                    string message = AlviZa.HttpClientBLL.DebugHttpClientHandler.ConcealText(new Uri(webUrl).PathAndQuery);
+
+                    System.Diagnostics.Trace.TraceInformation($"OpenFileInViewerCommand, FileName: {_fullPath}, Url: {message}, Dlp: {_isDlp}");
+                    
+                    if (_isDlp)
+                    {
+                        System.Diagnostics.Process.Start(webUrl);
+                    }
+                    else
+                    {
+                        EditOfOnShPo webViewWindow = new EditOfOnShPo(webUrl);
+                        webViewWindow.Show();
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                System.Windows.MessageBox.Show("Error: " + ex.Message, "SoldaTo", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Hand);
+            }
+        }
+
+        /// <summary>
+        /// The address to open (the viewer page, the older Office page or the given edit URL with a
+        /// one-time password), or empty when a local office application was started instead.
+        /// Holds no window type, so that it runs without WPF.
+        /// </summary>
+        public string GetWebUrl()
+        {
             string webUrl = _wopiEditUrl;
             if (string.IsNullOrEmpty(webUrl))
             {
@@ -106,7 +138,7 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.Window.MainWindow.AppMessages
                         webUrl = string.Empty;
                         if (!bExec)
                         {
-                            System.Windows.MessageBox.Show("Office Online is not available, please contact your system administrator for assistance.", "SoldaTo",System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Hand);                            
+                            ShowOfficeOnlineNotAvailable();
                         }
                     }
                     else
@@ -127,31 +159,12 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.Window.MainWindow.AppMessages
                 string oneTimePassword = _mwdServer.GenerateOneTimePassword(_mwdServer.SessionId);
                 webUrl = webUrl + "&openToken=" + oneTimePassword;
             }
-            try
-            {
-                if (!string.IsNullOrWhiteSpace(webUrl))
-                {
-                    // Only the masked path and query are traced, which keeps the tokens out of the
-                    // log.
-                    string message = AlviZa.HttpClientBLL.DebugHttpClientHandler.ConcealText(new Uri(webUrl).PathAndQuery);
+            return webUrl;
+        }
 
-                    System.Diagnostics.Trace.TraceInformation($"OpenFileInViewerCommand, FileName: {_fullPath}, Url: {message}, Dlp: {_isDlp}");
-                    
-                    if (_isDlp)
-                    {
-                        System.Diagnostics.Process.Start(webUrl);
-                    }
-                    else
-                    {
-                        EditOfOnShPo webViewWindow = new EditOfOnShPo(webUrl);
-                        webViewWindow.Show();
-                    }
-                }
-            }
-            catch (Exception ex)
-            {
-                System.Windows.MessageBox.Show("Error: " + ex.Message, "SoldaTo", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Hand);
-            }
+        private static void ShowOfficeOnlineNotAvailable()
+        {
+            System.Windows.MessageBox.Show("Office Online is not available, please contact your system administrator for assistance.", "SoldaTo",System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Hand);                            
         }
 
         private bool ExtensionIsSupported(string extension)
