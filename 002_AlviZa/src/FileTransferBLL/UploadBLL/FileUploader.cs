@@ -80,7 +80,7 @@ namespace AlviZa.FileTransferBLL.UploadBLL
             using (var stream = new FileStream(FileInfo.LocalFilePath, FileMode.Open, FileAccess.Read,
                        FileShare.ReadWrite | FileShare.Delete))
             {
-                long callSize = CallSize(length);
+                long callSize = Math.Max(CallSize(length), 1);
                 for (long offset = position; offset < position + length; offset += callSize)
                 {
                     byte[] data = new byte[(int)Math.Min(callSize, position + length - offset)];
