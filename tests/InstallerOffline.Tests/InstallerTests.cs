@@ -26,30 +26,7 @@ namespace SoldaTo.Tests.InstallerOffline
             {
                 startup.SetValue("MWD_RunWithWindows", "old client");
                 Process client = StartClient();
-                run.Start();
-
-                Form wizard = WaitForForm(f => f.Name == "Main");
-                var progress = new List<string>();
-                OnForm(wizard, () =>
-                {
-                    Assert.Contains("SUBSCRIPTION AGREEMENT", Control<TextBox>(wizard, "LicenseAgreementTextBox").Text);
-                    Assert.False(Control<Button>(wizard, "Install").Enabled);
-                    Control<CheckBox>(wizard, "LicenseAgreementCheckBox").Checked = true;
-                    Assert.True(Control<Button>(wizard, "Install").Enabled);
-                    Label label = Control<Label>(wizard, "progressLabel");
-                    label.TextChanged += (s, e) => progress.Add(label.Text);
-                });
-                Click(wizard, "Install");
-                Assert.Contains("running in the background", AnswerMessageBox("OK"));
-
-                WaitUntil(() => !Control<Button>(wizard, "Install").Visible, "the end of the install");
-                OnForm(wizard, () =>
-                {
-                    Button next = Control<Button>(wizard, "btnReminder");
-                    if (next.Visible) next.PerformClick();
-                });
-                Click(wizard, "Exit");
-                run.Wait();
+                List<string> progress = InstallThroughTheWizard(run, clientRunning: true);
 
                 Assert.True(client.WaitForExit(5000), "the running client was not stopped");
                 string log = run.Log;
@@ -61,6 +38,59 @@ namespace SoldaTo.Tests.InstallerOffline
                 Assert.Null(startup.GetValue("MWD_RunWithWindows"));
                 Assert.True(File.Exists(Path.Combine(MWDGlobals.SoldaToLogo, "logoImage.png")));
             }
+        }
+
+        [Fact]
+        public void InteractiveInstall_WhenThePackageFails_ReportsAnError()
+        {
+            using (var run = new InstallerRun())
+            {
+                File.Delete(Path.Combine(run.FilesFolder, "SoldaTo.Installer.msi"));
+
+                List<string> progress = InstallThroughTheWizard(run, clientRunning: false);
+
+                Assert.Contains("/i SoldaTo.Installer.msi", run.Log);
+                Assert.DoesNotContain("Installation is completed.", progress);
+                Assert.StartsWith("Unexpected error!", progress[progress.Count - 1]);
+            }
+        }
+
+        /// <summary>
+        /// Starts the wizard, accepts the licence, presses Install (answering OK when asked to close
+        /// the running client), waits for the end and leaves by Next and Exit. Returns the texts the
+        /// progress label showed.
+        /// </summary>
+        private static List<string> InstallThroughTheWizard(InstallerRun run, bool clientRunning)
+        {
+            run.Start();
+            Form wizard = WaitForForm(f => f.Name == "Main");
+            var progress = new List<string>();
+            OnForm(wizard, () =>
+            {
+                Assert.Contains("SUBSCRIPTION AGREEMENT", Control<TextBox>(wizard, "LicenseAgreementTextBox").Text);
+                Assert.False(Control<Button>(wizard, "Install").Enabled);
+                Control<CheckBox>(wizard, "LicenseAgreementCheckBox").Checked = true;
+                Assert.True(Control<Button>(wizard, "Install").Enabled);
+                Label label = Control<Label>(wizard, "progressLabel");
+                label.TextChanged += (s, e) => progress.Add(label.Text);
+            });
+            Click(wizard, "Install");
+            if (clientRunning)
+            {
+                Assert.Contains("running in the background", AnswerMessageBox("OK"));
+            }
+
+            WaitUntil(() => !Control<Button>(wizard, "Install").Visible, "the end of the install");
+            List<string> shown = null;
+            OnForm(wizard, () =>
+            {
+                shown = new List<string>(progress);
+                Button next = Control<Button>(wizard, "btnReminder");
+                if (next.Visible) next.PerformClick();
+            });
+            Click(wizard, "Exit");
+            run.Wait();
+            return shown;
         }
 
         [Fact]

@@ -486,8 +486,10 @@ namespace SoldaTo.Installer.Offline.BLL
                 mspexecProc.Start();
                 mspexecProc.WaitForExit();
 
-                reponse.RebootRequiredAfterInstallation = false;
-                reponse.Success = true;
+                // Windows Installer: 0 installed, 3010 installed and a restart is needed.
+                reponse.RebootRequiredAfterInstallation = mspexecProc.ExitCode == 3010;
+                reponse.Success = mspexecProc.ExitCode == 0 || reponse.RebootRequiredAfterInstallation;
+                Trace.TraceInformation("InstallStep2, msiexec /i ExitCode: {0}", mspexecProc.ExitCode);
             }
             catch (Exception e)
             {
