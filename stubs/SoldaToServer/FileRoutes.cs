@@ -122,7 +122,7 @@ namespace SoldaTo.Stubs.Server
             return info.SessionId == c.SessionId;
         }
 
-        /// <summary>LockFile4(path, owner, coEdit): locks unless another session holds it (two co-editors share it).</summary>
+        /// <summary>LockFile4(path, owner, coEdit): locks unless another session holds it; answers the lock state.</summary>
         public object LockFile4(Call c)
         {
             string local = FileIn(c);
