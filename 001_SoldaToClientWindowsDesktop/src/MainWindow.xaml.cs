@@ -247,6 +247,7 @@ namespace SoldaTo.Client.Windows.Desktop
         private async void ButtonLogOff_Click(object sender, RoutedEventArgs e)
         {
             await LogOffAsync(false);
+            Show();
         }
 
         /// <summary>
