@@ -23,6 +23,7 @@ namespace SoldaTo.Tests.InstallerOffline
         private static readonly string Scratch = Repo.NewScratchFolder();
         private Thread _thread;
         private Exception _error;
+        private Process _client;
 
         public string ProgramFilesX86 { get; }
         public string InstallerFolder { get; }
@@ -146,17 +147,18 @@ namespace SoldaTo.Tests.InstallerOffline
             }
         }
 
-        /// <summary>A process that tasklist lists as the running client.</summary>
-        public static Process StartClient()
+        /// <summary>A process that tasklist lists as the running client (ended on Dispose).</summary>
+        public Process StartClient()
         {
             var info = new ProcessStartInfo("bash", $"-c \"exec -a {ClientImage} sleep 600\"") { UseShellExecute = false };
-            Process client = Process.Start(info);
+            _client = Process.Start(info);
             Thread.Sleep(300);
-            return client;
+            return _client;
         }
 
         public void Dispose()
         {
+            if (_client != null && !_client.HasExited) _client.Kill();
             foreach (var listener in Trace.Listeners.OfType<TextWriterTraceListener>().Where(l => l.Name == "myListener").ToList())
             {
                 Trace.Listeners.Remove(listener);

@@ -25,7 +25,7 @@ namespace SoldaTo.Tests.InstallerOffline
             using (RegistryKey startup = Registry.LocalMachine.CreateSubKey(RunKey))
             {
                 startup.SetValue("MWD_RunWithWindows", "old client");
-                Process client = StartClient();
+                Process client = run.StartClient();
                 List<string> progress = InstallThroughTheWizard(run, clientRunning: true);
 
                 Assert.True(client.WaitForExit(5000), "the running client was not stopped");
@@ -138,7 +138,7 @@ namespace SoldaTo.Tests.InstallerOffline
                 {
                     entry.SetValue("UninstallString", Path.Combine(run.ProgramFilesX86, "SoldaTo.Uninstall.exe"));
                 }
-                Process client = StartClient();
+                Process client = run.StartClient();
 
                 run.Start("/uninstallprompt");
                 Assert.Contains("running SoldaTo Mapper Client Processes", AnswerMessageBox("OK"));
