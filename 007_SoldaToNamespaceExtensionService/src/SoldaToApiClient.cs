@@ -175,7 +175,8 @@ namespace SoldaTo.NamespaceExtension.Services
                     }
                 }
 
-                throw new Exception(fsInfoResult.Message);
+                // An ended session is thrown in the server's words, the text the extension's folders match.
+                throw new Exception(fsInfoResult.Message == "SessionIsExpired" ? "Session is expired!" : fsInfoResult.Message);
             }
 
             var children = fsInfoResult.Result.Select(fi => new FileSystemItem(fi)).ToArray();

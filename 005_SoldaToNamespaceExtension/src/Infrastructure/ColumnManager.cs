@@ -59,7 +59,7 @@ namespace SoldaTo.NamespaceExtension.Infrastructure
 
 			if (column.Name == "Type")
 			{
-				if (fileSystemItem.Type == ItemType.ShareGroup)
+				if (fileSystemItem.Type == ItemType.ShareStack)
 				{
 					value.SetValue("Share Group");
 				}

@@ -18,9 +18,9 @@ namespace SoldaTo.NamespaceExtension.Infrastructure
             if (fileSystemItem == null) return null;
             switch (fileSystemItem.Type)
             {
-                case ItemType.ShareRoot:
+                case ItemType.Share:
                     return new ExplorerShare(fileSystemItem);
-                case ItemType.ShareStackRoot:
+                case ItemType.ShareStack:
                     return new ExplorerShareStack(fileSystemItem);
                 case ItemType.Folder:
                     return new ExplorerFolder(fileSystemItem);

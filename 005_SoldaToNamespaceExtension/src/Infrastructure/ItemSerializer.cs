@@ -13,7 +13,7 @@ namespace SoldaTo.NamespaceExtension.Infrastructure
     /// </summary>
     internal static class ItemSerializer
     {
-        internal static NSEItem Deserialize(BinaryReader reader)
+        internal static NSEItem Deserialize(this BinaryReader reader)
         {
             byte version = reader.ReadByte();
             // Version 1 holds only the full name; every other version is read with the full field
@@ -56,7 +56,7 @@ namespace SoldaTo.NamespaceExtension.Infrastructure
             return ItemFactory.Create(item);
         }
 
-        internal static void Serialize(BinaryWriter writer, NSEItem item)
+        internal static void Serialize(this BinaryWriter writer, NSEItem item)
         {
             var explorerItem = (IExplorerItem)item;
 

@@ -14,7 +14,7 @@ namespace SoldaTo.NamespaceExtension.Services.FileSystemModel
         /// Share items get a trailing backslash in FullName, so "Docs" becomes "Docs\"; Name keeps
         /// the bare path.
         /// </summary>
-        public FileSystemItem(string path, ItemType type, string tag = null, string[] children = null)
+        public FileSystemItem(string path, ItemType type = ItemType.Share, string tag = null, string[] children = null)
         {
             Info = new FileSystemInfoEx();
             Info.FullName = type == ItemType.Share ? path + "\\" : path;
