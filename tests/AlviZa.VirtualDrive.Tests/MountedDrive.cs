@@ -36,6 +36,9 @@ namespace SoldaTo.Tests
         public TestServer Server { get; }
         public SoldaToServerService Service { get; }
         public VirtualDriveConfiguration Configuration { get; }
+        public VirtualDriveEvents Events { get; } = new VirtualDriveEvents();
+        public RaltezaHttpClient Client { get; }
+        public string SessionId { get; }
         public VirtualDrive Drive { get; }
         public CBFS Cbfs => Drive.Cbfs;
         public List<string> Messages { get; } = new List<string>();
@@ -45,12 +48,10 @@ namespace SoldaTo.Tests
         public MountedDrive(Action<VirtualDriveConfiguration> configure = null, bool apiWriteFile5 = false)
         {
             Server = TestServer.Start();
-            var client = new RaltezaHttpClient(new HttpClient(), Server.BaseUrl);
-            var user = client.Get<JObject>(Request.CreateRequest("v1", "user", "Login2",
-                $"username={Server.UserName}&password={Server.Password}"));
-            var events = new VirtualDriveEvents();
-            Service = SoldaToServerService.Create(client, (string)user["SessionId"], new Version(Server.Settings.ServerVersion),
-                SoldaToServerConfiguration.Create(60, 1, 1, false, 0, 2, false, apiWriteFile5, false, false), events);
+            Client = new RaltezaHttpClient(new HttpClient(), Server.BaseUrl);
+            SessionId = OtherSession();
+            Service = SoldaToServerService.Create(Client, SessionId, new Version(Server.Settings.ServerVersion),
+                SoldaToServerConfiguration.Create(60, 1, 1, false, 0, 2, false, apiWriteFile5, false, false), Events);
             Configuration = new VirtualDriveConfiguration
             {
                 RootDrive = "SMB<mwdsep>" + TestServer.ShareName,
@@ -58,13 +59,20 @@ namespace SoldaTo.Tests
                 ServerConfig = new MwdServerConfig2 { ServerVersion = Server.Settings.ServerVersion },
             };
             configure?.Invoke(Configuration);
-            Drive = new VirtualDrive(Service, Configuration, new IOServiceConfiguration(Repo.NewScratchFolder()), events, new NoLogger());
+            Drive = new VirtualDrive(Service, Configuration, new IOServiceConfiguration(Repo.NewScratchFolder()), Events, new NoLogger());
             Drive.MountVirtualDrive(new VirtualDriveMountingPoint
             {
                 DriveLetter = "S:", Point = "S:", ShareName = TestServer.ShareName, ServerSharePath = "dav/" + TestServer.ShareName
             });
             Drive.Controller.VirtualDriveEventDispatched += (s, e) => Messages.Add(e.Message);
             Service.VirtualDriveEventDispatched += (s, e) => Messages.Add(e.Message);
+        }
+
+        /// <summary>A new session of the test user, as another computer would hold it.</summary>
+        public string OtherSession()
+        {
+            return (string)Client.Get<JObject>(Request.CreateRequest("v1", "user", "Login2",
+                $"username={Server.UserName}&password={Server.Password}"))["SessionId"];
         }
 
         /// <summary>A file in the share on the server's disk.</summary>

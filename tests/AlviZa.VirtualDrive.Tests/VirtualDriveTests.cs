@@ -206,5 +206,85 @@ namespace SoldaTo.Tests
                 Eventually(() => lockState().LocksCount == 0);
             }
         }
+
+        [Fact]
+        public void RefusesToCreateFilesOfBlockedOrNotAllowedTypes()
+        {
+            using (var drive = new MountedDrive(c =>
+                   {
+                       c.BlockedFileTypesList = new[] { ".bat" };
+                       c.AllowedFileTypesList = new[] { ".txt", ".bat" };
+                   }))
+            {
+                drive.List(@"\");
+                var blocked = drive.Create(@"\run.bat");
+                var notAllowed = drive.Create(@"\photo.png");
+                var allowed = drive.Create(@"\note.txt");
+
+                Assert.Equal(5, blocked.ResultCode);
+                Assert.Equal(5, notAllowed.ResultCode);
+                Assert.Equal(0, allowed.ResultCode);
+                allowed.Close();
+                Assert.Contains(drive.Messages, m => m.Contains("run.bat because file extension is blocked"));
+                Assert.Contains(drive.Messages, m => m.Contains("photo.png because file extension is not in the allowed list"));
+                Assert.Equal(new[] { "note.txt" }, System.IO.Directory.GetFiles(drive.ShareFolder).Select(Path.GetFileName));
+            }
+        }
+
+        [Fact]
+        public void RefusesToWriteAnOfficeFileThatAnotherSessionHoldsLocked()
+        {
+            using (var drive = new MountedDrive())
+            {
+                File.WriteAllText(drive.OnServer(@"\report.docx"), "text");
+                drive.List(@"\");
+                drive.Client.Get<object>(AlviZa.HttpClientBLL.RequestTypes.Request.CreateRequest("v1", "file", "LockFile4",
+                    $"sessionId={drive.OtherSession()}&path=dav%2fShare%2freport.docx&owner=Other&coEdit=False"));
+
+                var writer = drive.Open(@"\report.docx", MountedDrive.ReadWriteAccess);
+                Assert.Equal(32, writer.ResultCode); // ERROR_SHARING_VIOLATION
+                Assert.Contains(drive.Messages, m => m.Contains("report.docx is locked by another user"));
+                Assert.False(drive.Drive.Controller.VirtualDriveService.Services.FileLockService.IsFileLockedByMe(@"\report.docx"));
+
+                var reader = drive.Open(@"\report.docx");
+                Assert.Equal(0, reader.ResultCode);
+                Assert.Equal("text", Encoding.UTF8.GetString(reader.Read(0, 100)));
+                reader.Close();
+            }
+        }
+
+        [Fact]
+        public void AWriteTheServerRefusesFailsAndTheFileTakesNoMoreWrites()
+        {
+            using (var drive = new MountedDrive())
+            {
+                drive.Server.Settings.MapDriveClientFileSizeLimit = 10.0 / (1024 * 1024); // 10 bytes
+                drive.List(@"\");
+                var handle = drive.Create(@"\big.txt");
+                Assert.Equal(0, handle.Write(0, Encoding.UTF8.GetBytes("0123456789")));
+                Assert.NotEqual(0, handle.Write(10, Encoding.UTF8.GetBytes("more")));
+                Assert.Contains(drive.Messages, m => m.Contains(@"Can not upload file Share\big.txt"));
+                Assert.NotEqual(0, handle.Write(0, Encoding.UTF8.GetBytes("abc")));
+                handle.Close();
+                Assert.Equal("0123456789", File.ReadAllText(drive.OnServer(@"\big.txt")));
+            }
+        }
+
+        [Fact]
+        public void AnExpiredSessionIsReported()
+        {
+            using (var drive = new MountedDrive())
+            {
+                bool expired = false;
+                drive.Events.SessionIsExpired += _ => expired = true;
+                new AlviZa.RaltezaServerBLL.RaltezaServerService(drive.Client, drive.SessionId).LogOff();
+
+                var info = drive.GetFileInfo(@"\gone.txt");
+                Assert.False(info.FileExists);
+                Assert.NotEqual(0, info.ResultCode);
+                Assert.Contains("Session is expired!", drive.Messages);
+                Eventually(() => expired);
+            }
+        }
     }
 }

@@ -69,12 +69,24 @@ namespace AlviZa.VirtualDriveBLL.Services.FileLockServiceBLL
             return true;
         }
 
-        /// <summary>Releases a lock this client holds; the server call is queued so a close never waits on it.</summary>
+        /// <summary>
+        /// Releases a lock this client holds. The call is made at once, so a lock taken again right
+        /// after is not undone by a late unlock; a failure is only logged, so a close never fails on it.
+        /// </summary>
         public void UnlockFile(string path)
         {
-            if (_locks.TryRemove(path, out _))
+            if (!_locks.TryRemove(path, out _))
             {
-                _lockUnlockTask.Unlock(path);
+                return;
+            }
+
+            try
+            {
+                _remoteFileService.UnlockFile(path);
+            }
+            catch (Exception ex)
+            {
+                _logService.TraceInformation($"UnlockFile, FileName: {path}, {Log.ExceptionToString(ex)}");
             }
         }
 
@@ -99,19 +111,7 @@ namespace AlviZa.VirtualDriveBLL.Services.FileLockServiceBLL
         {
             foreach (string path in _locks.Keys)
             {
-                if (!_locks.TryRemove(path, out _))
-                {
-                    continue;
-                }
-
-                try
-                {
-                    _remoteFileService.UnlockFile(path);
-                }
-                catch (Exception ex)
-                {
-                    _logService.TraceInformation($"ReleaseLocks, FileName: {path}, {Log.ExceptionToString(ex)}");
-                }
+                UnlockFile(path);
             }
         }
     }

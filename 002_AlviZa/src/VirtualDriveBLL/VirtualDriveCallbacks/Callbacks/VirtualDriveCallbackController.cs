@@ -915,7 +915,7 @@ namespace AlviZa.VirtualDriveBLL.VirtualDriveCallbacks.Callbacks
                             // drive would exist only locally.
                             if (!hasDataToUpload &&
                                 !isWindowsSystemFile &&
-                                VirtualDriveService.Services.IoService.PathService.IsNewFile(fileName) &&
+                                context.IsNewFile &&
                                 context.hStream.Length == 0)
                             {
                                 VirtualFileSystemInfo info =
