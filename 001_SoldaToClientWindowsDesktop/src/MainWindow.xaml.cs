@@ -71,6 +71,8 @@ namespace SoldaTo.Client.Windows.Desktop
                 useFollowingLoginRadioButton.IsChecked = !viewModel.UseMyCurrentLogin;
             }
             taskbarIcon.ForceCreate(false);
+            // The drive asks for a log off when the user exceeds the allowed file operations.
+            _virtualDriveEvents.LogOff += () => Dispatcher.BeginInvoke(new Action(() => ButtonLogOff_Click(this, null)));
 
             var initializeLogin = InitializeMainWindowLogin();
             // "Map at startup" (saved, or /m) logs in and mounts without a click.
@@ -246,7 +248,10 @@ namespace SoldaTo.Client.Windows.Desktop
 
         private async void ButtonLogOff_Click(object sender, RoutedEventArgs e)
         {
-            await LogOffAsync(false);
+            if (IsLoggedIn)
+            {
+                await LogOffAsync(false);
+            }
             Show();
         }
 
