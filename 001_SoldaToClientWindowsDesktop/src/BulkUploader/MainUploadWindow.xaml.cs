@@ -15,6 +15,7 @@ using SoldaTo.Client.Windows.Desktop.BulkUploader.BLL.FileUploadServerApiBLL;
 using SoldaTo.Client.Windows.Desktop.BulkUploader.BLL.Models;
 using SoldaTo.Client.Windows.Desktop.ElleVio.OS.Shell;
 using SoldaTo.Client.Windows.Desktop.Utils;
+using File = System.IO.File;
 
 namespace SoldaTo.Client.Windows.Desktop.BulkUploader
 {

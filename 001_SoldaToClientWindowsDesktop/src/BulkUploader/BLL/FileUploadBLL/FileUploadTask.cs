@@ -198,6 +198,9 @@ namespace SoldaTo.Client.Windows.Desktop.BulkUploader.BLL.FileUploadBLL
                                     FileUploadTaskException.ThrowException(uploadFinalChunkTask.Result.Message);
                                 }
                                 uploadFinalChunkTask.Dispose();
+                                // Takes back the slot the final chunk released, so a retry of this
+                                // task does not release past the semaphore's maximum.
+                                _uploadSemaphore.WaitOne();
                                 break;
                             }
 
@@ -279,10 +282,11 @@ namespace SoldaTo.Client.Windows.Desktop.BulkUploader.BLL.FileUploadBLL
             }
             catch (OperationCanceledException)
             {
-                // If the task was cancelled then delete the file from the server.
-                _fileUploadTaskParameters.FileUploadApi.DeleteFile(_fileUploadTaskParameters.FileUploadModel.ServerFilePath);
                 // A cancelled upload is removed from the server so that a partially written file
-                // is not left behind.
+                // is not left behind. A cancel before the writing began leaves the server's file
+                // alone (with skip or keep both it is not this upload's).
+                if (_writeFile != null)
+                    _fileUploadTaskParameters.FileUploadApi.DeleteFile(_fileUploadTaskParameters.FileUploadModel.ServerFilePath);
                 eventArgs.TryReupload = false;
                 eventArgs.ErrorMessage = string.Empty;
                 eventArgs.FileUploadTaskResult = FileUploadTaskResult.Canceled;
