@@ -307,8 +307,10 @@ namespace SoldaTo.Stubs.Server
 
         public object WriteFile3(Call c) => WriteFile2(c);
 
+        /// <summary>A file written into a folder that is not there yet (a bulk upload of a folder tree) gets its folders.</summary>
         private static void WriteAt(string local, long position, byte[] bytes, long totalLength)
         {
+            Directory.CreateDirectory(Path.GetDirectoryName(local));
             using (var stream = new FileStream(local, FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite))
             {
                 stream.Position = position;
@@ -419,6 +421,7 @@ namespace SoldaTo.Stubs.Server
                             }
                         }
                     }
+                    Directory.CreateDirectory(Path.GetDirectoryName(upload.Target));
                     using (var source = File.OpenRead(upload.Temp))
                     using (var target = new FileStream(upload.Target, FileMode.Create, FileAccess.Write, FileShare.ReadWrite))
                     {
