@@ -17,7 +17,7 @@ namespace AlviZa.VirtualDriveBLL.Services.FileLockServiceBLL
     {
         private readonly IRemoteFileService _remoteFileService;
         private readonly ILogService _logService;
-        private readonly LockUnlockTask _lockUnlockTask;
+        private readonly Lazy<LockUnlockTask> _lockUnlockTask;
         private readonly ConcurrentDictionary<string, FileLock> _locks =
             new ConcurrentDictionary<string, FileLock>(StringComparer.OrdinalIgnoreCase);
 
@@ -26,7 +26,8 @@ namespace AlviZa.VirtualDriveBLL.Services.FileLockServiceBLL
         {
             _remoteFileService = remoteFileService;
             _logService = logService;
-            _lockUnlockTask = new LockUnlockTask(remoteFileService);
+            // Its worker runs for the life of the process, so it starts only when a lock is queued.
+            _lockUnlockTask = new Lazy<LockUnlockTask>(() => new LockUnlockTask(remoteFileService));
         }
 
         public bool IsFileLockedByMe(string path)
@@ -49,7 +50,7 @@ namespace AlviZa.VirtualDriveBLL.Services.FileLockServiceBLL
             var fileLock = new FileLock { IsLocked = true, LockType = coEdit ? LockType.CoEdit : LockType.Exclusive };
             if (!waitForResponse)
             {
-                _lockUnlockTask.Lock(path);
+                _lockUnlockTask.Value.Lock(path);
             }
             else
             {
