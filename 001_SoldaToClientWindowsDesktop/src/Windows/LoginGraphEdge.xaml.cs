@@ -290,7 +290,7 @@ namespace SoldaTo.Client.Windows.Desktop.Windows
                     {
                         if (AlviZa.LogServiceBLL.Log.IsDetailed())
                         {
-                            oldCookies = Utils.GetCookies(CookieContainerSSO.AuthCookies);
+                            oldCookies = AlviZa.CookieUtils.Utils.GetCookies(CookieContainerSSO.AuthCookies);
                         }
                         // Setting both capacities to 1 drops the cookies already stored, because
                         // the container trims itself; the next two lines restore the limits.
@@ -306,8 +306,8 @@ namespace SoldaTo.Client.Windows.Desktop.Windows
                     }
                     if (oldCookies != null)
                     {
-                        var newCookies = Utils.GetCookies(CookieContainerSSO.AuthCookies);
-                        string compare = Utils.Compare(oldCookies, newCookies);
+                        var newCookies = AlviZa.CookieUtils.Utils.GetCookies(CookieContainerSSO.AuthCookies);
+                        string compare = AlviZa.CookieUtils.Utils.Compare(oldCookies, newCookies);
                         AlviZa.LogServiceBLL.Log.LogInformation("LoginGraphEdge.LoadCompleted, " + compare);
                     }
                     // The window is hidden, not closed, so a ShowDialog call in Login returns

@@ -210,7 +210,7 @@ namespace SoldaTo.Client.Windows.Desktop.Windows
 				// comparison costs nothing otherwise.
 				if (Log.IsDetailed())
 				{
-					priorCookies = Utils.GetCookies(CookieContainerSSO.AuthCookies);
+					priorCookies = AlviZa.CookieUtils.Utils.GetCookies(CookieContainerSSO.AuthCookies);
 				}
 
 				foreach (var item in host.GetCookies(new Uri(Properties.Settings.Default.ServerURL)))
@@ -220,8 +220,8 @@ namespace SoldaTo.Client.Windows.Desktop.Windows
 
 				if (priorCookies != null)
                 {
-					var postCookies = Utils.GetCookies(CookieContainerSSO.AuthCookies);
-					var cookieDifferences = Utils.Compare(priorCookies, postCookies);
+					var postCookies = AlviZa.CookieUtils.Utils.GetCookies(CookieContainerSSO.AuthCookies);
+					var cookieDifferences = AlviZa.CookieUtils.Utils.Compare(priorCookies, postCookies);
 					Log.LogInformation($"LoginSSO.LoadCompleted, {cookieDifferences}");
 				}
 
