@@ -57,10 +57,12 @@ namespace SoldaTo.Stubs.Server
             return _state.Entry(local);
         }
 
-        /// <summary>CreateOfficeFile(path = folder, ext): a new empty "New Document.ext" in the folder; answers its server path.</summary>
+        /// <summary>CreateOfficeFile(path = folder, ext): a new empty "New Document.ext" in the folder (a share's own folder too); answers its server path.</summary>
         public object CreateOfficeFile(Call c)
         {
-            string folder = FileIn(c);
+            c.Caller();
+            ServerState.RequireInShare(c.Text("path") + "/New Document");
+            string folder = _state.Local(c["path"]);
             string ext = "." + c.Text("ext").TrimStart('.');
             _state.RequireAllowedType(ext);
             string local = Path.Combine(folder, "New Document" + ext);
