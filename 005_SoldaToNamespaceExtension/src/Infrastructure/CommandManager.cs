@@ -100,7 +100,7 @@ namespace SoldaTo.NamespaceExtension.Infrastructure
         }
 
         /// <summary>
-        /// The target folder comes from the selection: a folder uses its own path, a file uses its
+        /// The target folder comes from the selection: a folder or share uses its own path, a file uses its
         /// parent directory, the root uses the directory of its first child that has a full name.
         /// </summary>
         static void NewOfficeFile(IExplorerItem[] explorerItems, string extension)
@@ -110,7 +110,7 @@ namespace SoldaTo.NamespaceExtension.Infrastructure
             var explorerItem = explorerItems[0];
             LogicNP.EZNamespaceExtensions.NSEFolder folder = null;
             string path = null;
-            if (explorerItem is ExplorerFolder)
+            if (explorerItem is ExplorerFolder || explorerItem is ExplorerShare)
             {
                 path = explorerItem.Item.Info.FullName;
                 folder = (LogicNP.EZNamespaceExtensions.NSEFolder)explorerItem;
