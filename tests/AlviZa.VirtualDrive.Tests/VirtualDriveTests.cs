@@ -286,5 +286,19 @@ namespace SoldaTo.Tests
                 Eventually(() => expired);
             }
         }
+
+        [Fact]
+        public void AWriteIntoAFileNotReadBeforeKeepsTheRestOfIt()
+        {
+            using (var drive = new MountedDrive())
+            {
+                File.WriteAllText(drive.OnServer(@"\notes.txt"), "0123456789");
+                drive.List(@"\");
+                var handle = drive.Open(@"\notes.txt", MountedDrive.ReadWriteAccess);
+                Assert.Equal(0, handle.Write(0, Encoding.UTF8.GetBytes("abc")));
+                handle.Close();
+                Assert.Equal("abc3456789", File.ReadAllText(drive.OnServer(@"\notes.txt")));
+            }
+        }
     }
 }

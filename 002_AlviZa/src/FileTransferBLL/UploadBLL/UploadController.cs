@@ -55,7 +55,7 @@ namespace AlviZa.FileTransferBLL.UploadBLL
         }
 
         /// <summary>
-        /// The file's uploader, made on its first write. size -1 takes the local file's length;
+        /// The file's uploader, made on its first write. size -1 takes the file's current length;
         /// forceMsgFileUploader sends each write in one call.
         /// </summary>
         public FileUploader GetOrAdd(string path, string localPath, string driveLetter, string fileId,
@@ -71,7 +71,9 @@ namespace AlviZa.FileTransferBLL.UploadBLL
                     LocalFilePath = localPath,
                     DriveLetterPath = driveLetter + path,
                     FileId = fileId,
-                    FileLen = size >= 0 ? size : new FileInfo(localPath).Length,
+                    // The cache file may hold only the bytes written so far, so an unknown size is
+                    // at least the file's length as last known from the server.
+                    FileLen = size >= 0 ? size : Math.Max(new FileInfo(localPath).Length, info?.Length ?? 0),
                     ProviderType = providerType,
                     IsStorageApi = isStorageApi,
                     CanCreateUploadSession = canCreateUploadSession,
