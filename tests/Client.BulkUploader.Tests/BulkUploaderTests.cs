@@ -311,5 +311,26 @@ namespace SoldaTo.Tests
                 Assert.Equal("old", File.ReadAllText(onServer));
             }
         }
+        [Fact]
+        public void EndedSession_StopsEveryUpload()
+        {
+            using (var server = TestServer.Start())
+            {
+                var mwd = LoggedIn(server);
+                var api = new MwdServerFileUploadApi(mwd);
+                var config = Configuration(api, mwd, "Share");
+                string folder = Repo.NewScratchFolder();
+                var locals = new[] { LocalFile(folder, "a.txt", Bytes(10, 1)), LocalFile(folder, "b.txt", Bytes(10, 2)) };
+                Assert.True(mwd.LogOff());
+
+                var upload = Run(api, config, new OverwriteAndReplaceFileConflictResolver(api), locals, "Share");
+
+                // No file is tried again: UploadController cancels them all.
+                Assert.Equal(2, upload.Tries);
+                Assert.All(upload.Finished, e => Assert.True(e.CancelAllUploads && e.FileUploadTaskResult == FileUploadTaskResult.Error));
+                Assert.All(upload.ReportRows().Skip(1), row => Assert.Contains("Session is expired", row[3]));
+                Assert.Empty(upload.Window.Shown);
+            }
+        }
     }
 }
