@@ -44,7 +44,7 @@ namespace SoldaTo.Tests
         public List<string> Messages { get; } = new List<string>();
         public string ShareFolder => Path.Combine(Server.RootFolder, TestServer.ShareName);
 
-        /// <summary>Mounts "S:" over the test server's share; configure may change the drive's settings first.</summary>
+        /// <summary>Mounts "S:" over the test server's share (or its root, for stacked shares); configure may change the drive's settings first.</summary>
         public MountedDrive(Action<VirtualDriveConfiguration> configure = null, bool apiWriteFile5 = false)
         {
             Server = TestServer.Start();
@@ -62,7 +62,10 @@ namespace SoldaTo.Tests
             Drive = new VirtualDrive(Service, Configuration, new IOServiceConfiguration(Repo.NewScratchFolder()), Events, new NoLogger());
             Drive.MountVirtualDrive(new VirtualDriveMountingPoint
             {
-                DriveLetter = "S:", Point = "S:", ShareName = TestServer.ShareName, ServerSharePath = "dav/" + TestServer.ShareName
+                // A drive of stacked shares shows the shares at its root.
+                DriveLetter = "S:", Point = "S:",
+                ShareName = Configuration.StackedShares == null ? TestServer.ShareName : string.Empty,
+                ServerSharePath = Configuration.StackedShares == null ? "dav/" + TestServer.ShareName : "dav"
             });
             Drive.Controller.VirtualDriveEventDispatched += (s, e) => Messages.Add(e.Message);
             Service.VirtualDriveEventDispatched += (s, e) => Messages.Add(e.Message);

@@ -300,5 +300,25 @@ namespace SoldaTo.Tests
                 Assert.Equal("abc3456789", File.ReadAllText(drive.OnServer(@"\notes.txt")));
             }
         }
+
+        [Fact]
+        public void ADriveOfStackedSharesListsThemAtItsRootAndTakesNoFilesThere()
+        {
+            using (var drive = new MountedDrive(c => c.StackedShares = new[]
+                   {
+                       new AlviZa.SoldaToServerBLL.DTO.StackedShare { ShareName = TestServer.ShareName, DownloadEnabled = true, MapperClientEnabled = true }
+                   }))
+            {
+                Assert.Equal(new[] { TestServer.ShareName }, drive.List(@"\").Select(e => e.FileName));
+                Assert.Equal(5, drive.Create(@"\root.txt").ResultCode);
+                Assert.Contains(drive.Messages, m => m.Contains("root of a drive with stacked shares"));
+
+                drive.List(@"\Share");
+                var handle = drive.Create(@"\Share\inside.txt");
+                Assert.Equal(0, handle.Write(0, Encoding.UTF8.GetBytes("in the share")));
+                handle.Close();
+                Assert.Equal("in the share", File.ReadAllText(drive.OnServer(@"\inside.txt")));
+            }
+        }
     }
 }
