@@ -143,7 +143,7 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.Window.MainWindow.AppMessages
                     }
                     else
                     {
-                        webUrl = $"{webUrlProtocol}view.aspx?id={encodedSourceUrl}&sess={_mwdServer.SessionId}&shs={sessionIdHash}";
+                        webUrl = $"{webUrlProtocol}view.aspx?id={encodedSourceUrl}&sess={_mwdServer.SessionId}&shs={HttpUtility.UrlEncode(sessionIdHash)}";
                     }
                 }
                 else
