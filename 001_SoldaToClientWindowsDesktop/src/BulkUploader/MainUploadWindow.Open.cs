@@ -18,7 +18,6 @@ namespace SoldaTo.Client.Windows.Desktop.BulkUploader
             var window = new MainUploadWindow(new MwdServerFileUploadApi(server), server.GetServerConfig2(server.UseMyCurrentLogin), applicationController,
                 mountedDrives.Select(d => d.ShareName).FirstOrDefault() ?? string.Empty,
                 Properties.Settings.Default.UploadBufferSize, Properties.Settings.Default.DownloadThreadCount, Properties.Settings.Default.UseCustomLoginProvider);
-            window.ClearUpload();
             window.AddLocalPath(clickedPath);
             window.Show();
             window.Activate();
