@@ -17,6 +17,7 @@ using AlviZa.VirtualDriveBLL.Types;
 using Microsoft.Win32;
 using SoldaTo.Client.Windows.Desktop.BLL;
 using SoldaTo.Client.Windows.Desktop.BLL.Window.MainWindow.AppMessages;
+using SoldaTo.Client.Windows.Desktop.ElleVio.OS.Registry;
 using Xunit;
 using VirtualDrive = AlviZa.VirtualDriveBLL.VirtualDrive;
 using File = System.IO.File;
@@ -92,6 +93,19 @@ namespace SoldaTo.Tests
             var provider = AppMessage.Parse("IOProviderUnathorizedhttps://login.example/auth\nS:\\");
             Assert.Equal(AppMessageKind.ProviderIsUnauthorized, provider.Kind);
             Assert.Equal("https://login.example/auth\nS:\\", provider.Path);
+
+            // The Explorer menu's command line, as a second instance forwards it.
+            var settings = (System.Configuration.ApplicationSettingsBase)typeof(AppGlobals).Assembly
+                .GetType("SoldaTo.Client.Windows.Desktop.Properties.Settings").GetProperty("Default").GetValue(null);
+            settings["AddExplorerMenu"] = true;
+            AppMessage.AddExplorerMenu(new[] { "S:" });
+            using (var command = Registry.CurrentUser.OpenSubKey(@"Software\Classes\*\shell\SoldaTo\shell\Open in Co-Edit Mode\command"))
+            {
+                string line = ((string)command.GetValue("")).Replace("%V", @"S:\a.docx");
+                var arguments = line.Split('"').Where((part, i) => i % 2 == 1 || part.Trim().Length > 0).Select(part => part.Trim()).Skip(1);
+                Assert.Equal(AppMessageKind.OpenInDesktopApp, AppMessage.Parse(string.Join("|", arguments)).Kind);
+            }
+            WinReg.RemoveCommandsFromRightClick(false);
 
             using (var session = new LoggedIn())
             {
