@@ -1,11 +1,14 @@
 using System;
 using System.Linq;
 using System.Windows;
+using AlviZa.LogServiceBLL;
 using SoldaTo.Client.Windows.Desktop.BLL.CallBackFileSystemBLL;
+using SoldaTo.Client.Windows.Desktop.BLL.Services.UpdateClient;
 using SoldaTo.Client.Windows.Desktop.BLL.Window.MainWindow.Initialize;
 using SoldaTo.Client.Windows.Desktop.ElleVio.OS.Registry.Applications;
 using SoldaTo.Client.Windows.Desktop.ElleVio.Services;
 using SoldaTo.Client.Windows.Desktop.Properties;
+using SoldaTo.Client.Windows.Desktop.Services.UpdateClientService.BLL;
 using SoldaTo.Client.Windows.Desktop.SoldaToClientBLL.CommandLineArgumentEngineBLL;
 using SoldaTo.Client.Windows.Desktop.SoldaToClientBLL.Tasks;
 
@@ -13,8 +16,8 @@ namespace SoldaTo.Client.Windows.Desktop
 {
     /// <summary>
     /// The client's start: the startup checks (which start logging), one instance per user
-    /// session, the browser emulation the old sign-on window needs, the command line and saved
-    /// settings, then the main window.
+    /// session, the browser emulation the old sign-on window needs, the update check, the command
+    /// line and saved settings, then the main window.
     /// </summary>
     public partial class App : Application
     {
@@ -57,6 +60,17 @@ namespace SoldaTo.Client.Windows.Desktop
                     new InitializeInternetExplorerRegistryTask().Run();
                     return;
                 }
+            }
+
+            // A newer client left by the update service in its folder is installed by that service.
+            try
+            {
+                IUpdateClientService updateClientService = new UpdateClientServiceOn();
+                updateClientService.UpdateClient();
+            }
+            catch (Exception ex)
+            {
+                Log.LogException(ex, "UpdateClient");
             }
 
             var viewModel = new LoadMainWindowViewModel(new ApplicationServices(), commandLineModel).Run();

@@ -10,8 +10,9 @@ using System.Windows.Interop;
 using AlviZa.LogServiceBLL;
 using AlviZa.VirtualDriveBLL;
 using AlviZa.VirtualDriveBLL.VirtualDrivePrincipalService.Features.VirtualDriveEventDispatcherFeature;
-using H.NotifyIcon.Core;
 using SoldaTo.Client.Windows.Desktop.BLL;
+using SoldaTo.Client.Windows.Desktop.BLL.Window.MainWindow.RoutedEventArgs;
+using SoldaTo.Client.Windows.Desktop.ClientBLL;
 using SoldaTo.Client.Windows.Desktop.BLL.Window.MainWindow;
 using SoldaTo.Client.Windows.Desktop.BLL.Window.MainWindow.Initialize;
 using SoldaTo.Client.Windows.Desktop.BLL.Window.MainWindow.LogIn;
@@ -22,6 +23,7 @@ using SoldaTo.Client.Windows.Desktop.GUI;
 using SoldaTo.Client.Windows.Desktop.SoldaToClientBLL.ViewModels;
 using SoldaTo.Client.Windows.Desktop.Views;
 using Settings = SoldaTo.Client.Windows.Desktop.Properties.Settings;
+using NotificationControl = SoldaTo.Client.Windows.Desktop.Controls.NotificationControl.NotificationControl;
 
 namespace SoldaTo.Client.Windows.Desktop
 {
@@ -38,6 +40,9 @@ namespace SoldaTo.Client.Windows.Desktop
         private readonly VirtualDriveEvents _virtualDriveEvents = new VirtualDriveEvents();
         private MwdServer _server;
         private List<VirtualDrive> _virtualDrives = new List<VirtualDrive>();
+        private readonly ServerIsNotAvailableGUIHandler _serverIsNotAvailableHandler;
+        private readonly OperationIsTakingTooLongHandler _operationIsTakingTooLongHandler = new OperationIsTakingTooLongHandler();
+        private readonly MountedDrivesEvents _mountedDrivesEvents;
 
         public MainWindow(MainWindowViewModel viewModel, bool launchedViaCommandLine)
         {
@@ -73,6 +78,12 @@ namespace SoldaTo.Client.Windows.Desktop
             taskbarIcon.ForceCreate(false);
             // The drive asks for a log off when the user exceeds the allowed file operations.
             _virtualDriveEvents.LogOff += () => Dispatcher.BeginInvoke(new Action(() => ButtonLogOff_Click(this, null)));
+            // The server gone (Retry, Log off, Pause) or back, an expired session, a slow folder
+            // listing, the drives' notices.
+            _serverIsNotAvailableHandler = new ServerIsNotAvailableGUIHandler(this);
+            _mountedDrivesEvents = new MountedDrivesEvents(_virtualDriveEvents, _serverIsNotAvailableHandler.Run,
+                _serverIsNotAvailableHandler.HideWindow, () => Dispatcher.BeginInvoke(new Action(SessionIsExpired)), ShowNotification,
+                _operationIsTakingTooLongHandler.Run, _operationIsTakingTooLongHandler.CloseDialog);
 
             var initializeLogin = InitializeMainWindowLogin();
             // "Map at startup" (saved, or /m) logs in and mounts without a click.
@@ -186,6 +197,8 @@ namespace SoldaTo.Client.Windows.Desktop
                 }
                 _server = server;
                 _virtualDrives = mountResult.Drives;
+                _mountedDrivesEvents.Mounted(mountResult);
+                _serverIsNotAvailableHandler.Reset();
                 if (_virtualDrives.Count == 0)
                 {
                     await LogOffAsync(false);
@@ -264,6 +277,8 @@ namespace SoldaTo.Client.Windows.Desktop
             var logOffTask = new LogOffTask(_server, _virtualDrives, this, sessionExpired);
             _server = null;
             _virtualDrives = new List<VirtualDrive>();
+            _mountedDrivesEvents.LoggedOff();
+            _operationIsTakingTooLongHandler.CloseAllWindows();
             Settings.Default.NavigationBarGUIDs = string.Empty;
             Settings.Default.Save();
             SetLoggedIn(false);
@@ -290,16 +305,42 @@ namespace SoldaTo.Client.Windows.Desktop
             }
         }
 
+        /// <summary>
+        /// A notice of a task or a drive: a balloon over the tray icon, or a message box where the
+        /// notice asks for one.
+        /// </summary>
         public void ShowNotification(VirtualDriveEventArgs e)
         {
             if (e.MessageWindowKind == VirtualDriveEventMessageWindowKind.None)
             {
                 return;
             }
-            var icon = e.Type == VirtualDriveEventType.Warning ? NotificationIcon.Warning
-                : e.Type == VirtualDriveEventType.Error ? NotificationIcon.Error : NotificationIcon.Info;
-            // Tasks call this from worker threads.
-            Dispatcher.BeginInvoke(new Action(() => taskbarIcon.ShowNotification("SoldaTo", e.Message, icon)));
+            // Tasks and drives call this from worker threads.
+            Dispatcher.BeginInvoke(new Action(() =>
+            {
+                if (e.MessageWindowKind == VirtualDriveEventMessageWindowKind.MessageBox || e.MessageWindowKind == VirtualDriveEventMessageWindowKind.WPFWindow)
+                {
+                    MessageBox.Show(e.Message, "SoldaTo", MessageBoxButton.OK,
+                        e.Type == VirtualDriveEventType.Information || e.Type == VirtualDriveEventType.Success ? MessageBoxImage.Information : MessageBoxImage.Warning);
+                    return;
+                }
+                taskbarIcon.ShowCustomBalloon(new NotificationControl { BalloonHeader = "SoldaTo", BalloonText = e.Message }, PopupAnimation.Slide, 5000);
+            }));
+        }
+
+        /// <summary>
+        /// The drive, or the Explorer extension through the window's messages, found the session
+        /// expired: log off without asking the server, and the form comes back.
+        /// </summary>
+        private void SessionIsExpired()
+        {
+            if (!IsLoggedIn)
+            {
+                return;
+            }
+            Log.LogWarning("Session is expired, logging off");
+            _ = LogOffAsync(true);
+            ShowAfterError("Session is expired!");
         }
 
         /// <summary>Used by the server-unavailable window's Log Off.</summary>
@@ -342,8 +383,42 @@ namespace SoldaTo.Client.Windows.Desktop
             Activate();
         }
 
-        private void Exit_Click(object sender, RoutedEventArgs e)
+        private void Settings_Click(object sender, RoutedEventArgs e)
         {
+            // The window checks and saves the settings; the changed ones reach the mounted drives.
+            new SettingsWindow(_mountedDrivesEvents.SettingsChanged).ShowDialog();
+        }
+
+        private void About_Click(object sender, RoutedEventArgs e)
+        {
+            new AboutWindow().ShowDialog();
+        }
+
+        /// <summary>Tools → Debug: DEBUG logging, or back to the default level; kept for the next start.</summary>
+        private void Debug_Click(object sender, RoutedEventArgs e)
+        {
+            int level = ((System.Windows.Controls.MenuItem)sender).IsChecked
+                ? (int)LogLevel.DEBUG
+                : int.Parse((string)Settings.Default.Properties["LogLevel"].DefaultValue);
+            Settings.Default.LogLevel = level;
+            Settings.Default.Save();
+            Log.SetLogLevel(level);
+        }
+
+        private void ExitMenuItem_Click(object sender, RoutedEventArgs e)
+        {
+            Exit_Click(sender, new ExitRoutedEventArgs(true));
+        }
+
+        /// <summary>Ends the program (App.OnExit unmounts the drives), asking first where the request says so and drives are mounted.</summary>
+        private void Exit_Click(object sender, ExitRoutedEventArgs e)
+        {
+            if (e.ShowExitMessageBox && IsLoggedIn
+                && MessageBox.Show("Your drives will be disconnected. Do you want to exit?", "SoldaTo",
+                    MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
+            {
+                return;
+            }
             Application.Current.Shutdown();
         }
     }

@@ -123,7 +123,8 @@ namespace SoldaTo.Client.Windows.Desktop
             var modifiedList = new SettingsPropertyCollection();
 
             int timeout;
-            if (int.TryParse(textBoxTimeOutInterval.Text, out timeout) && timeout >= 1 && timeout <= 10000)
+            // The drives' server calls take at most 1000 seconds (SoldaToServerConfiguration).
+            if (int.TryParse(textBoxTimeOutInterval.Text, out timeout) && timeout >= 1 && timeout <= 1000)
             {
                 if (Settings.Default.OperationTimeout != timeout)
                 {
@@ -133,7 +134,7 @@ namespace SoldaTo.Client.Windows.Desktop
             }
             else
             {
-                MessageBox.Show("Timeout interval value must be in [1,10000] range.",
+                MessageBox.Show("Timeout interval value must be in [1,1000] range.",
                     "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
                 return;
             }
@@ -204,7 +205,7 @@ namespace SoldaTo.Client.Windows.Desktop
             }
             else
             {
-                MessageBox.Show("Download chunk size must be in [1,20] bytes range",
+                MessageBox.Show("Download chunk size must be in [1,20] MB range",
                     "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
                 return;
             }
@@ -220,7 +221,7 @@ namespace SoldaTo.Client.Windows.Desktop
             }
             else
             {
-                MessageBox.Show("Upload chunk size must be in [1,20] bytes range",
+                MessageBox.Show("Upload chunk size must be in [1,20] MB range",
                     "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
                 return;
             }
@@ -327,7 +328,11 @@ namespace SoldaTo.Client.Windows.Desktop
                         // Ranges match those in ButtonOK_Click except for the file cache minimum.
                         // They are checked on every keystroke, so a value above the upper bound
                         // can never be typed in.
-                        if (sender == textBoxTimeOutInterval || sender == textBoxCacheRefreshInterval)
+                        if (sender == textBoxTimeOutInterval)
+                        {
+                            valid = val >= 1 && val <= 1000;
+                        }
+                        else if (sender == textBoxCacheRefreshInterval)
                         {
                             valid = val >= 1 && val <= 10000;
                         }

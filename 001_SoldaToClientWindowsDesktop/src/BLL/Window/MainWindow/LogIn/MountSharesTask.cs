@@ -21,6 +21,9 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.Window.MainWindow.LogIn
         public List<VirtualDrive> Drives { get; } = new List<VirtualDrive>();
         /// <summary>Why a share was not mounted; empty when every share was.</summary>
         public string Message { get; set; } = string.Empty;
+        /// <summary>The drives' server calls: their slow-listing events, their notices, their settings.</summary>
+        public SoldaToServerService ServerService { get; set; }
+        public SoldaToServerConfiguration ServerConfiguration { get; set; }
     }
 
     /// <summary>
@@ -64,11 +67,14 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.Window.MainWindow.LogIn
             }
 
             var httpClient = new RaltezaHttpClient(RaltezaServerFactory.Create(), _server.MwdServerName);
+            result.ServerConfiguration = SoldaToServerConfiguration.Create(Settings.Default.OperationTimeout, Settings.Default.UploadBufferSize,
+                Settings.Default.DownloadChunkSize, false, 0, Settings.Default.DownloadThreadCount, false,
+                serverConfig.ApiWriteFile5Enabled, serverConfig.SupportsOneDriveSharePointShares, false);
+            result.ServerConfiguration.OptimizeForPerformance = Settings.Default.OptimizeForPerformance;
+            result.ServerConfiguration.IncludeOwaspHeaders = Settings.Default.IncludeOwaspHeaders;
             var serverService = SoldaToServerService.Create(httpClient, _logInResult.SessionID, _logInResult.ServerVersion,
-                SoldaToServerConfiguration.Create(Settings.Default.OperationTimeout, Settings.Default.UploadBufferSize,
-                    Settings.Default.DownloadChunkSize, false, 0, Settings.Default.DownloadThreadCount, false,
-                    serverConfig.ApiWriteFile5Enabled, serverConfig.SupportsOneDriveSharePointShares, false),
-                _virtualDriveEvents);
+                result.ServerConfiguration, _virtualDriveEvents);
+            result.ServerService = serverService;
 
             // CanDriveBeMounted removed the letters that cannot be used.
             foreach (var share in shares.Where(s => driveLetters.Contains(s.DriveLetter)))
