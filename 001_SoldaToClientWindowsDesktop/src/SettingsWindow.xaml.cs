@@ -29,6 +29,10 @@ namespace SoldaTo.Client.Windows.Desktop
         /// </summary>
         private bool _initializing = true;
         private Action<SettingsPropertyCollection> _onSettingsChanged;
+        /// <summary>The two boxes that write Settings.Default at once, as they were; put back unless OK saves.</summary>
+        private readonly bool _showExplorer = Settings.Default.ShowExplorer;
+        private readonly bool _mapDriveToNavigationBar = Settings.Default.MapDriveToNavigationBar;
+        private bool _saved;
 
         public SettingsWindow(Action<SettingsPropertyCollection> onSettingsChanged)
         {
@@ -265,6 +269,7 @@ namespace SoldaTo.Client.Windows.Desktop
                 _onSettingsChanged(modifiedList);
             }
             Settings.Default.Save();
+            _saved = true;
 
             //Apply Cache Settings without restart
             DirectoryEnumerationCache.SetCacheInterval(Convert.ToDouble(cacheValue));
@@ -276,6 +281,16 @@ namespace SoldaTo.Client.Windows.Desktop
         private void ButtonCancel_Click(object sender, RoutedEventArgs e)
         {
             this.Close();
+        }
+
+        protected override void OnClosed(EventArgs e)
+        {
+            if (!_saved)
+            {
+                Settings.Default.ShowExplorer = _showExplorer;
+                Settings.Default.MapDriveToNavigationBar = _mapDriveToNavigationBar;
+            }
+            base.OnClosed(e);
         }
 
         private void OnPreviewTextInput(object sender, TextCompositionEventArgs e)
@@ -373,7 +388,7 @@ namespace SoldaTo.Client.Windows.Desktop
 
         /// <summary>
         /// Writes Settings.Default as soon as the box changes, including when the constructor loads
-        /// it. The value is persisted only when Save runs.
+        /// it. OK saves it; Cancel or closing the window puts it back.
         /// </summary>
         private void ChkDisplayWindowsExplorerOnLogin_Checked(object sender, RoutedEventArgs e)
         {
