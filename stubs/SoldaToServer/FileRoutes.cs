@@ -265,18 +265,16 @@ namespace SoldaTo.Stubs.Server
             return true;
         }
 
-        /// <summary>SetLength(path, length); also SetFileLength(path, totalLength).</summary>
+        /// <summary>SetLength(path, length); also SetFileLength(path, totalLength). A file not yet on
+        /// the server is created with its folder, as WriteFile does (a new file's size is set before it is written).</summary>
         public object SetLength(Call c)
         {
-            string local = FileIn(c);
+            string local = NewFile(c);
             long length = c.Long("length", c.Long("totalLength"));
-            if (!File.Exists(local))
-            {
-                return false;
-            }
             _state.RequireNotLockedByOther(local, c.SessionId);
             _state.RequireSize(length);
-            using (var stream = new FileStream(local, FileMode.Open, FileAccess.Write, FileShare.ReadWrite))
+            Directory.CreateDirectory(Path.GetDirectoryName(local));
+            using (var stream = new FileStream(local, FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite))
             {
                 stream.SetLength(length);
             }

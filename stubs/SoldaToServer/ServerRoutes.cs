@@ -94,7 +94,8 @@ namespace SoldaTo.Stubs.Server
             }
         }
 
-        private double MaxFileSizeLimit => Settings.MapDriveClientFileSizeLimit < 0 ? -1 : Settings.MapDriveClientFileSizeLimit * 1024 * 1024;
+        /// <summary>In MB, as the clients read it (-1: no limit).</summary>
+        private double MaxFileSizeLimit => Settings.MapDriveClientFileSizeLimit < 0 ? -1 : Settings.MapDriveClientFileSizeLimit;
 
         private object Config()
         {
