@@ -197,14 +197,14 @@ namespace SoldaTo.Client.Windows.Desktop
                 }
                 _server = server;
                 _virtualDrives = mountResult.Drives;
-                _mountedDrivesEvents.Mounted(mountResult);
-                _serverIsNotAvailableHandler.Reset();
                 if (_virtualDrives.Count == 0)
                 {
                     await LogOffAsync(false);
                     ShowAfterError(string.Empty);
                     return;
                 }
+                _mountedDrivesEvents.Mounted(mountResult);
+                _serverIsNotAvailableHandler.Reset();
                 AddToExplorer();
                 SetLoggedIn(true);
                 Hide();
