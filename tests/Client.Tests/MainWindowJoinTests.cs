@@ -159,12 +159,11 @@ namespace SoldaTo.Tests
                     try
                     {
                         joined.Mounted(mounted);
-                        var watch = Stopwatch.StartNew();
+                        var listing = Task.Run(() => Raise(drive, "\\"));
 
-                        var listing = Raise(drive, "\\");
-
-                        Assert.True(watch.Elapsed < TimeSpan.FromSeconds(30));
-                        Assert.False(listing.FileFound);
+                        // Cancelled: the listing ends without the server's answer.
+                        Assert.True(listing.Wait(TimeSpan.FromSeconds(30)));
+                        Assert.False(listing.Result.FileFound);
                         var question = Assert.Single(_asked);
                         Assert.Contains("is taking longer than expected", question);
                         // The question closes when the listing ends.
