@@ -77,6 +77,12 @@ namespace SoldaTo.Client.Windows.Desktop
 
             _mainWindow = new MainWindow(viewModel, launchedViaCommandLine);
             MainWindow = _mainWindow;
+            if (_applicationMutex != null)
+            {
+                // A second instance without arguments brings the window up; "-x" shuts this one down.
+                _mainWindow.AppMessages.BringToFrontMessage = _applicationMutex.Message;
+                _mainWindow.AppMessages.ShutDownMessage = _applicationMutex.ShutDownMessage;
+            }
             // Quiet mode starts in the tray; the window shows itself when a silent login fails.
             if (!viewModel.QuietMode)
             {

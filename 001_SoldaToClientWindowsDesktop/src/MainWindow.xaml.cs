@@ -14,6 +14,7 @@ using SoldaTo.Client.Windows.Desktop.BLL;
 using SoldaTo.Client.Windows.Desktop.BLL.Window.MainWindow.RoutedEventArgs;
 using SoldaTo.Client.Windows.Desktop.ClientBLL;
 using SoldaTo.Client.Windows.Desktop.BLL.Window.MainWindow;
+using SoldaTo.Client.Windows.Desktop.BLL.Window.MainWindow.AppMessages;
 using SoldaTo.Client.Windows.Desktop.BLL.Window.MainWindow.Initialize;
 using SoldaTo.Client.Windows.Desktop.BLL.Window.MainWindow.LogIn;
 using SoldaTo.Client.Windows.Desktop.BLL.Window.MainWindow.LogIn.Tasks;
@@ -43,6 +44,10 @@ namespace SoldaTo.Client.Windows.Desktop
         private readonly ServerIsNotAvailableGUIHandler _serverIsNotAvailableHandler;
         private readonly OperationIsTakingTooLongHandler _operationIsTakingTooLongHandler = new OperationIsTakingTooLongHandler();
         private readonly MountedDrivesEvents _mountedDrivesEvents;
+        private readonly MainWindowAppMessages _appMessages;
+
+        /// <summary>The messages from other instances and from Explorer; App gives it the registered message ids.</summary>
+        public MainWindowAppMessages AppMessages => _appMessages;
 
         public MainWindow(MainWindowViewModel viewModel, bool launchedViaCommandLine)
         {
@@ -52,6 +57,9 @@ namespace SoldaTo.Client.Windows.Desktop
             // A second instance and the Explorer extension send their messages to this handle,
             // which exists before the window is shown (quiet mode starts in the tray).
             Settings.Default.MainWindowHandle = new WindowInteropHelper(this).EnsureHandle().ToInt32();
+            _appMessages = new MainWindowAppMessages(this, _virtualDriveEvents,
+                openExplorer => Dispatcher.BeginInvoke(new Action(async () => await LoginRequested(openExplorer))));
+            HwndSource.FromHwnd(new WindowInteropHelper(this).Handle).AddHook(_appMessages.WndProc);
             Settings.Default.ShowExplorer = viewModel.ShowExplorer;
             Settings.Default.ShowRecentFilesAndFolders = viewModel.ShowRecentFilesAndFolders;
             Settings.Default.Save();
@@ -207,6 +215,7 @@ namespace SoldaTo.Client.Windows.Desktop
                 _serverIsNotAvailableHandler.Reset();
                 AddToExplorer();
                 SetLoggedIn(true);
+                _appMessages.LoggedIn(server, result.ServerConfig, _virtualDrives);
                 Hide();
             }
             catch (Exception ex)
@@ -278,6 +287,7 @@ namespace SoldaTo.Client.Windows.Desktop
             _server = null;
             _virtualDrives = new List<VirtualDrive>();
             _mountedDrivesEvents.LoggedOff();
+            _appMessages.LoggedOff();
             _operationIsTakingTooLongHandler.CloseAllWindows();
             Settings.Default.NavigationBarGUIDs = string.Empty;
             Settings.Default.Save();
@@ -374,6 +384,31 @@ namespace SoldaTo.Client.Windows.Desktop
                 letter = 'W';
             }
             driveLetterTextBox.Text = (char)('A' + (letter - 'A' + step + 26) % 26) + ":";
+        }
+
+        /// <summary>Explorer's extension asks for a login: the form logs in by itself where it would at startup
+        /// (map at startup), else it shows itself. A failed login tells the extension; with openExplorer,
+        /// Explorer opens on the first drive.</summary>
+        private async Task LoginRequested(bool openExplorer)
+        {
+            if (!IsLoggedIn)
+            {
+                ShowWindow_Click(this, null);
+                if (mapAtStartupCheckBox.IsChecked != true || !buttonLogin.IsEnabled)
+                {
+                    return;
+                }
+                await LogInAsync();
+                if (!IsLoggedIn)
+                {
+                    _appMessages.LoginCancelled();
+                    return;
+                }
+            }
+            if (openExplorer)
+            {
+                Process.Start("explorer.exe", _virtualDrives[0].VirtualDriveMountingPoint.DriveLetter + "\\");
+            }
         }
 
         private void ShowWindow_Click(object sender, RoutedEventArgs e)

@@ -99,12 +99,19 @@ namespace SoldaTo.Tests
                 .GetType("SoldaTo.Client.Windows.Desktop.Properties.Settings").GetProperty("Default").GetValue(null);
             settings["AddExplorerMenu"] = true;
             AppMessage.AddExplorerMenu(new[] { "S:" });
-            using (var command = Registry.CurrentUser.OpenSubKey(@"Software\Classes\*\shell\SoldaTo\shell\Open in Co-Edit Mode\command"))
+            AppMessage Forwarded(string menuKey, string item)
             {
-                string line = ((string)command.GetValue("")).Replace("%V", @"S:\a.docx");
-                var arguments = line.Split('"').Where((part, i) => i % 2 == 1 || part.Trim().Length > 0).Select(part => part.Trim()).Skip(1);
-                Assert.Equal(AppMessageKind.OpenInDesktopApp, AppMessage.Parse(string.Join("|", arguments)).Kind);
+                using (var command = Registry.CurrentUser.OpenSubKey(@"Software\Classes\" + menuKey + @"\command"))
+                {
+                    string line = ((string)command.GetValue("")).Replace("%V", item);
+                    var arguments = line.Split('"').Where((part, i) => i % 2 == 1 || part.Trim().Length > 0).Select(part => part.Trim()).Skip(1);
+                    return AppMessage.Parse(string.Join("|", arguments));
+                }
             }
+            Assert.Equal(AppMessageKind.OpenInDesktopApp, Forwarded(@"*\shell\SoldaTo\shell\Open in Co-Edit Mode", @"S:\a.docx").Kind);
+            var upload = Forwarded(@"Directory\shell\SoldaTo\shell\Bulk Upload", @"S:\photos");
+            Assert.Equal(AppMessageKind.BulkUpload, upload.Kind);
+            Assert.Equal(@"S:\photos", upload.Path);
             WinReg.RemoveCommandsFromRightClick(false);
 
             using (var session = new LoggedIn())

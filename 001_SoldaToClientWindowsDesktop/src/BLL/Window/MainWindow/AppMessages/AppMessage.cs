@@ -12,7 +12,8 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.Window.MainWindow.AppMessages
         OpenInDesktopApp,
         ShareLink,
         SessionIsExpired,
-        ProviderIsUnauthorized
+        ProviderIsUnauthorized,
+        BulkUpload
     }
 
     /// <summary>
@@ -25,6 +26,7 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.Window.MainWindow.AppMessages
     {
         public const string CoEditParameter = "coedit";
         public const string ShareLinkParameter = "share";
+        public const string BulkUploadParameter = "upload";
         private const string ProviderUnauthorizedPrefix = "IOProviderUnathorized";
 
         public AppMessageKind Kind { get; }
@@ -58,6 +60,7 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.Window.MainWindow.AppMessages
             }
             var kind = arguments.Contains(CoEditParameter, StringComparer.OrdinalIgnoreCase) ? AppMessageKind.OpenInDesktopApp
                 : arguments.Contains(ShareLinkParameter, StringComparer.OrdinalIgnoreCase) ? AppMessageKind.ShareLink
+                : arguments.Contains(BulkUploadParameter, StringComparer.OrdinalIgnoreCase) ? AppMessageKind.BulkUpload
                 : AppMessageKind.None;
             return new AppMessage(kind, item.Trim('^'));
         }
@@ -76,6 +79,7 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.Window.MainWindow.AppMessages
             var drives = driveLetters.Select(d => char.ToUpperInvariant(d[0]) + ":").ToList();
             WinReg.AddCommandToRightClick(drives, "Open in Co-Edit Mode", AppGlobals.ApplicationExePath, CoEditParameter, AppGlobals.ApplicationExePath);
             WinReg.AddCommandToRightClick(drives, "Share Link", AppGlobals.ApplicationExePath, ShareLinkParameter, AppGlobals.ApplicationExePath);
+            WinReg.AddCommandToRightClick(drives, "Bulk Upload", AppGlobals.ApplicationExePath, BulkUploadParameter, AppGlobals.ApplicationExePath);
         }
     }
 }

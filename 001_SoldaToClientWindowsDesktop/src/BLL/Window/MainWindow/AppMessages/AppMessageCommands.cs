@@ -38,6 +38,14 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.Window.MainWindow.AppMessages
             _drives = new List<VirtualDrive>();
         }
 
+        public void BulkUpload(string clickedPath)
+        {
+            if (_server != null)
+            {
+                global::SoldaTo.Client.Windows.Desktop.BulkUploader.MainUploadWindow.Open(_server, _applicationController, _drives.Select(d => d.VirtualDriveMountingPoint), clickedPath);
+            }
+        }
+
         /// <summary>Null when nobody is logged in, the item is on none of the mounted drives, or the message asks for no command.</summary>
         public IAppMessageCommand Create(AppMessage message)
         {

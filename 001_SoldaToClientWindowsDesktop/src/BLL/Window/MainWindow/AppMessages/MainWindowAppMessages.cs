@@ -102,6 +102,9 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.Window.MainWindow.AppMessages
                         // "address\ndrive": the storage provider's sign-in page, the drive in the title.
                         LoginGraphEdge.Create(message.Path).Login();
                         break;
+                    case AppMessageKind.BulkUpload:
+                        _commands.BulkUpload(message.Path);
+                        break;
                     default:
                         _commands.Create(message)?.Execute();
                         break;
