@@ -84,7 +84,8 @@ namespace SoldaTo.NamespaceExtension.Services
 
         public MwdServerConfig2 GetServerConfig()
         {
-            return _serverConfig;
+            // A client made by a new login has not listed the shares yet: the checks need the configuration all the same.
+            return _serverConfig ?? (_serverConfig = _server.GetServerConfig2(_server.UseMyCurrentLogin, true, _server.SupportsOneDriveSharePointShares));
         }
 
         /// <summary>
