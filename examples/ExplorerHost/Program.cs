@@ -65,22 +65,16 @@ namespace SoldaTo.Examples.ExplorerHost
 
         static NSEItem[] Children(NSEFolder folder)
         {
-            var items = folder.GetChildren(new GetChildrenEventArgs(ChildrenType.Folders | ChildrenType.NonFolders)).Cast<NSEItem>().ToArray();
-            foreach (var item in items)
+            // Explorer keeps each item as the bytes it serialized (its PIDL) and gets it back from the parent.
+            return folder.GetChildren(new GetChildrenEventArgs(ChildrenType.Folders | ChildrenType.NonFolders)).Cast<NSEItem>().Select(item =>
             {
-                // Explorer keeps an item as the bytes it serialized (its PIDL) and gets it back from the parent.
                 var pidl = new MemoryStream();
                 item.Serialize(new BinaryWriter(pidl));
-                if (pidl.Length > 0)
-                {
-                    pidl.Position = 0;
-                    var copy = folder.DeserializeChild(new BinaryReader(pidl));
-                    copy.ParentFolder = folder;
-                    items[Array.IndexOf(items, item)] = copy;
-                }
-                item.ParentFolder = folder;
-            }
-            return items;
+                pidl.Position = 0;
+                var copy = pidl.Length > 0 ? folder.DeserializeChild(new BinaryReader(pidl)) : item;
+                copy.ParentFolder = folder;
+                return copy;
+            }).ToArray();
         }
 
         static void Browse(NSEFolder folder, string indent)
@@ -132,8 +126,8 @@ namespace SoldaTo.Examples.ExplorerHost
             }
             catch (Exception e)
             {
-                // The extension tells the user of a failure in a message box; without a display Mono throws instead.
-                Console.WriteLine("  " + e.GetType().Name + ": " + e.Message);
+                // The extension's message boxes and the desktop client's windows (WPF) need Windows: here they throw.
+                Console.WriteLine("  not shown here: " + e.GetType().Name + ": " + e.Message);
             }
         }
     }
