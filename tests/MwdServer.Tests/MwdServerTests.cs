@@ -95,7 +95,7 @@ namespace SoldaTo.Tests
 
                 Assert.True(config.IsSuccess);
                 var share = Assert.Single(config.mwdShares);
-                Assert.Equal("S", share.DriveLetter);
+                Assert.Equal("S:", share.DriveLetter);
                 Assert.Equal(TestServer.ShareName, share.SharePath);
                 Assert.Equal(new[] { ".exe" }, config.blockedFileTypes);
                 Assert.Equal(10, config.MapDriveClientFileSizeLimit);

@@ -31,7 +31,7 @@ namespace SoldaTo.Tests
             var settings = new ServerSettings
             {
                 Users = new List<UserAccount> { new UserAccount { UserName = UserName, Password = Password, Fqdn = UserName + "@soldato.test" } },
-                Shares = new List<ShareSettings> { new ShareSettings { SharePath = ShareName, DriveLetter = "S" } },
+                Shares = new List<ShareSettings> { new ShareSettings { SharePath = ShareName, DriveLetter = "S:" } },
             };
             string root = Repo.NewScratchFolder();
             Directory.CreateDirectory(Path.Combine(root, ShareName));
