@@ -5,7 +5,8 @@ namespace SoldaTo.Client.Windows.Desktop.BLL
 {
     /// <summary>
     /// The user32 calls the client uses to talk to its other instance and to the Explorer
-    /// extension: registered broadcast messages and WM_COPYDATA strings sent to the main window.
+    /// extension: registered broadcast messages (through ElleVio's Windows) and WM_COPYDATA
+    /// strings sent to the main window.
     /// </summary>
     public static class WinApi
     {
@@ -21,11 +22,9 @@ namespace SoldaTo.Client.Windows.Desktop.BLL
             public string lpData;
         }
 
-        [DllImport("user32", CharSet = CharSet.Unicode)]
-        public static extern int RegisterWindowMessage(string message);
+        public static int RegisterWindowMessage(string message) => (int)ElleVio.OS.WindowsAPI.Windows.RegisterWindowMessage(message);
 
-        [DllImport("user32")]
-        public static extern bool PostMessage(IntPtr hwnd, int msg, IntPtr wparam, IntPtr lparam);
+        public static bool PostMessage(IntPtr hwnd, int msg, IntPtr wparam, IntPtr lparam) => ElleVio.OS.WindowsAPI.Windows.PostMessage(hwnd, (uint)msg, wparam, lparam);
 
         [DllImport("user32", CharSet = CharSet.Unicode)]
         private static extern int SendMessage(IntPtr hwnd, int msg, int wParam, ref COPYDATASTRUCT lParam);
