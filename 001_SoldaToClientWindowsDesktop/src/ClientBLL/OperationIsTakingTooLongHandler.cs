@@ -38,7 +38,7 @@ namespace SoldaTo.Client.Windows.Desktop.ClientBLL
                     Message = message,
                     Button1 = "Continue",
                     Button2 = "Cancel",
-                    MessageWindowIcon = SHSTOCKICONID.SIID_INFO
+                    MessageWindowIcon = MessageBoxWpf.SHSTOCKICONID.SIID_INFO
                 };
                 _openWindows.Add(directoryPath, messageWindow);
                 // Modal call: the UI thread stays inside this call until the window closes, and

@@ -9,6 +9,9 @@ namespace SoldaTo.Client.Windows.Desktop.Windows
     /// </summary>
     public partial class MessageBoxWpf : Window
     {
+        /// <summary>
+        /// The shell's stock icons the message windows show (values of the Windows SHSTOCKICONID).
+        /// </summary>
         public enum SHSTOCKICONID
         {
             SIID_INFO = 79,

@@ -39,7 +39,7 @@ namespace SoldaTo.Client.Windows.Desktop.Windows
             set { button2.Content = value; }
         }
 
-        public SHSTOCKICONID MessageWindowIcon
+        public MessageBoxWpf.SHSTOCKICONID MessageWindowIcon
         {
             set { iconImage.Source = StockIcon.Load((int)value); }
         }

@@ -7,14 +7,4 @@ namespace SoldaTo.Client.Windows.Desktop.Windows.MessageBoxBLL
     {
         void CloseDialog();
     }
-
-    /// <summary>
-    /// The shell's stock icons the message windows show (values of the Windows SHSTOCKICONID).
-    /// </summary>
-    public enum SHSTOCKICONID
-    {
-        SIID_INFO = 79,
-        SIID_ERROR = 80,
-        SIID_INTERNET = 104
-    }
 }
