@@ -28,7 +28,7 @@ namespace SoldaTo.Tests
         private const string ClientVersion = "1.0.0.0";
 
         /// <summary>The client's saved user settings (Properties.Settings.Default, internal to the client).</summary>
-        private static readonly ApplicationSettingsBase Settings = (ApplicationSettingsBase)typeof(MwdServer).Assembly
+        internal static readonly ApplicationSettingsBase Settings = (ApplicationSettingsBase)typeof(MwdServer).Assembly
             .GetType("SoldaTo.Client.Windows.Desktop.Properties.Settings").GetProperty("Default").GetValue(null);
 
         [Fact]
@@ -161,7 +161,7 @@ namespace SoldaTo.Tests
             }
         }
 
-        private static async Task<MwdServer> LogIn(TestServer server)
+        internal static async Task<MwdServer> LogIn(TestServer server)
         {
             var mwdServer = new MwdServer(server.BaseUrl, false, string.Empty);
             var user = await mwdServer.Login(server.UserName, server.Password, ClientVersion, false);
@@ -170,7 +170,7 @@ namespace SoldaTo.Tests
         }
 
         /// <summary>LogInTask's result: the server's configuration with its shares as "//name//".</summary>
-        private static async Task<LogInTaskResult> LogInResult(MwdServer mwdServer)
+        internal static async Task<LogInTaskResult> LogInResult(MwdServer mwdServer)
         {
             var serverConfig = await new GetServerConfigurationTask(mwdServer, "5.4.1.3").Run();
             foreach (var share in serverConfig.mwdShares)

@@ -17,6 +17,7 @@ using SoldaTo.Client.Windows.Desktop.BLL.Window.MainWindow.LogIn;
 using SoldaTo.Client.Windows.Desktop.BLL.Window.MainWindow.LogIn.Tasks;
 using Xunit;
 using VirtualDrive = AlviZa.VirtualDriveBLL.VirtualDrive;
+using static SoldaTo.Tests.ClientJobTests; // Settings, LogIn, LogInResult
 
 // The client's saved settings are one object for the whole test run.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -31,9 +32,6 @@ namespace SoldaTo.Tests
     /// </summary>
     public class MainWindowJoinTests
     {
-        private static readonly ApplicationSettingsBase Settings = (ApplicationSettingsBase)typeof(MwdServer).Assembly
-            .GetType("SoldaTo.Client.Windows.Desktop.Properties.Settings").GetProperty("Default").GetValue(null);
-
         private int _serverIsNotAvailable;
         private int _sessionIsExpired;
         private readonly List<string> _notices = new List<string>();
@@ -110,7 +108,7 @@ namespace SoldaTo.Tests
                 joined.Mounted(mounted);
 
                 mwdServer.LogOff();
-                List(drive, "\\");
+                Raise(drive, "\\");
                 Eventually(() => _sessionIsExpired > 0);
                 Assert.Contains("Session is expired!", Notices());
                 Assert.Equal(0, _serverIsNotAvailable);
@@ -118,7 +116,7 @@ namespace SoldaTo.Tests
             try
             {
                 // The server has stopped.
-                List(drive, "\\Docs");
+                Raise(drive, "\\Docs");
                 Assert.True(_serverIsNotAvailable > 0);
                 Assert.Contains("Server is offline", Notices());
             }
@@ -183,37 +181,12 @@ namespace SoldaTo.Tests
             }
         }
 
-        private static async Task<MwdServer> LogIn(TestServer server)
-        {
-            var mwdServer = new MwdServer(server.BaseUrl, false, string.Empty);
-            var user = await mwdServer.Login(server.UserName, server.Password, "1.0.0.0", false);
-            mwdServer.SessionId = user.SessionId;
-            return mwdServer;
-        }
-
         private static async Task<MountSharesResult> Mount(TestServer server, MwdServer mwdServer, VirtualDriveEvents events,
             LogInTaskResult logInResult = null)
         {
             server.Settings.Shares[0].DriveLetter = "S:";
             Settings["SupportsMultipleDriveLetters"] = true;
             return await new MountSharesTask(mwdServer, logInResult ?? await LogInResult(mwdServer), "W:", events).Run();
-        }
-
-        /// <summary>LogInTask's result: the server's configuration with its shares as "//name//".</summary>
-        private static async Task<LogInTaskResult> LogInResult(MwdServer mwdServer)
-        {
-            var serverConfig = await new GetServerConfigurationTask(mwdServer, "5.4.1.3").Run();
-            foreach (var share in serverConfig.mwdShares)
-            {
-                share.SharePath = "//" + share.SharePath + "//";
-            }
-            return new LogInTaskResult
-            {
-                IsSuccessful = true,
-                ServerConfig = serverConfig,
-                SessionID = mwdServer.SessionId,
-                ServerVersion = new Version(serverConfig.ServerVersion)
-            };
         }
 
         private List<string> Notices()
@@ -227,11 +200,6 @@ namespace SoldaTo.Tests
             var e = drive.Cbfs.Raise(new CBFSEnumerateDirectoryEventArgs { DirectoryName = directory, Mask = "*", EnumerationContext = IntPtr.Zero });
             drive.Cbfs.Raise(new CBFSCloseDirectoryEnumerationEventArgs { DirectoryName = directory, EnumerationContext = e.EnumerationContext });
             return e;
-        }
-
-        private static void List(VirtualDrive drive, string directory)
-        {
-            Raise(drive, directory);
         }
 
         private static void Eventually(Func<bool> condition)
