@@ -1,5 +1,4 @@
 using SoldaTo.Client.Windows.Desktop.ElleVio.Services.AppPathsServiceBLL;
-using SoldaTo.Client.Windows.Desktop.ElleVio.Services.FileServiceBLL;
 using SoldaTo.Client.Windows.Desktop.ElleVio.Services.RaltezaServerBLL;
 using SoldaTo.Client.Windows.Desktop.ElleVio.Services.UtilityServiceBLL;
 
@@ -8,6 +7,5 @@ namespace SoldaTo.Client.Windows.Desktop.ElleVio.Services {
         IAppPathsService AppPathsService { get; }
         IUtilityService UtilityService { get; }
         IRaltezaServerService RaltezaServerService { get; }
-        IFileService FileService { get; }
     }
 }
