@@ -1,11 +1,9 @@
 namespace SoldaTo.Client.Windows.Desktop.BLL.Window.MainWindow.LogIn.Tasks
 {
     /// <summary>
-    /// A second sign-in factor: Run asks the user and returns true when the factor was given.
+    /// A second sign-in factor (LogInUserTask uses the classes themselves and no member of this).
     /// </summary>
     public interface ITwoFactor
     {
-        string TxId { get; }
-        bool Run();
     }
 }
