@@ -1,7 +1,6 @@
-using SoldaTo.Client.Windows.Desktop.ElleVio.Utilities;
+using AlviZa.IOServiceBLL.Services;
 using System;
 using System.IO;
-using System.Linq;
 
 namespace SoldaTo.Client.Windows.Desktop.Models
 {
@@ -36,7 +35,7 @@ namespace SoldaTo.Client.Windows.Desktop.Models
         /// </summary>
         public bool IsOfficeFile()
         {
-            return MwdConstants.OfficeFileExtensions.Contains(Path.GetExtension(Name ?? string.Empty).ToLowerInvariant());
+            return PathService.IsOfficeFile(Name);
         }
     }
 }
