@@ -6,12 +6,7 @@ namespace AlviZa.WindowsApi
     [Flags]
     public enum PROGDLG
     {
-        Normal = 0x0,
-        Modal = 0x1,
-        AutoTime = 0x2,
-        NoTime = 0x4,
-        NoMinimize = 0x8,
-        NoProgressBar = 0x10
+        Modal = 0x1
     }
 
     /// <summary>The Windows shell's progress dialog interface (shlobj.h).</summary>
