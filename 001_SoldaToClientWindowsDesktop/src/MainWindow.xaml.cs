@@ -371,7 +371,7 @@ namespace SoldaTo.Client.Windows.Desktop
         /// <summary>Tells Explorer that the drives changed, after the server came back.</summary>
         public void RefreshExplorer()
         {
-            RegistryFunc.SHChangeNotify(0x08000000, 0, IntPtr.Zero, IntPtr.Zero);
+            ElleVio.OS.Shell.ShellFunctions.RefreshMyComputer();
         }
 
         private void ScrollBar_Scroll(object sender, ScrollEventArgs e)
