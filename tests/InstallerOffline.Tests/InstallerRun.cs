@@ -87,17 +87,6 @@ namespace SoldaTo.Tests.InstallerOffline
 
         public string Log => File.Exists(StubsLog) ? File.ReadAllText(StubsLog) : "";
 
-        /// <summary>The installer's own log (Installer\Logs under Program Files (x86)).</summary>
-        public string InstallerLog
-        {
-            get
-            {
-                Trace.Flush();
-                string logs = Path.Combine(ProgramFilesX86, "Dalradex", "SoldaTo-Client-Windows", "Installer", "Logs");
-                return string.Concat(Directory.GetFiles(logs).Select(ReadShared));
-            }
-        }
-
         /// <summary>The open form of that type (the wizard or a message box), once it is shown.</summary>
         public static Form WaitForForm(Func<Form, bool> match, int seconds = 30)
         {
@@ -176,14 +165,6 @@ namespace SoldaTo.Tests.InstallerOffline
         private static void Run(string program, string arguments)
         {
             Process.Start(new ProcessStartInfo(program, arguments) { UseShellExecute = false }).WaitForExit();
-        }
-
-        private static string ReadShared(string path)
-        {
-            using (var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)))
-            {
-                return reader.ReadToEnd();
-            }
         }
 
         /// <summary>An Xvfb on a free display, ended by a watchdog once this process is gone.</summary>
