@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using AlviZa.HttpClientBLL.Exceptions;
 using AlviZa.HttpClientBLL.RequestTypes;
 using AlviZa.HttpClientBLL.Types;
+using AlviZa.UtilityServiceBLL;
 using Newtonsoft.Json;
 
 namespace AlviZa.HttpClientBLL
@@ -137,14 +138,7 @@ namespace AlviZa.HttpClientBLL
         private static string AuthenticationUrlOf(string error)
         {
             if (!error.TrimStart().StartsWith("{")) return null;
-            try
-            {
-                return JsonConvert.DeserializeObject<HttpServerContent>(error)?.AuthenticationUrl;
-            }
-            catch (JsonException)
-            {
-                return null;
-            }
+            return new UtilityService().TryDeserializeObjectOrAssignDefault<HttpServerContent>(error, null)?.AuthenticationUrl;
         }
     }
 }

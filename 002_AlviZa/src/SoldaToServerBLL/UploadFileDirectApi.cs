@@ -10,9 +10,9 @@ using AlviZa.Common;
 using AlviZa.FileTransferBLL.UploadBLL;
 using AlviZa.HttpClientBLL.RequestTypes;
 using AlviZa.LogServiceBLL;
+using AlviZa.UtilityServiceBLL;
 using AlviZa.VirtualDriveBLL.Types;
 using AlviZa.VirtualDriveBLL.VirtualDrivePrincipalService.Features.VirtualDriveEventDispatcherFeature;
-using Newtonsoft.Json;
 
 namespace AlviZa.SoldaToServerBLL
 {
@@ -89,7 +89,7 @@ namespace AlviZa.SoldaToServerBLL
                         Interlocked.Add(ref model.BytesWritten, count);
                     } while (position < length);
 
-                    var info = TryRead(answer);
+                    var info = new UtilityService().TryDeserializeObjectOrAssignDefault<VirtualFileSystemInfo>(answer, null);
                     return info?.LastWriteTimeUtc ?? default;
                 }
             }
@@ -101,18 +101,6 @@ namespace AlviZa.SoldaToServerBLL
                     $"{model.SimplifiedLocalFilePath}\n\nYour file was not successfully saved to the server.\n\n{ex.Message}",
                     VirtualDriveEventType.Error, VirtualDriveEventMessageWindowKind.WPFWindow));
                 return default;
-            }
-        }
-
-        private static VirtualFileSystemInfo TryRead(string json)
-        {
-            try
-            {
-                return JsonConvert.DeserializeObject<VirtualFileSystemInfo>(json ?? "");
-            }
-            catch (JsonException)
-            {
-                return null;
             }
         }
 
