@@ -487,13 +487,7 @@ namespace SoldaTo.Stubs.Server
             {
                 IsShared = link.Value != null,
                 Link = link.Value == null ? "" : _state.Server.BaseUrl + "share/" + link.Key,
-                AllowUpload = link.Value?.AllowUpload ?? false,
-                AllowDownload = link.Value?.AllowDownload ?? false,
-                AllowEdit = link.Value?.AllowEdit ?? false,
-                HasPassword = !string.IsNullOrEmpty(link.Value?.Password),
                 ExpiresOnUtc = link.Value?.ExpiresOnUtc,
-                MaxDownloads = link.Value?.MaxDownloads ?? 0,
-                Downloads = link.Value?.Downloads ?? 0,
             };
         }
 
@@ -510,9 +504,7 @@ namespace SoldaTo.Stubs.Server
             var link = new ShareLink
             {
                 Target = local,
-                AllowUpload = c.Bool("allowUpload"),
                 AllowDownload = c.Bool("allowDownload", true),
-                AllowEdit = c.Bool("allowEdit"),
                 Password = c.Text("password"),
                 ExpiresOnUtc = days > 0 ? DateTime.UtcNow.AddDays(days) : (DateTime?)null,
                 MaxDownloads = (int)c.Long("maxDownloads"),
@@ -544,9 +536,7 @@ namespace SoldaTo.Stubs.Server
     public class ShareLink
     {
         public string Target;
-        public bool AllowUpload;
         public bool AllowDownload;
-        public bool AllowEdit;
         public string Password;
         public DateTime? ExpiresOnUtc;
         public int MaxDownloads;
