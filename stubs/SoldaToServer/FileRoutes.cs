@@ -20,17 +20,9 @@ namespace SoldaTo.Stubs.Server
             _state = state;
         }
 
-        /// <summary>The local path of a file inside a share, for a call by a signed-in user.</summary>
-        private string FileIn(Call c, string name = "path")
-        {
-            c.Caller();
-            ServerState.RequireInShare(c[name]);
-            return _state.Local(c[name]);
-        }
-
         private string NewFile(Call c, string name = "path")
         {
-            string local = FileIn(c, name);
+            string local = _state.InShare(c, name);
             _state.RequireAllowedType(local);
             return local;
         }
@@ -77,7 +69,7 @@ namespace SoldaTo.Stubs.Server
         /// <summary>BlockFile(filePath): the file may no longer be read (its entry says DownloadDisabled).</summary>
         public object BlockFile(Call c)
         {
-            string local = FileIn(c, "filePath");
+            string local = _state.InShare(c, "filePath");
             if (!File.Exists(local))
             {
                 return false;
@@ -88,7 +80,7 @@ namespace SoldaTo.Stubs.Server
 
         public object DeleteFile(Call c)
         {
-            string local = FileIn(c);
+            string local = _state.InShare(c);
             if (!File.Exists(local))
             {
                 return false;
@@ -111,15 +103,15 @@ namespace SoldaTo.Stubs.Server
         /// <summary>True when another session holds the lock.</summary>
         public object IsLocked(Call c)
         {
-            string local = FileIn(c);
+            string local = _state.InShare(c);
             return _state.Locks.TryGetValue(local, out var info) && info.SessionId != c.SessionId;
         }
 
-        public object IsLocked2(Call c) => LockState(c, FileIn(c));
+        public object IsLocked2(Call c) => LockState(c, _state.InShare(c));
 
         public object LockFile(Call c)
         {
-            string local = FileIn(c);
+            string local = _state.InShare(c);
             var info = _state.Locks.GetOrAdd(local, _ => new FileLockInfo { SessionId = c.SessionId, UserName = c.Caller().UserName, Owner = "" });
             return info.SessionId == c.SessionId;
         }
@@ -127,7 +119,7 @@ namespace SoldaTo.Stubs.Server
         /// <summary>LockFile4(path, owner, coEdit): locks unless another session holds it; answers the lock state.</summary>
         public object LockFile4(Call c)
         {
-            string local = FileIn(c);
+            string local = _state.InShare(c);
             bool coEdit = c.Bool("coEdit");
             var info = _state.Locks.GetOrAdd(local, _ => new FileLockInfo { SessionId = c.SessionId, UserName = c.Caller().UserName, Owner = c.Text("owner"), CoEdit = coEdit });
             if (info.SessionId == c.SessionId)
@@ -139,7 +131,7 @@ namespace SoldaTo.Stubs.Server
 
         public object UnlockFile(Call c)
         {
-            string local = FileIn(c);
+            string local = _state.InShare(c);
             return _state.Locks.TryGetValue(local, out var info) && info.SessionId == c.SessionId && _state.Locks.TryRemove(local, out _);
         }
 
@@ -163,7 +155,7 @@ namespace SoldaTo.Stubs.Server
         /// <summary>MoveFile(sourcePath, destPath): false when the source is missing or the target exists.</summary>
         public object MoveFile(Call c)
         {
-            string source = FileIn(c, "sourcePath"), dest = NewFile(c, "destPath");
+            string source = _state.InShare(c, "sourcePath"), dest = NewFile(c, "destPath");
             if (!File.Exists(source) || File.Exists(dest) || Directory.Exists(dest))
             {
                 return false;
@@ -184,7 +176,7 @@ namespace SoldaTo.Stubs.Server
         /// <summary>CopyFile(sourcePath, destPath): copies over the target.</summary>
         public object CopyFile(Call c)
         {
-            string source = FileIn(c, "sourcePath"), dest = NewFile(c, "destPath");
+            string source = _state.InShare(c, "sourcePath"), dest = NewFile(c, "destPath");
             _state.RequireNotLockedByOther(dest, c.SessionId);
             File.Copy(source, dest, true);
             return true;
@@ -193,7 +185,7 @@ namespace SoldaTo.Stubs.Server
         /// <summary>SaveCopy(path, destination): a copy of the file under the destination path.</summary>
         public object SaveCopy(Call c)
         {
-            string source = FileIn(c), dest = NewFile(c, "destination");
+            string source = _state.InShare(c), dest = NewFile(c, "destination");
             if (File.Exists(dest))
             {
                 throw new ServerError("The file '" + c["destination"] + "' already exists.");
@@ -205,7 +197,7 @@ namespace SoldaTo.Stubs.Server
         /// <summary>ReadFile(path, startIndex, count): the bytes of that range (fewer at the end of the file).</summary>
         public object ReadFile(Call c)
         {
-            string local = FileIn(c);
+            string local = _state.InShare(c);
             if (_state.Blocked.ContainsKey(local))
             {
                 throw new ServerError("UserIsNotAuthorizedToPerformTheOperationException: '" + c["path"] + "' is blocked.");
@@ -237,7 +229,7 @@ namespace SoldaTo.Stubs.Server
         /// <summary>SetFileAttributes(path, fileAttributes as a number).</summary>
         public object SetFileAttributes(Call c)
         {
-            string local = FileIn(c);
+            string local = _state.InShare(c);
             if (!File.Exists(local) && !Directory.Exists(local))
             {
                 return false;
@@ -253,7 +245,7 @@ namespace SoldaTo.Stubs.Server
 
         public object SetFileDateTimeStamp(Call c)
         {
-            string local = FileIn(c);
+            string local = _state.InShare(c);
             if (!File.Exists(local))
             {
                 return false;
@@ -481,7 +473,7 @@ namespace SoldaTo.Stubs.Server
         /// <summary>GetPublicShareLinkSettings(path): the public link of the file, if any.</summary>
         public object GetPublicShareLinkSettings(Call c)
         {
-            string local = FileIn(c);
+            string local = _state.InShare(c);
             var link = _state.ShareLinks.FirstOrDefault(l => l.Value.Target == local);
             return new
             {
@@ -495,7 +487,7 @@ namespace SoldaTo.Stubs.Server
         /// (served at /share/{token}?password=..., 0 days or downloads = no limit).</summary>
         public object SharePublicly(Call c)
         {
-            string local = FileIn(c);
+            string local = _state.InShare(c);
             if (!File.Exists(local))
             {
                 throw new ServerError("Could not find file '" + c["path"] + "'.");

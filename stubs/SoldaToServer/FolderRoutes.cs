@@ -52,9 +52,7 @@ namespace SoldaTo.Stubs.Server
 
         public object DeleteDirectory(Call c)
         {
-            c.Caller();
-            ServerState.RequireInShare(c["path"]);
-            string local = _state.Local(c["path"]);
+            string local = _state.InShare(c);
             if (!Directory.Exists(local))
             {
                 return false;
@@ -77,10 +75,7 @@ namespace SoldaTo.Stubs.Server
         /// <summary>MoveDirectory(sourcePath, destPath): renames or moves a folder.</summary>
         public object MoveDirectory(Call c)
         {
-            c.Caller();
-            ServerState.RequireInShare(c["sourcePath"]);
-            ServerState.RequireInShare(c["destPath"]);
-            string source = _state.Local(c["sourcePath"]), dest = _state.Local(c["destPath"]);
+            string source = _state.InShare(c, "sourcePath"), dest = _state.InShare(c, "destPath");
             if (!Directory.Exists(source) || Directory.Exists(dest) || File.Exists(dest))
             {
                 return false;

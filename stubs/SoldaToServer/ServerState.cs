@@ -60,6 +60,14 @@ namespace SoldaTo.Stubs.Server
             return local.Length <= Server.RootFolder.Length ? "" : local.Substring(Server.RootFolder.Length + 1).Replace(Path.DirectorySeparatorChar, '/');
         }
 
+        /// <summary>The local path of a file or folder inside a share, for a call by a signed-in user.</summary>
+        public string InShare(Call c, string name = "path")
+        {
+            c.Caller();
+            RequireInShare(c[name]);
+            return Local(c[name]);
+        }
+
         /// <summary>Throws when a share-relative path is not below a share (the root itself or a share folder).</summary>
         public static void RequireInShare(string serverPath)
         {
