@@ -114,7 +114,7 @@ namespace SoldaTo.Examples.ExplorerHost
 
         static void Execute(NSEFolder folder, string verb, params NSEItem[] selection)
         {
-            folder.OnExecuteMenuItem(new ExecuteMenuitemsEventArgs(new ShellMenuItem(verb, verb, null), selection));
+            folder.OnExecuteMenuItem(new ExecuteMenuitemsEventArgs(new ShellMenuItem(verb, verb), selection));
         }
 
         static void Run(string what, Action verb)

@@ -11,8 +11,7 @@ namespace callback.CBFSConnect
 {
     public enum CBFSSerializeEvents
     {
-        seOnMultipleThreads = 0,
-        seOnOneWorkerThread = 1
+        seOnMultipleThreads = 0
     }
 
     /// <summary>Win32 access rights, as the driver passes them in DesiredAccess.</summary>

@@ -30,7 +30,6 @@ namespace LogicNP.EZNamespaceExtensions
     [Flags]
     public enum DisplayNameFlags
     {
-        Normal = 0,
         SIGDN_FORPARSING = 0x8000,
         ForParsing = SIGDN_FORPARSING
     }

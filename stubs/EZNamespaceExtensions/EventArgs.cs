@@ -66,7 +66,7 @@ namespace LogicNP.EZNamespaceExtensions
 
         public ShellMenuItem AddItem(string text, string verb, string helpText)
         {
-            var item = new ShellMenuItem(text, verb, helpText);
+            var item = new ShellMenuItem(text, verb);
             Items.Add(item);
             return item;
         }
@@ -76,16 +76,14 @@ namespace LogicNP.EZNamespaceExtensions
     {
         ShellMenu _subMenu;
 
-        public ShellMenuItem(string text, string verb, string helpText)
+        public ShellMenuItem(string text, string verb)
         {
             Text = text;
             Verb = verb;
-            HelpText = helpText;
         }
 
         public string Text { get; }
         public string Verb { get; }
-        public string HelpText { get; }
         public bool HasSubMenu { get; set; }
         public ShellMenu SubMenu => HasSubMenu ? _subMenu ?? (_subMenu = new ShellMenu()) : null;
         public Bitmap Bitmap { get; private set; }

@@ -104,7 +104,7 @@ namespace SoldaTo.Tests
 
         private static void Execute(NSEFolder folder, string verb, params NSEItem[] selection)
         {
-            folder.OnExecuteMenuItem(new ExecuteMenuitemsEventArgs(new ShellMenuItem(verb, verb, null), selection));
+            folder.OnExecuteMenuItem(new ExecuteMenuitemsEventArgs(new ShellMenuItem(verb, verb), selection));
         }
 
         [Fact]
