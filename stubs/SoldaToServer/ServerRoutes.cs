@@ -21,8 +21,6 @@ namespace SoldaTo.Stubs.Server
 
         public object IsServerValid(Call c) => true;
 
-        public object GetExternalIp(Call c) => c.Request.RemoteEndPoint.Address.ToString();
-
         /// <summary>A file of `size` KB of random bytes, timed by the client.</summary>
         public object GetSpeedTestFile(Call c)
         {
