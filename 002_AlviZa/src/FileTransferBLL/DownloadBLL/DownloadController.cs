@@ -93,9 +93,9 @@ namespace AlviZa.FileTransferBLL.DownloadBLL
                 virtualFileSystemInfo.LastDownloadTimeUtc = virtualFileSystemInfo.LastWriteTimeUtc;
             }
 
-            // Runs for failed downloads too, so a finished or failed downloader never stays in the
-            // list.
-            Remove(fileName);
+            // The finished downloader leaves the list without MarkAsDone: cancelling it would make a
+            // read still waiting on it return no data although every chunk is in the cache stream.
+            _fileDownloadList.TryRemove(fileName, out _);
         }
     }
 }
