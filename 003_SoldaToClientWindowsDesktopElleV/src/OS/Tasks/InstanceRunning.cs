@@ -110,7 +110,7 @@ namespace SoldaTo.Client.Windows.Desktop.ElleVio.OS.Tasks
 
                     if (asmguid == GUID)
                     {
-                        var wmToSend = WindowsAPI.Windows.RegisterWindowMessage("Local\\{02639d71-0935-35e8-9d1b-9dd1a2a34627}{CallaLix.Client.Windows.Desktop}\\ShutDown");
+                        var wmToSend = WindowsAPI.Windows.RegisterWindowMessage("Local\\{02639d71-0935-35e8-9d1b-9dd1a2a34627}{MappedDrive.Client.Windows.Desktop}\\ShutDown");
                         // HWND_BROADCAST posts the message to every top-level window, so any
                         // window that registered the same message string receives it.
                         uint HWND_BROADCAST = 0xffff;
