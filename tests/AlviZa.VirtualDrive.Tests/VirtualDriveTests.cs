@@ -137,6 +137,7 @@ namespace SoldaTo.Tests
                 File.WriteAllText(drive.OnServer(@"\old\a.txt"), "0123456789");
                 drive.List(@"\");
                 drive.List(@"\old");
+                drive.List(@"\target");
 
                 // Size and attributes of a file opened for writing.
                 var file = drive.Open(@"\old\a.txt", MountedDrive.ReadWriteAccess);
@@ -158,6 +159,7 @@ namespace SoldaTo.Tests
                 var folder = drive.Open(@"\old", MountedDrive.DeleteAccess, MountedDrive.Directory);
                 Assert.Equal(0, drive.Cbfs.Raise(new CBFSRenameOrMoveFileEventArgs { FileName = @"\old", NewFileName = @"\target\moved", FileContext = folder.FileContext }).ResultCode);
                 folder.Close();
+                Assert.Equal(new[] { "moved" }, drive.List(@"\target").Select(e => e.FileName));
                 Assert.Equal("0123", File.ReadAllText(drive.OnServer(@"\target\moved\b.txt")));
                 Assert.False(System.IO.Directory.Exists(drive.OnServer(@"\old")));
 
@@ -169,6 +171,25 @@ namespace SoldaTo.Tests
                 Assert.True(Delete(drive, @"\target\moved", MountedDrive.Directory));
                 Assert.False(System.IO.Directory.Exists(drive.OnServer(@"\target\moved")));
                 Assert.False(drive.GetFileInfo(@"\target\moved\b.txt").FileExists);
+            }
+        }
+
+        [Fact]
+        public void AFileMovedIntoAnotherFolderUnderANewNameIsListedThereUnderThatNameOnly()
+        {
+            using (var drive = new MountedDrive())
+            {
+                Directory.CreateDirectory(drive.OnServer(@"\newdir"));
+                File.WriteAllText(drive.OnServer(@"\renamed.txt"), "text");
+                drive.List(@"\");
+                drive.List(@"\newdir");
+
+                var move = drive.Open(@"\renamed.txt", MountedDrive.DeleteAccess);
+                Assert.Equal(0, drive.Cbfs.Raise(new CBFSRenameOrMoveFileEventArgs { FileName = @"\renamed.txt", NewFileName = @"\newdir\moved.txt", FileContext = move.FileContext }).ResultCode);
+                move.Close();
+
+                Assert.Equal(new[] { "moved.txt" }, System.IO.Directory.GetFiles(drive.OnServer(@"\newdir")).Select(Path.GetFileName));
+                Assert.Equal(new[] { "moved.txt" }, drive.List(@"\newdir").Select(e => e.FileName));
             }
         }
 

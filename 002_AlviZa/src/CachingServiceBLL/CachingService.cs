@@ -363,6 +363,9 @@ namespace AlviZa.CachingServiceBLL
                 var currentDirContents = _cacheDictionary[pathInfoOld.DirectoryPath.ToLower()];
                 
                 var info = currentDirContents.DirectoryContents.First(x => x != null && x.Name == pathInfoOld.FileName);
+                currentDirContents.DirectoryContents.RemoveAll(x => x != null && x.Name == pathInfoOld.FileName);
+                // The entry takes its new name before the target folder is searched for it.
+                info.Rename(pathInfoNew.FileName);
 
                 var newDirectoryPath = pathInfoNew.DirectoryPath.ToLower();
                 
@@ -382,8 +385,6 @@ namespace AlviZa.CachingServiceBLL
                     newDirContents.DirectoryContents.Add(info);
                 else
                     existingItemInCache.Update(info);
-                
-                currentDirContents.DirectoryContents.RemoveAll(x => x != null && x.Name == pathInfoOld.FileName);
             }
         }
 
@@ -439,6 +440,7 @@ namespace AlviZa.CachingServiceBLL
                     {
                         // Adds the entry to the new parent and would create an empty listing, but
                         // one was just added, so the contents are kept.
+                        fileInfoDirectory.Rename(pathInfoNew.FileName);
                         AddVirtualDirectorySystemInfo(newPath, fileInfoDirectory);
                     }
                 }
@@ -450,6 +452,7 @@ namespace AlviZa.CachingServiceBLL
 
                     if (fileInfoDirectory != null)
                     {
+                        fileInfoDirectory.Rename(pathInfoNew.FileName);
                         AddVirtualDirectorySystemInfo(newPath, fileInfoDirectory);
                     }
                 }
