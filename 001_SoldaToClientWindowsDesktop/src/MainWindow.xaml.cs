@@ -23,6 +23,7 @@ using SoldaTo.Client.Windows.Desktop.ElleVio.Task;
 using SoldaTo.Client.Windows.Desktop.GUI;
 using SoldaTo.Client.Windows.Desktop.SoldaToClientBLL.ViewModels;
 using SoldaTo.Client.Windows.Desktop.Views;
+using SoldaTo.Client.Windows.Desktop.Windows;
 using Settings = SoldaTo.Client.Windows.Desktop.Properties.Settings;
 using NotificationControl = SoldaTo.Client.Windows.Desktop.Controls.NotificationControl.NotificationControl;
 
@@ -86,11 +87,13 @@ namespace SoldaTo.Client.Windows.Desktop
             taskbarIcon.ForceCreate(false);
             // The drive asks for a log off when the user exceeds the allowed file operations.
             _virtualDriveEvents.LogOff += () => Dispatcher.BeginInvoke(new Action(() => ButtonLogOff_Click(this, null)));
-            // The server gone (Retry, Log off, Pause) or back, an expired session, a slow folder
-            // listing, the drives' notices.
+            // The server gone (Retry, Log off, Pause) or back, an expired session, a storage
+            // provider's sign-in (the drive's call waits for the window, then tries again), a slow
+            // folder listing, the drives' notices.
             _serverIsNotAvailableHandler = new ServerIsNotAvailableGUIHandler(this);
             _mountedDrivesEvents = new MountedDrivesEvents(_virtualDriveEvents, _serverIsNotAvailableHandler.Run,
-                _serverIsNotAvailableHandler.HideWindow, () => Dispatcher.BeginInvoke(new Action(SessionIsExpired)), ShowNotification,
+                _serverIsNotAvailableHandler.HideWindow, () => Dispatcher.BeginInvoke(new Action(SessionIsExpired)),
+                text => Dispatcher.Invoke(() => LoginGraphEdge.Create(text).Login()), ShowNotification,
                 _operationIsTakingTooLongHandler.Run, _operationIsTakingTooLongHandler.CloseDialog);
 
             var initializeLogin = InitializeMainWindowLogin();

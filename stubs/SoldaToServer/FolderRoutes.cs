@@ -1,6 +1,7 @@
 // Stand-in for the SoldaTo file server (not the real product): api/v1/folder/* on the root folder.
 using System.IO;
 using System.Linq;
+using Newtonsoft.Json;
 
 namespace SoldaTo.Stubs.Server
 {
@@ -13,10 +14,16 @@ namespace SoldaTo.Stubs.Server
             _state = state;
         }
 
-        /// <summary>The entries of a folder (path "" or "dav": the shares); hidden ones left out with skipHiddenFiles=True.</summary>
+        /// <summary>The entries of a folder (path "" or "dav": the shares); hidden ones left out with skipHiddenFiles=True.
+        /// A share whose provider asks the user to sign in answers with its address (the JSON error body).</summary>
         public object GetChildren(Call c)
         {
             c.Caller();
+            string signIn = _state.ShareOf(c["path"])?.AuthenticationUrl;
+            if (!string.IsNullOrEmpty(signIn))
+            {
+                throw new ServerError(JsonConvert.SerializeObject(new { Message = "The storage provider asks the user to sign in.", AuthenticationUrl = signIn }));
+            }
             string local = _state.Local(c["path"]);
             if (!Directory.Exists(local))
             {

@@ -67,6 +67,8 @@ namespace SoldaTo.Stubs.Server
         public bool WebClientEnabled { get; set; } = true;
         public string ProviderType { get; set; } = "";
         public bool IsStorageApi { get; set; }
+        /// <summary>A storage provider's sign-in address: when set, listings in the share are refused with it.</summary>
+        public string AuthenticationUrl { get; set; } = "";
         /// <summary>Several shares stacked on one drive letter (empty = SharePath alone).</summary>
         public string[] AllowedPaths { get; set; } = new string[0];
     }

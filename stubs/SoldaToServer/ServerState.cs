@@ -134,11 +134,17 @@ namespace SoldaTo.Stubs.Server
                 entry.DownloadDisabled = Blocked.ContainsKey(local);
                 entry.CanCreateUploadSession = isFile && Settings.SupportsDirectUploads;
             }
-            var share = Settings.Shares.FirstOrDefault(s => string.Equals(s.SharePath, serverPath.Split('/')[0], StringComparison.OrdinalIgnoreCase));
+            var share = ShareOf(serverPath);
             entry.ProviderType = share?.ProviderType ?? "";
             entry.IsStorageApi = share?.IsStorageApi ?? false;
             entry.IsSMB = entry.ProviderType == "SMB";
             return entry;
+        }
+
+        /// <summary>The settings of the share a server path is in; null outside the shares.</summary>
+        public ShareSettings ShareOf(string serverPath)
+        {
+            return Settings.Shares.FirstOrDefault(s => string.Equals(s.SharePath, Relative(serverPath).Split('/')[0], StringComparison.OrdinalIgnoreCase));
         }
 
         /// <summary>Moves a lock, set attributes and a block along with a moved file or folder.</summary>

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.Diagnostics;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -27,8 +28,8 @@ namespace SoldaTo.Tests
     /// <summary>
     /// What MainWindow joins to the mounted drives (MountedDrivesEvents), through the drives
     /// MountSharesTask mounts on the CBFS stand-in: the settings window's changes, the server
-    /// gone and the session expired, a slow listing. The window's own handlers are WPF windows,
-    /// so the tests stand in for them with the delegates MainWindow passes.
+    /// gone, the session expired, a storage provider's sign-in, a slow listing. The window's own
+    /// handlers are WPF windows, so the tests stand in for them with the delegates MainWindow passes.
     /// </summary>
     public class MainWindowJoinTests
     {
@@ -37,10 +38,12 @@ namespace SoldaTo.Tests
         private readonly List<string> _notices = new List<string>();
         private readonly List<string> _asked = new List<string>();
         private readonly List<string> _done = new List<string>();
+        private readonly List<string> _signIns = new List<string>();
 
         private MountedDrivesEvents Join(VirtualDriveEvents events)
         {
             return new MountedDrivesEvents(events, () => _serverIsNotAvailable++, () => { }, () => _sessionIsExpired++,
+                text => _signIns.Add(text),
                 e => { lock (_notices) _notices.Add(e.Message); },
                 (path, message) =>
                 {
@@ -123,6 +126,28 @@ namespace SoldaTo.Tests
             finally
             {
                 drive.UnmountVirtualDrive();
+            }
+        }
+
+        [Fact]
+        public async Task AStorageProvidersSignIn_ReachesItsHandler()
+        {
+            using (var server = TestServer.Start())
+            {
+                var events = new VirtualDriveEvents();
+                Join(events);
+                var drive = Assert.Single((await Mount(server, await LogIn(server), events)).Drives);
+                try
+                {
+                    server.Settings.Shares[0].AuthenticationUrl = server.BaseUrl + "signin";
+                    Raise(drive, "\\Docs");
+                    // The sign-in address and the item, for the window's address and title.
+                    Assert.Equal(server.BaseUrl + "signin\nDocs", _signIns.Distinct().Single());
+                }
+                finally
+                {
+                    drive.UnmountVirtualDrive();
+                }
             }
         }
 

@@ -11,7 +11,8 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.Window.MainWindow
 {
     /// <summary>
     /// What the mounted drives report, joined to the main window's handlers: the server gone or
-    /// back (ServerIsNotAvailableGUIHandler), an expired session, a slow folder listing
+    /// back (ServerIsNotAvailableGUIHandler), an expired session, a storage provider's request to
+    /// sign in ("address\nitem", LoginGraphEdge), a slow folder listing
     /// (OperationIsTakingTooLongHandler) and the notices of the drives' event dispatchers; and the
     /// settings window's changes, applied to the mounted drives.
     /// </summary>
@@ -23,12 +24,13 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.Window.MainWindow
         private MountSharesResult _mounted;
 
         public MountedDrivesEvents(VirtualDriveEvents virtualDriveEvents, Action serverIsNotAvailable, Action serverIsAvailable,
-            Action sessionIsExpired, Action<VirtualDriveEventArgs> showNotification,
+            Action sessionIsExpired, Action<string> providerIsUnauthorized, Action<VirtualDriveEventArgs> showNotification,
             Func<string, string, OperationIsTakingTooLongResult> operationIsTakingTooLong, Action<string> operationIsDone)
         {
             virtualDriveEvents.ServerIsNotAvailable += serverIsNotAvailable;
             virtualDriveEvents.ServerIsAvailable += serverIsAvailable;
             virtualDriveEvents.SessionIsExpired += _ => sessionIsExpired();
+            virtualDriveEvents.ProviderIsUnauthorized += providerIsUnauthorized;
             _showNotification = showNotification;
             _operationIsTakingTooLong = operationIsTakingTooLong;
             _operationIsDone = operationIsDone;
