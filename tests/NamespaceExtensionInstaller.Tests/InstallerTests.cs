@@ -20,6 +20,8 @@ namespace SoldaTo.Tests
         private readonly string _scratch = Repo.NewScratchFolder();
         private readonly string _dlp;
         private readonly string _log;
+        /// <summary>The stand-in of the register tool, with its execute bit.</summary>
+        private static readonly string RegisterTool = typeof(SoldaTo.Stubs.RegisterExtension.Program).Assembly.Location;
 
         public InstallerTests()
         {
@@ -39,12 +41,12 @@ namespace SoldaTo.Tests
             // The installed extension, and the zip of the new one beside it.
             File.WriteAllText(Path.Combine(_dlp, "SoldaTo.NamespaceExtension.dll"), "old");
             File.WriteAllText(Path.Combine(_dlp, "Old.dll"), "old");
-            File.Copy(Path.Combine(Repo.StubsBin, "RegisterExtensionDotNet40.exe"), Path.Combine(_dlp, "RegisterExtensionDotNet40.exe"));
+            File.Copy(RegisterTool, Path.Combine(_dlp, "RegisterExtensionDotNet40.exe"));
             var payload = Path.Combine(_scratch, "payload");
             Directory.CreateDirectory(payload);
             File.WriteAllText(Path.Combine(payload, "SoldaTo.NamespaceExtension.dll"), "new");
             File.WriteAllText(Path.Combine(payload, "New.dll"), "new");
-            File.Copy(Path.Combine(Repo.StubsBin, "RegisterExtensionDotNet40.exe"), Path.Combine(payload, "RegisterExtensionDotNet40.exe"));
+            File.Copy(RegisterTool, Path.Combine(payload, "RegisterExtensionDotNet40.exe"));
             System.IO.Compression.ZipFile.CreateFromDirectory(payload, Path.Combine(_dlp, "DLP Client.zip"));
         }
 
