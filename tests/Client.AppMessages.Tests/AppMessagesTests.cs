@@ -170,6 +170,8 @@ namespace SoldaTo.Tests
                     session.Command(@"coedit|^S:\plan.docx^").Execute();
 
                     Assert.True(other.FileIsLocked("dav/Share/plan.docx"));
+                    // The application is started, not waited for: its record comes when it has run.
+                    for (int i = 0; i < 200 && !(File.Exists(argumentsFile) && File.ReadAllText(argumentsFile).Length > 0); i++) Thread.Sleep(100);
                     // The application gets the file's address on the server as one argument.
                     Assert.Equal(session.Server.BaseUrl + "dav/Share/plan.docx", File.ReadAllText(argumentsFile).Trim());
                     var deadline = DateTime.UtcNow.AddSeconds(20);

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 using SoldaTo.Client.Windows.Desktop.ElleVio.ApplicationTasks.FileAssociation;
 using SoldaTo.Client.Windows.Desktop.ElleVio.ApplicationTasks.FileAssociation.Tasks;
 using SoldaTo.Client.Windows.Desktop.ElleVio.OS;
@@ -58,6 +59,8 @@ namespace ElleVio.Tests
 
             Assert.Equal(".docx=docxfile", CMD.Run("assoc .docx"));
             Assert.Equal("docxfile=" + word, CMD.Run("ftype docxfile"));
+            // Explorer is started, not waited for.
+            for (int i = 0; i < 200 && !(File.Exists(Path.Combine(_folder, "stubs.log")) && File.ReadAllText(Path.Combine(_folder, "stubs.log")).Contains("explorer.exe")); i++) Thread.Sleep(100);
             Assert.Contains("explorer.exe", File.ReadAllText(Path.Combine(_folder, "stubs.log")));
         }
 

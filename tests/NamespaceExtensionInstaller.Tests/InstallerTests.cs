@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Threading;
 using NamespaceExtensionInstaller;
 using Xunit;
 
@@ -66,6 +67,8 @@ namespace SoldaTo.Tests
                 process.WaitForExit();
                 Assert.True(process.ExitCode == 0, errors);
             }
+            // The installer starts Explorer and ends without waiting for it.
+            for (int i = 0; i < 200 && !Calls().Contains("explorer.exe "); i++) Thread.Sleep(100);
         }
 
         private string[] Calls() => File.Exists(_log) ? File.ReadAllLines(_log) : new string[0];
