@@ -7,6 +7,10 @@ using SoldaTo.Client.Windows.Desktop.ElleVio.OS;
 using SoldaTo.Tests;
 using Xunit;
 
+// Mono now and then crashes (SIGSEGV in mono_metadata_decode_row) when it compiles test methods
+// that start at the same time; the tests here run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ElleVio.Tests
 {
     /// <summary>
