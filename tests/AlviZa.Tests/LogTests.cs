@@ -4,6 +4,10 @@ using AlviZa.LogServiceBLL;
 using SoldaTo.Tests;
 using Xunit;
 
+// Mono now and then crashes (SIGSEGV) when it compiles test methods that start at the same time;
+// the tests here run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace AlviZa.Tests
 {
     public class LogTests
