@@ -63,9 +63,9 @@ namespace SoldaTo.Examples.ExplorerHost
             return 0;
         }
 
-        static NSEItem[] Children(NSEFolder folder)
+        /// <summary>What Explorer does: asks for the children, keeps each as the bytes it serialized (its PIDL) and gets it back from the parent.</summary>
+        public static NSEItem[] Children(NSEFolder folder)
         {
-            // Explorer keeps each item as the bytes it serialized (its PIDL) and gets it back from the parent.
             return folder.GetChildren(new GetChildrenEventArgs(ChildrenType.Folders | ChildrenType.NonFolders)).Cast<NSEItem>().Select(item =>
             {
                 var pidl = new MemoryStream();

@@ -11,6 +11,7 @@ using SoldaTo.Client.Windows.Desktop.BLL;
 using SoldaTo.Client.Windows.Desktop.BLL.Window.MainWindow.AppMessages;
 using SoldaTo.NamespaceExtension.Items;
 using SoldaTo.Stubs.Server;
+using static SoldaTo.Examples.ExplorerHost.Program;
 using Xunit;
 
 namespace SoldaTo.Tests
@@ -67,20 +68,6 @@ namespace SoldaTo.Tests
             public bool OnServer(string path) => System.IO.File.Exists(Path.Combine(Server.RootFolder, path));
 
             public void Dispose() => Server.Dispose();
-        }
-
-        /// <summary>What Explorer does: asks for the children, keeps each as its serialized bytes and gets it back from the parent.</summary>
-        private static NSEItem[] Children(NSEFolder folder)
-        {
-            return folder.GetChildren(new GetChildrenEventArgs(ChildrenType.Folders | ChildrenType.NonFolders)).Cast<NSEItem>().Select(item =>
-            {
-                var pidl = new MemoryStream();
-                item.Serialize(new BinaryWriter(pidl));
-                pidl.Position = 0;
-                var copy = pidl.Length > 0 ? folder.DeserializeChild(new BinaryReader(pidl)) : item;
-                copy.ParentFolder = folder;
-                return copy;
-            }).ToArray();
         }
 
         private static T Child<T>(NSEFolder folder, string name) where T : NSEItem
