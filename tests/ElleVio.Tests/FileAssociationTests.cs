@@ -64,8 +64,9 @@ namespace ElleVio.Tests
             Assert.Equal(".docx=docxfile", CMD.Run("assoc .docx"));
             Assert.Equal("docxfile=" + word, CMD.Run("ftype docxfile"));
             // Explorer is started, not waited for.
-            for (int i = 0; i < 200 && !(File.Exists(Path.Combine(_folder, "stubs.log")) && File.ReadAllText(Path.Combine(_folder, "stubs.log")).Contains("explorer.exe")); i++) Thread.Sleep(100);
-            Assert.Contains("explorer.exe", File.ReadAllText(Path.Combine(_folder, "stubs.log")));
+            string log = Path.Combine(_folder, "stubs.log");
+            for (int i = 0; i < 200 && !(File.Exists(log) && File.ReadAllText(log).Contains("explorer.exe")); i++) Thread.Sleep(100);
+            Assert.Contains("explorer.exe", File.ReadAllText(log));
         }
 
         [Fact]
