@@ -46,6 +46,12 @@ namespace SoldaTo.Tests
                 Assert.True(mwd.GetSupportedAuths().SAMLRequired);
                 Assert.True(mwd.RequiresEmailAsUsername());
                 Assert.True(mwd.SupportsMultipleDriveLetters());
+
+                // A server that gives no version counts as the oldest one.
+                server.Settings.ServerVersion = "";
+                mwd = new MwdServer(server.BaseUrl, false, null);
+                Assert.True(mwd.Initialized.Success);
+                Assert.Equal("0", mwd.ServerVersion);
             }
         }
 

@@ -141,7 +141,7 @@ namespace SoldaTo.Client.Windows.Desktop.BLL
                 // An empty version string becomes "0", which puts every feature check below on its
                 // "not supported" side.
                 MwdServerVersion = string.IsNullOrEmpty(operationResultServerName.Result) ? "0" : operationResultServerName.Result;
-                Version mwdServerVersionNew = new Version(MwdServerVersion);
+                Version mwdServerVersionNew = new Version(MwdServerVersion == "0" ? "0.0" : MwdServerVersion);
                 // device identifier
                 if (mwdServerVersionNew >= new Version("6.3.0.31")
                     || (mwdServerVersionNew.Minor == 2 && mwdServerVersionNew >= new Version("6.2.1.11")))
