@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using AlviZa.MwdServerBLL;
 using AlviZa.VirtualDriveBLL;
 using callback.CBFSConnect;
+using Microsoft.Win32;
 using SoldaTo.Client.Windows.Desktop.BLL;
 using SoldaTo.Client.Windows.Desktop.BLL.Window.MainWindow.LogIn;
 using SoldaTo.Client.Windows.Desktop.BLL.Window.MainWindow.LogIn.Tasks;
@@ -152,10 +153,14 @@ namespace SoldaTo.Tests
                 RegistryFunc.CreateFolderInNavigationBar(id, "SoldaTo (S:)", "S:\\", "client.exe");
                 Settings["NavigationBarGUIDs"] = id + ";";
                 Assert.True(RegistryFunc.FolderExistsInNavigationBar(id));
+                // Another desktop icon that is hidden, such as the Recycle Bin.
+                const string hiddenIcons = @"Software\Microsoft\Windows\CurrentVersion\Explorer\HideDesktopIcons\NewStartPanel";
+                Registry.SetValue(@"HKEY_CURRENT_USER\" + hiddenIcons, "{645FF040-5081-101B-9F08-00AA002F954E}", 1);
 
                 Assert.True(await new LogOffTask(mwdServer, null, null, false).Run());
 
                 Assert.False(RegistryFunc.FolderExistsInNavigationBar(id));
+                Assert.Equal(1, Registry.GetValue(@"HKEY_CURRENT_USER\" + hiddenIcons, "{645FF040-5081-101B-9F08-00AA002F954E}", null));
                 var listing = await mwdServer.FolderGetChildren(string.Empty);
                 Assert.False(listing.Success);
             }

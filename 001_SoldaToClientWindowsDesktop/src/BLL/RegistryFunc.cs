@@ -121,10 +121,11 @@ namespace SoldaTo.Client.Windows.Desktop.BLL
                 rk.DeleteSubKey(@"WOW6432Node\Software\Microsoft\Windows\CurrentVersion\Explorer\Desktop\NameSpace\{" + strGUID + "}", false);
 
                 //Restore shortcut visibili
-                rk.DeleteSubKey(@"WOW6432Node\Software\Microsoft\Windows\CurrentVersion\Explorer\HideDesktopIcons\NewStartPanel", false);
-
-                // The whole NewStartPanel key is deleted, not just this GUID's value, so hide
-                // flags for other desktop icons are cleared too.
+                using (RegistryKey rkHideDesktopIcon = rk.OpenSubKey(@"WOW6432Node\Software\Microsoft\Windows\CurrentVersion\Explorer\HideDesktopIcons\NewStartPanel", true))
+                {
+                    if (rkHideDesktopIcon != null)
+                        rkHideDesktopIcon.DeleteValue("{" + strGUID + "}", false);
+                }
                 rk.Close();
             }
         }
@@ -256,7 +257,11 @@ namespace SoldaTo.Client.Windows.Desktop.BLL
             rk.DeleteSubKey(@"Software\Microsoft\Windows\CurrentVersion\Explorer\Desktop\NameSpace\{" + strGUID + "}", false);
 
             //Remove shortcut visibility control registry
-            rk.DeleteSubKey(@"Software\Microsoft\Windows\CurrentVersion\Explorer\HideDesktopIcons\NewStartPanel", false);
+            using (RegistryKey rkHideDesktopIcon = rk.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Explorer\HideDesktopIcons\NewStartPanel", true))
+            {
+                if (rkHideDesktopIcon != null)
+                    rkHideDesktopIcon.DeleteValue("{" + strGUID + "}", false);
+            }
             rk.Close();
 
             // Remove RunOnce eventual key that could have been left over, if we removed a Shortcut before going to next login, that ended before deleting it
