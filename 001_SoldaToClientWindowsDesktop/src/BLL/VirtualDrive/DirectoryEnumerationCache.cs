@@ -22,12 +22,13 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.VirtualDrive
         static double cacheRefreshInterval = 15;
 
         /// <summary>
-        /// The three dictionaries are static, so all instances share one cache, and nothing here
-        /// locks them against concurrent access.
+        /// The three dictionaries are static, so all instances share one cache, and every access
+        /// to them is made under cacheLock.
         /// </summary>
         static Dictionary<string, List<FileSystemInfoEx>> dictionaryDirectories = new Dictionary<string, List<FileSystemInfoEx>>();
         static Dictionary<string, FileSystemInfoEx> dictionaryFileSystemInfo = new Dictionary<string, FileSystemInfoEx>();
         static Dictionary<string, DateTime> dictionaryDirectoriesLastGetTime = new Dictionary<string, DateTime>();
+        static readonly object cacheLock = new object();
 
         MwdServer mwdServer;
         public DirectoryEnumerationCache(MwdServer mwdServer)
@@ -56,9 +57,12 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.VirtualDrive
             FileSystemInfoEx fileSystemInfoEx = new FileSystemInfoEx(value);
             // Only an already cached listing gets the new entry; an uncached directory stays
             // uncached so the next enumeration fetches it fully.
-            if (dictionaryDirectories.ContainsKey(newKey))
+            lock (cacheLock)
             {
-                dictionaryDirectories[newKey].Add(fileSystemInfoEx);
+                if (dictionaryDirectories.ContainsKey(newKey))
+                {
+                    dictionaryDirectories[newKey].Add(fileSystemInfoEx);
+                }
             }
         }
 
@@ -67,15 +71,18 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.VirtualDrive
             var newKey = $"{driveLetter}{dirKey}";
             newKey = NormalizeDirectoryKey(newKey);
 
-            List<FileSystemInfoEx> list;
-            if (dictionaryDirectories.TryGetValue(newKey, out list))
+            lock (cacheLock)
             {
-                var toBeRemoved = list.FirstOrDefault(x => x.Name == name);
-
-                if (toBeRemoved != null)
+                List<FileSystemInfoEx> list;
+                if (dictionaryDirectories.TryGetValue(newKey, out list))
                 {
-                    list.Remove(toBeRemoved);
-                    dictionaryDirectories[newKey] = list;
+                    var toBeRemoved = list.FirstOrDefault(x => x.Name == name);
+
+                    if (toBeRemoved != null)
+                    {
+                        list.Remove(toBeRemoved);
+                        dictionaryDirectories[newKey] = list;
+                    }
                 }
             }
         }
@@ -98,21 +105,24 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.VirtualDrive
             newKey = NormalizeDirectoryKey(newKey);
 
             FileSystemInfoEx fileSystemInfoEx = new FileSystemInfoEx(value);
-            List<FileSystemInfoEx> list;
-            if (dictionaryDirectories.TryGetValue(newKey, out list))
+            lock (cacheLock)
             {
-                // The replacement keeps the old position so enumeration order stays stable; a
-                // missing name is appended instead.
-                var index = list.FindIndex(x => x.Name == name);
+                List<FileSystemInfoEx> list;
+                if (dictionaryDirectories.TryGetValue(newKey, out list))
+                {
+                    // The replacement keeps the old position so enumeration order stays stable; a
+                    // missing name is appended instead.
+                    var index = list.FindIndex(x => x.Name == name);
 
-                if (index != -1)
-                {
-                    list.RemoveAt(index);
-                    list.Insert(index, fileSystemInfoEx);
-                }
-                else
-                {
-                    list.Add(fileSystemInfoEx);
+                    if (index != -1)
+                    {
+                        list.RemoveAt(index);
+                        list.Insert(index, fileSystemInfoEx);
+                    }
+                    else
+                    {
+                        list.Add(fileSystemInfoEx);
+                    }
                 }
             }
         }
@@ -122,15 +132,18 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.VirtualDrive
             var newKey = $"{driveLetter}{dirKey}";
             newKey = NormalizeDirectoryKey(newKey);
 
-            List<FileSystemInfoEx> list;
-            if (dictionaryDirectories.TryGetValue(newKey, out list))
+            lock (cacheLock)
             {
-                var fileSystemInfoEx = list.FirstOrDefault(x => x.Name == name);
-
-                if (fileSystemInfoEx != null)
+                List<FileSystemInfoEx> list;
+                if (dictionaryDirectories.TryGetValue(newKey, out list))
                 {
-                    fileSystemInfoEx.SetLength(length);
-                    dictionaryDirectories[newKey] = list;
+                    var fileSystemInfoEx = list.FirstOrDefault(x => x.Name == name);
+
+                    if (fileSystemInfoEx != null)
+                    {
+                        fileSystemInfoEx.SetLength(length);
+                        dictionaryDirectories[newKey] = list;
+                    }
                 }
             }
         }
@@ -146,21 +159,24 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.VirtualDrive
 
             var converted = value.ConvertAll(FileSystemInfoEx.ToFileSystemInfoEx);
 
-            if (dictionaryDirectories.ContainsKey(newKey))
+            lock (cacheLock)
             {
-                dictionaryDirectories[newKey] = converted;
-                dictionaryDirectoriesLastGetTime[newKey] = DateTime.Now;
-            }
-            else
-            {
-                dictionaryDirectories.Add(newKey, converted);
-                dictionaryDirectoriesLastGetTime.Add(newKey, DateTime.Now);
-            }
-            
-            // add FileSystemInfo to dictionaryFileSystemInfo
-            foreach (var e in value)
-            {
-                AddFileSystemInfo(driveLetter, e);
+                if (dictionaryDirectories.ContainsKey(newKey))
+                {
+                    dictionaryDirectories[newKey] = converted;
+                    dictionaryDirectoriesLastGetTime[newKey] = DateTime.Now;
+                }
+                else
+                {
+                    dictionaryDirectories.Add(newKey, converted);
+                    dictionaryDirectoriesLastGetTime.Add(newKey, DateTime.Now);
+                }
+
+                // add FileSystemInfo to dictionaryFileSystemInfo
+                foreach (var e in value)
+                {
+                    AddFileSystemInfo(driveLetter, e);
+                }
             }
         }
 
@@ -169,7 +185,10 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.VirtualDrive
             var newKey = $"{driveLetter}{key}";
             newKey = NormalizeDirectoryKey(newKey);
 
-            return dictionaryDirectories.ContainsKey(newKey);
+            lock (cacheLock)
+            {
+                return dictionaryDirectories.ContainsKey(newKey);
+            }
         }
 
         public void RemoveDirectoryEnumeration(string driveLetter, string key)
@@ -177,8 +196,11 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.VirtualDrive
             var newKey = $"{driveLetter}{key}";
             newKey = NormalizeDirectoryKey(newKey);
 
-            dictionaryDirectories.Remove(newKey);
-            dictionaryDirectoriesLastGetTime.Remove(newKey);
+            lock (cacheLock)
+            {
+                dictionaryDirectories.Remove(newKey);
+                dictionaryDirectoriesLastGetTime.Remove(newKey);
+            }
         }
 
         /// <summary>
@@ -192,7 +214,7 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.VirtualDrive
             string decodedValueDotName = UrlUtility.UrlDecode(value.FullName);
 
             string formattedValueUrl = string.Empty;
-            if (decodedValueDotName.StartsWith("dav"))
+            if (decodedValueDotName.StartsWith("dav/") || decodedValueDotName.StartsWith(@"dav\"))
             {
                 formattedValueUrl = decodedValueDotName.Substring(3).Replace("/", @"\");
             }
@@ -203,13 +225,16 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.VirtualDrive
             }
             var newKey = $"{driveLetter}{formattedValueUrl}";
 
-            if (!dictionaryFileSystemInfo.ContainsKey(newKey))
+            lock (cacheLock)
             {
-                dictionaryFileSystemInfo.Add(newKey, fileSystemInfoEx);
-            }
-            else
-            {
-                dictionaryFileSystemInfo[newKey] = fileSystemInfoEx;
+                if (!dictionaryFileSystemInfo.ContainsKey(newKey))
+                {
+                    dictionaryFileSystemInfo.Add(newKey, fileSystemInfoEx);
+                }
+                else
+                {
+                    dictionaryFileSystemInfo[newKey] = fileSystemInfoEx;
+                }
             }
         }
 
@@ -221,9 +246,12 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.VirtualDrive
         {
             var newKey = $"{driveLetter}{key}";
 
-            if (dictionaryFileSystemInfo.ContainsKey(newKey))
+            lock (cacheLock)
             {
-                dictionaryFileSystemInfo.Remove(newKey);
+                if (dictionaryFileSystemInfo.ContainsKey(newKey))
+                {
+                    dictionaryFileSystemInfo.Remove(newKey);
+                }
             }
         }
 
@@ -231,9 +259,12 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.VirtualDrive
         {
             var newKey = $"{driveLetter}{key}";
 
-            if (dictionaryFileSystemInfo.ContainsKey(newKey))
+            lock (cacheLock)
             {
-                dictionaryFileSystemInfo[newKey].SetLength(length);
+                if (dictionaryFileSystemInfo.ContainsKey(newKey))
+                {
+                    dictionaryFileSystemInfo[newKey].SetLength(length);
+                }
             }
         }
 
@@ -241,9 +272,12 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.VirtualDrive
         {
             var newKey = $"{driveLetter}{key}";
 
-            if (dictionaryFileSystemInfo.ContainsKey(newKey))
+            lock (cacheLock)
             {
-                dictionaryFileSystemInfo[newKey].SetFileAttributes(fileAttributes);
+                if (dictionaryFileSystemInfo.ContainsKey(newKey))
+                {
+                    dictionaryFileSystemInfo[newKey].SetFileAttributes(fileAttributes);
+                }
             }
         }
 
@@ -258,35 +292,38 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.VirtualDrive
 
             fileSystemInfoArray = new List<FileSystemInfoEx>();
 
-            if (dictionaryDirectories.ContainsKey(newKey))
+            lock (cacheLock)
             {
-                var lastGet = dictionaryDirectoriesLastGetTime[newKey];
-                if (alwaysReturn || lastGet.AddSeconds(cacheRefreshInterval) > DateTime.Now)
+                if (dictionaryDirectories.ContainsKey(newKey))
                 {
-                    // Any mask other than "*" is matched as an exact name, not as a wildcard
-                    // pattern.
-                    if (mask != "*")
+                    var lastGet = dictionaryDirectoriesLastGetTime[newKey];
+                    if (alwaysReturn || lastGet.AddSeconds(cacheRefreshInterval) > DateTime.Now)
                     {
-                        var list = dictionaryDirectories[newKey];
-
-                        foreach (var i in list)
+                        // Any mask other than "*" is matched as an exact name, not as a wildcard
+                        // pattern.
+                        if (mask != "*")
                         {
-                            if (i.Name == mask)
+                            var list = dictionaryDirectories[newKey];
+
+                            foreach (var i in list)
                             {
-                                fileSystemInfoArray.Add(i);
+                                if (i.Name == mask)
+                                {
+                                    fileSystemInfoArray.Add(i);
+                                }
                             }
                         }
+                        else
+                        {
+                            // For "*" the caller receives a copy of the cached list, so it can be
+                            // enumerated while the cache changes.
+                            fileSystemInfoArray = new List<FileSystemInfoEx>(dictionaryDirectories[newKey]);
+                        }
+                        return true;
                     }
-                    else
-                    {
-                        // For "*" the caller receives the cached list itself, so changes the
-                        // caller makes also change the cache.
-                        fileSystemInfoArray = dictionaryDirectories[newKey];
-                    }
-                    return true;
-                }
 
-                return false;
+                    return false;
+                }
             }
 
             return false;
@@ -318,9 +355,13 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.VirtualDrive
 
             // Linear, case-insensitive scan that returns the key as it is stored, with its
             // original casing, or null.
-            var result = dictionaryFileSystemInfo.Where(x => x.Key.ToLower() == fileKey.ToLower())
+            KeyValuePair<string, FileSystemInfoEx>? result;
+            lock (cacheLock)
+            {
+                result = dictionaryFileSystemInfo.Where(x => x.Key.ToLower() == fileKey.ToLower())
                                                  .Select(x => (KeyValuePair<string, FileSystemInfoEx>?)x)
                                                  .FirstOrDefault();
+            }
 
             if (result.HasValue)
                 return result.Value.Key;
@@ -341,12 +382,15 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.VirtualDrive
                 try
                 {
                     string fileKey = $"{driveLetter}{key}".ToLower();
-                    foreach (KeyValuePair<string, FileSystemInfoEx> entry in dictionaryFileSystemInfo)
+                    lock (cacheLock)
                     {
-                        if (entry.Key.ToLower() == fileKey)
+                        foreach (KeyValuePair<string, FileSystemInfoEx> entry in dictionaryFileSystemInfo)
                         {
-                            result = entry.Value;
-                            break;
+                            if (entry.Key.ToLower() == fileKey)
+                            {
+                                result = entry.Value;
+                                break;
+                            }
                         }
                     }
                 }
@@ -376,7 +420,12 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.VirtualDrive
           {
             string newKey = $"{driveLetter}{key}";
 
-            if (!dictionaryFileSystemInfo.TryGetValue(newKey, out i))
+            bool found;
+            lock (cacheLock)
+            {
+              found = dictionaryFileSystemInfo.TryGetValue(newKey, out i);
+            }
+            if (!found)
             {
               // nem találja...
               string parentDirName = GetParentDirName(key);
@@ -384,9 +433,14 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.VirtualDrive
               string parentDirKey = $"{driveLetter}{parentDirName}";
               // A recent parent fetch that still lacks the item counts as proof that it does not
               // exist, so no server call is made.
-              if (dictionaryDirectoriesLastGetTime.ContainsKey(parentDirKey))
+              DateTime lastGet;
+              bool parentChecked;
+              lock (cacheLock)
               {
-                DateTime lastGet = dictionaryDirectoriesLastGetTime[parentDirKey];
+                parentChecked = dictionaryDirectoriesLastGetTime.TryGetValue(parentDirKey, out lastGet);
+              }
+              if (parentChecked)
+              {
                 TimeSpan timeSpan = DateTime.Now - lastGet;
                 if (timeSpan.TotalSeconds < cacheRefreshInterval)
                 {
@@ -417,7 +471,12 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.VirtualDrive
 
 
 
-                  if (!dictionaryFileSystemInfo.TryGetValue(newKey, out i))
+                  bool foundAfterRefresh;
+                  lock (cacheLock)
+                  {
+                    foundAfterRefresh = dictionaryFileSystemInfo.TryGetValue(newKey, out i);
+                  }
+                  if (!foundAfterRefresh)
                   {
                     i = null;
                     throwException = true;
@@ -464,9 +523,12 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.VirtualDrive
         /// </summary>
         public void ClearCache()
         {
-            dictionaryDirectories = new Dictionary<string, List<FileSystemInfoEx>>();
-            dictionaryFileSystemInfo = new Dictionary<string, FileSystemInfoEx>();
-            dictionaryDirectoriesLastGetTime = new Dictionary<string, DateTime>();
+            lock (cacheLock)
+            {
+                dictionaryDirectories = new Dictionary<string, List<FileSystemInfoEx>>();
+                dictionaryFileSystemInfo = new Dictionary<string, FileSystemInfoEx>();
+                dictionaryDirectoriesLastGetTime = new Dictionary<string, DateTime>();
+            }
         }
 
         public static void SetCacheInterval(double interval)
