@@ -124,7 +124,8 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.VirtualDrive
         {
           // Only the first open of a path is recorded; later opens reuse that entry and its
           // process watcher.
-          if (!_fileLockList.ContainsKey(filePath))
+          bool isFirstOpen = !_fileLockList.ContainsKey(filePath);
+          if (isFirstOpen)
           {
             ProcessInfo procesInfo = new ProcessInfo(pid, filePath);
             procesInfo.ProcessExited += Process_ProcessExited;
@@ -142,6 +143,13 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.VirtualDrive
 
             if (!lockInfo.IsLocked)
             {
+              if (!isFirstOpen)
+              {
+                // The locking process now holds the file, so its exit is the one that releases it.
+                lockInfo.Process.ProcessExited -= Process_ProcessExited;
+                lockInfo.Process = new ProcessInfo(pid, filePath);
+                lockInfo.Process.ProcessExited += Process_ProcessExited;
+              }
               // The flag is set before the server call, so a failed lock call still leaves the
               // file marked locked and it gets unlocked later.
               lockInfo.IsLocked = true;
