@@ -121,6 +121,7 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.VirtualDrive
                 Log.LogException($"ERROR: UploadFileChunk ");
                 Log.LogException(ex, "");
                 _semaphore.Release();
+                throw;
             }
         }
 
@@ -166,7 +167,7 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.VirtualDrive
         }
 
         /// <summary>
-        /// Waits for every chunk upload started so far; exceptions are caught inside each task.
+        /// Waits for every chunk upload started so far; a failed chunk upload is rethrown here.
         /// </summary>
         public void BlockUntilUploadIsFinished()
         {
