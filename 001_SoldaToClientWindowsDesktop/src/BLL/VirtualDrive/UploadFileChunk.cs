@@ -48,14 +48,16 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.VirtualDrive
                 {
                     _requestUri = string.Format(_query, startIndex, totalLength);
 
-                    // The call blocks on .Result, the response status is not checked, and errors
-                    // are only logged.
+                    // The call blocks on .Result; a failed status or error is logged and
+                    // rethrown.
                     response = _client.PostAsync(_requestUri, byteContent).Result;
+                    response.EnsureSuccessStatusCode();
                 }
                 catch (System.Exception ex)
                 {
                     Log.LogException("ERROR: WriteFile3");
                     Log.LogException(ex, "");
+                    throw;
                 }
             }
         }
