@@ -63,8 +63,8 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.Window.MainWindow.Initialize
         }
 
         /// <summary>
-        /// This overload sets no main window, version or GUI config, and Run uses _mainWindow
-        /// unconditionally.
+        /// This overload sets no main window, version or GUI config, and Run skips the window
+        /// setup for it.
         /// </summary>
         public InitializeGUI(CheckBox rememberMeCheckBox, CheckBox mapAtStartupCheckBox, RadioButton useMyCurrentLoginRadioButton,
             RadioButton useFollowingLoginRadioButton, PasswordBox passwordBoxPassword, TextBox textBoxUsername, TextBox driveLetterTextBox,
@@ -132,12 +132,12 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.Window.MainWindow.Initialize
                 // explicit-login option.
                 useMyCurrentLoginRadioButton.IsChecked = (ConfigurationManager.AppSettings["UseMyCurrentLogin"] == "True") ? true : false;
                 useFollowingLoginRadioButton.IsChecked = (ConfigurationManager.AppSettings["UseMyCurrentLogin"] == "True") ? false : true;
-                driveLetterTextBox.Text = ConfigurationManager.AppSettings["DriveLetter"];
+                driveLetterTextBox.Text = string.IsNullOrEmpty(argDrive) ? ConfigurationManager.AppSettings["DriveLetter"] : argDrive;
                 driveLettersList.Add(driveLetterTextBox.Text);
                 newChar = driveLetterTextBox.Text[0];
-                // This is causing to overwrite in case server name is entered on the command line.
+                // A server name entered on the command line wins over app config.
                 textBoxMwdServerName.RemoveWatermak();
-                textBoxMwdServerName.Text = ConfigurationManager.AppSettings["ServerURL"];
+                textBoxMwdServerName.Text = string.IsNullOrEmpty(argServer) ? ConfigurationManager.AppSettings["ServerURL"] : argServer;
                 if(_launchedViaCommandLine)
                 {
                     textBoxUsername.Text = Properties.Settings.Default.Username;
@@ -191,6 +191,9 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.Window.MainWindow.Initialize
                 Properties.Settings.Default.MapOnStartup = (bool)mapAtStartupCheckBox.IsChecked;
             }
 
+
+            if (_mainWindow == null)
+                return;
 
             _mainWindow.Title = string.Format("MWD Client for Windows - {0}", version);
             _mainWindow.titleLabel.Content = "";
