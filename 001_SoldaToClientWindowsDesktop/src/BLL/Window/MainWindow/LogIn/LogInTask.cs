@@ -166,8 +166,8 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.Window.MainWindow.LogIn
                         else if (share.SharePath.ToLower().Equals("home folder"))
                         {
                             // "home folder" maps to the first root entry whose name starts with
-                            // "home." here, but with "home " in the allowed-paths branch below.
-                            var userHomeShare = availableShares.FirstOrDefault(x => x.Name.ToLower().StartsWith("home."));
+                            // "home." or with "home ", as in the allowed-paths branch below.
+                            var userHomeShare = availableShares.FirstOrDefault(x => x.Name.ToLower().StartsWith("home.") || x.Name.ToLower().StartsWith("home "));
                             if (userHomeShare != null)
                             {
                                 shares.Add(new MwdShare()
