@@ -201,9 +201,9 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.Window.MainWindow.LogIn
             bool isDriveLetterDirectoryExisting = true;
 
             isValidDriveLetterFormat = CheckDriveLetter(driveLetter);
-            // Indexing driveLetter[0] throws on an empty string, since the format check does not
-            // stop this line.
-            isDriveLetterUsed = usedDriveLetters.Contains(driveLetter[0]) == false;
+            // driveLetter[0] is only read when the format check passed, so an empty string is not
+            // indexed.
+            isDriveLetterUsed = !isValidDriveLetterFormat || usedDriveLetters.Contains(driveLetter[0]) == false;
             isDriveLetterDirectoryExisting = System.IO.Directory.Exists(driveLetter) == false;
 
             result.CanBeMounted = isValidDriveLetterFormat && isDriveLetterUsed && isDriveLetterDirectoryExisting;
