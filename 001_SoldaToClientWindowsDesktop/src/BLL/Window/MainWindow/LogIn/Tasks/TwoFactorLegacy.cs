@@ -111,9 +111,9 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.Window.MainWindow.LogIn.Tasks
                     else
                     {
                         // The message box is shown even when the status message is empty. This
-                        // branch reads response without a null check.
-                        if (string.IsNullOrEmpty(duoPreAuthResponse.response.status_msg)) Log.LogInformation("duoPreAuthResponse.response.status_msg is null or empty");
-                        MessageBox.Show(string.Format("Message: {0}", duoPreAuthResponse.response.status_msg), "Duo Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                        // branch also handles a missing response.
+                        if (string.IsNullOrEmpty(duoPreAuthResponse.response?.status_msg)) Log.LogInformation("duoPreAuthResponse.response.status_msg is null or empty");
+                        MessageBox.Show(string.Format("Message: {0}", duoPreAuthResponse.response?.status_msg), "Duo Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     }
                 }
                 else
