@@ -177,18 +177,22 @@ namespace SoldaTo.Tests
                 {
                     File.SetLastWriteTimeUtc(LocalFile(docs, file.Key, file.Value), written);
                 }
+                // A second folder selected with it, from another parent folder.
+                string more = Path.Combine(Repo.NewScratchFolder(), "more");
+                LocalFile(more, "d.txt", Bytes(5, 4));
 
-                var upload = Run(api, Configuration(api, mwd, "Share"), new OverwriteAndReplaceFileConflictResolver(api), new[] { docs }, "Share");
+                var upload = Run(api, Configuration(api, mwd, "Share"), new OverwriteAndReplaceFileConflictResolver(api), new[] { docs, more }, "Share");
 
                 Assert.All(upload.Finished, e => Assert.Equal(FileUploadTaskResult.Success, e.FileUploadTaskResult));
-                Assert.Equal(3, upload.Finished.Count);
+                Assert.Equal(4, upload.Finished.Count);
+                Assert.Equal(Bytes(5, 4), File.ReadAllBytes(Path.Combine(server.RootFolder, "Share", "more", "d.txt")));
                 foreach (var file in files)
                 {
                     string onServer = Path.Combine(server.RootFolder, "Share", "docs", file.Key);
                     Assert.Equal(file.Value, File.ReadAllBytes(onServer));
                     Assert.Equal(written, File.GetLastWriteTimeUtc(onServer));
                 }
-                Assert.Equal(4, upload.ReportRows().Count);
+                Assert.Equal(5, upload.ReportRows().Count);
             }
         }
 

@@ -30,7 +30,7 @@ namespace SoldaTo.Client.Windows.Desktop.BulkUploader.BLL
             Tuple<int, long> result = new Tuple<int, long>(0, 0);
             int totalNumberOfFiles = 0;
             long totalSize = 0;
-            // Folder contents are made relative to the parent of the first selected path, so each
+            // Folder contents are made relative to the parent of each selected folder, so each
             // selected folder's own name is kept on the server. For example, with C:\a\docs
             // selected, C:\a\docs\x.txt becomes \docs\x.txt. Throws if localPaths is empty.
             var selectedPath = Path.GetDirectoryName(localPaths[0].Trim());
@@ -49,6 +49,7 @@ namespace SoldaTo.Client.Windows.Desktop.BulkUploader.BLL
                 else if (Directory.Exists(path))
                 {
                     var di = new DirectoryInfo(path);
+                    selectedPath = Path.GetDirectoryName(path.Trim());
                     // Recurses into every subfolder. Files are listed lazily, so an unreadable
                     // folder throws in the middle of the listing.
                     var files = di.EnumerateFiles("*", System.IO.SearchOption.AllDirectories);
