@@ -185,8 +185,11 @@ namespace SoldaTo.Client.Windows.Desktop.BulkUploader
             {
                 var uc = _fileUploadControlsList.FirstOrDefault(x => x.FileUploadModel.Id == fileUploadModel.Id);
                 // An empty or null message means success, so the control is removed; otherwise the
-                // control stays and shows the error. The lookup result is used without a null
-                // check.
+                // control stays and shows the error. A model with no control is skipped.
+                if (uc == null)
+                {
+                    return;
+                }
                 if (String.IsNullOrEmpty(errorMessage))
                 {                    
                     uploadPanel.Children.Remove(uc);
