@@ -115,29 +115,33 @@ namespace SoldaTo.Client.Windows.Desktop
                 DuoAuthStatusResponse duoAuthStatusResponse = null;
 
                 // Wait here until success or cancelation
-                do
+                Task.Factory.StartNew(() =>
                 {
-                    duoAuthStatusResponse = _duoServer.AuthStatus(txId);
-
-                    if (true == duoAuthStatusResponse.Valid)
+                    do
                     {
-                        if (duoAuthStatusResponse.response.result == DuoAuthResultType.Allow)
-                        {
-                            _authenticated = true;
-                            _txId = txId;
+                        duoAuthStatusResponse = _duoServer.AuthStatus(txId);
 
-                            Close();
-                        }
-                        else if (duoAuthStatusResponse.response.result == DuoAuthResultType.Deny)
+                        if (true == duoAuthStatusResponse.Valid)
                         {
-                            MessageBox.Show(string.Format("Message: {0}", duoAuthStatusResponse.response.status_msg), "Duo Deny Info", MessageBoxButton.OK, MessageBoxImage.Information);
+                            if (duoAuthStatusResponse.response.result == DuoAuthResultType.Allow)
+                            {
+                                _authenticated = true;
+                                _txId = txId;
+
+                                this.Dispatcher.Invoke(new Action(() => Close()));
+                            }
+                            else if (duoAuthStatusResponse.response.result == DuoAuthResultType.Deny)
+                            {
+                                string statusMsg = duoAuthStatusResponse.response.status_msg;
+                                this.Dispatcher.Invoke(new Action(() => MessageBox.Show(string.Format("Message: {0}", statusMsg), "Duo Deny Info", MessageBoxButton.OK, MessageBoxImage.Information)));
+                            }
+                            else
+                            {
+                                Thread.Sleep(100);
+                            }
                         }
-                        else
-                        {
-                            Thread.Sleep(100);
-                        }
-                    }
-                } while (duoAuthStatusResponse.response.result == DuoAuthResultType.Waiting);
+                    } while (duoAuthStatusResponse.response.result == DuoAuthResultType.Waiting);
+                });
             }
         }
 
@@ -259,29 +263,33 @@ namespace SoldaTo.Client.Windows.Desktop
                 DuoAuthStatusResponse duoAuthStatusResponse = null;
 
                 // Wait here until success or cancelation
-                do
+                Task.Factory.StartNew(() =>
                 {
-                    duoAuthStatusResponse = _duoServer.AuthStatus(txId);
-
-                    if (true == duoAuthStatusResponse.Valid)
+                    do
                     {
-                        if (duoAuthStatusResponse.response.result == DuoAuthResultType.Allow)
-                        {
-                            _txId = txId;
-                            _authenticated = true;
+                        duoAuthStatusResponse = _duoServer.AuthStatus(txId);
 
-                            Close();
-                        }
-                        else if (duoAuthStatusResponse.response.result == DuoAuthResultType.Deny)
+                        if (true == duoAuthStatusResponse.Valid)
                         {
-                            MessageBox.Show(string.Format("Message: {0}", duoAuthStatusResponse.response.status_msg), "Duo Deny Info", MessageBoxButton.OK, MessageBoxImage.Information);
+                            if (duoAuthStatusResponse.response.result == DuoAuthResultType.Allow)
+                            {
+                                _txId = txId;
+                                _authenticated = true;
+
+                                this.Dispatcher.Invoke(new Action(() => Close()));
+                            }
+                            else if (duoAuthStatusResponse.response.result == DuoAuthResultType.Deny)
+                            {
+                                string statusMsg = duoAuthStatusResponse.response.status_msg;
+                                this.Dispatcher.Invoke(new Action(() => MessageBox.Show(string.Format("Message: {0}", statusMsg), "Duo Deny Info", MessageBoxButton.OK, MessageBoxImage.Information)));
+                            }
+                            else
+                            {
+                                Thread.Sleep(100);
+                            }
                         }
-                        else
-                        {
-                            Thread.Sleep(100);
-                        }
-                    }
-                } while (duoAuthStatusResponse.response.result == DuoAuthResultType.Waiting);
+                    } while (duoAuthStatusResponse.response.result == DuoAuthResultType.Waiting);
+                });
             }
         }
 
