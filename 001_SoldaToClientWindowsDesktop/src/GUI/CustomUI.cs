@@ -57,6 +57,7 @@ namespace SoldaTo.Client.Windows.Desktop.GUI
                             }
                             catch (Exception ex)
                             {
+                                loginLogo = null;
                                 Log.LogException(ex);
                             }
                         }
