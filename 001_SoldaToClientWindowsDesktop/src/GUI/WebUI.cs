@@ -72,17 +72,24 @@ namespace SoldaTo.Client.Windows.Desktop.GUI
                                 using (MemoryStream ms = new MemoryStream(imageBytes))
                                 {
                                     image = Image.FromStream(ms);
+                                    // The image is saved while its stream is still open;
+                                    // Image.FromStream generally needs the stream kept open for later
+                                    // access.
+                                    image.Save(_loginLogoFilePath, ImageFormat.Png);
                                 }
-                                // The image is saved after its stream is disposed;
-                                // Image.FromStream generally needs the stream kept open for later
-                                // access.
-                                image.Save(_loginLogoFilePath, ImageFormat.Png);
                             }
                             else
                             {
-                                using (WebClient webClient = new WebClient())
+                                try
                                 {
-                                    webClient.DownloadFile(string.Format("{0}/images/soldato-corplogo.png", _serverName), _loginLogoFilePath);
+                                    using (WebClient webClient = new WebClient())
+                                    {
+                                        webClient.DownloadFile(string.Format("{0}/images/soldato-corplogo.png", _serverName), _loginLogoFilePath);
+                                    }
+                                }
+                                catch (WebException ex)
+                                {
+                                    Log.LogException(ex.Message);
                                 }
                             }
                         }
@@ -92,8 +99,13 @@ namespace SoldaTo.Client.Windows.Desktop.GUI
                 // A logo saved on an earlier run is still used when the fetch fails.
                 if (File.Exists(_loginLogoFilePath))
                 {
-                    // Without OnLoad caching the file may stay locked while the image is in use.
-                    return new BitmapImage(new Uri(_loginLogoFilePath, UriKind.RelativeOrAbsolute));
+                    // OnLoad caching reads the file fully so it is not locked while the image is in use.
+                    var logo = new BitmapImage();
+                    logo.BeginInit();
+                    logo.CacheOption = BitmapCacheOption.OnLoad;
+                    logo.UriSource = new Uri(_loginLogoFilePath, UriKind.RelativeOrAbsolute);
+                    logo.EndInit();
+                    return logo;
                 }
 
                 return new BitmapImage(new Uri("Images\\soldato-corplogo-grey.png", UriKind.RelativeOrAbsolute));
