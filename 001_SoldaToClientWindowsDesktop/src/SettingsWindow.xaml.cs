@@ -257,7 +257,7 @@ namespace SoldaTo.Client.Windows.Desktop
             }
 
             isChecked = chkMapDriveToNavigationBar.IsChecked.GetValueOrDefault();
-            if (Settings.Default.MapDriveToNavigationBar != isChecked)
+            if (_mapDriveToNavigationBar != isChecked)
             {
                 Settings.Default.MapDriveToNavigationBar = isChecked;
                 modifiedList.Add(Settings.Default.Properties["MapDriveToNavigationBar"]);
