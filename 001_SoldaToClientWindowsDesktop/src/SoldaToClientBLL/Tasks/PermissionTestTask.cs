@@ -91,12 +91,12 @@ namespace SoldaTo.Client.Windows.Desktop.SoldaToClientBLL.Tasks
 
                 InitializeTraceListener itl = new InitializeTraceListener(ref LogLevel);
                 bool result = itl.Run();
-                // Success and Result are overwritten just below, so this check reports success
-                // whatever Run returns.
+                // A failed Run reports failure with no trace listener model.
                 if (!result)
                 {
                     sopr.Success = false;
                     sopr.Result = null;
+                    return sopr;
                 }
 
                 sopr.Success = true;
@@ -109,11 +109,12 @@ namespace SoldaTo.Client.Windows.Desktop.SoldaToClientBLL.Tasks
 
                 string result = _cbfsService.UpdateDriverStatus();
 
-                // Matches the driver text case-insensitively; Success is then set to true just
-                // below regardless.
+                // Matches the driver text case-insensitively; a match reports failure.
                 if (result.ToLower() == "driver not installed")
                 {
                     sopr.Success = false;
+                    sopr.Result = result;
+                    return sopr;
                 }
 
                 sopr.Success = true;
