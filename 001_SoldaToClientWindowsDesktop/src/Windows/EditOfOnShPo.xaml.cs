@@ -109,6 +109,7 @@ namespace SoldaTo.Client.Windows.Desktop.Windows
                     userDataFolder: userDataFolder,
                     options: options);
 
+                this.MainBrowser.CoreWebView2InitializationCompleted += WebView_InitializationCompleted;
                 await this.MainBrowser.EnsureCoreWebView2Async(_environment);
                 // Cookies are read for the server URL but written under the host of the navigation
                 // URL, so they reach the editor even when it is hosted on another domain.
@@ -154,10 +155,6 @@ namespace SoldaTo.Client.Windows.Desktop.Windows
                 }
                 
                 this.MainBrowser.CoreWebView2.WebResourceRequested += WebView_WebResourceRequested;
-                // Subscribed after EnsureCoreWebView2Async has already completed here, so this
-                // handler may never run for the main browser, and the request filters it adds
-                // would then not be registered.
-                this.MainBrowser.CoreWebView2InitializationCompleted += WebView_InitializationCompleted;
                 this.MainBrowser.CoreWebView2.NewWindowRequested += WebView_NewWindowRequested;
             }
         }
