@@ -290,8 +290,15 @@ namespace SoldaTo.Client.Windows.Desktop.Windows
 
         protected override void OnClosing(CancelEventArgs e)
         {
-            // Closing from the title bar or from base.Close is always cancelled. The window is
-            // hidden instead, so the same instance can be shown again by Login or LogOff.
+            if (ForceClose)
+            {
+                base.OnClosing(e);
+                return;
+            }
+
+            // Closing from the title bar or from base.Close is cancelled unless ForceClose is
+            // set. The window is hidden instead, so the same instance can be shown again by
+            // Login or LogOff.
             e.Cancel = true;
 
             if (_webView2Initialized && !_cancellationWarningShown && string.IsNullOrEmpty(SessionID) && string.IsNullOrEmpty(Username))
