@@ -56,8 +56,9 @@ namespace SoldaTo.Client.Windows.Desktop.Windows
         ~LoginUniversalDuo()
         {
             // The finalizer runs on the finalizer thread, not the UI thread that owns the WebView2
-            // control.
-            MainBrowser?.Dispose();
+            // control, so disposal is handed to that thread's dispatcher.
+            var browser = MainBrowser;
+            browser?.Dispatcher.BeginInvoke(new Action(() => browser.Dispose()));
         }
 
         /// <summary>
