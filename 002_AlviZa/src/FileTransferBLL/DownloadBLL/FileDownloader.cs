@@ -205,7 +205,8 @@ namespace AlviZa.FileTransferBLL.DownloadBLL
 			}
 
 			// A null result still sets the event so readers stop waiting. The chunk stays not
-			// downloaded and Read keeps polling until it is cancelled.
+			// downloaded, so the download is cancelled and Read returns null.
+			_cancellationToken.Cancel();
 			mre.Set();
 
 			Log.LogWarning($"FileDownloader, no data, {_fileDownloadModel.FilePath}");
@@ -328,7 +329,13 @@ namespace AlviZa.FileTransferBLL.DownloadBLL
 			// if several workers see all chunks done.
 			Func<bool> downloadComplete = () =>
 			{
-				if (_file.All(block => block.Downloaded == true))
+				bool complete;
+				lock (_readLock)
+				{
+					complete = !_cancellationToken.IsCancellationRequested && _file.All(block => block.Downloaded == true);
+				}
+
+				if (complete)
 				{
 					_downloadCallback(_fileDownloadModel.FilePath, true);
 					return true;
