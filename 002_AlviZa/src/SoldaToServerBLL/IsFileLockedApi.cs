@@ -48,7 +48,7 @@ namespace AlviZa.SoldaToServerBLL
                 VirtualFileSystemInfo vfsinfo = _raltezaServer.Client.Get<VirtualFileSystemInfo>(Request.CreateRequest("v1", "file", "GetFileInfo", requestUri, null, null, null));
                 return new IsLocked2Info
                 {
-                    OpenedDirectly = vfsinfo.OfficeFileOpenedDirectly || vfsinfo.PdfFileOpenedDirectly,
+                    OpenedDirectly = vfsinfo != null && (vfsinfo.OfficeFileOpenedDirectly || vfsinfo.PdfFileOpenedDirectly),
                     LastRefreshTimeUtc = DateTime.UtcNow,
                 };
             }
