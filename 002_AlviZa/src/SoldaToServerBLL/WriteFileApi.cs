@@ -87,7 +87,7 @@ namespace  AlviZa.SoldaToServerBLL
                     var request = Request.CreateRequest("v1", "file", "BulkUpload");
                     
                     Stopwatch timer = Stopwatch.StartNew();
-                    _raltezaServer.Client.HttpClient.PostAsync(request.ToString(), formData);
+                    _raltezaServer.Client.HttpClient.PostAsync(request.ToString(), formData).GetAwaiter().GetResult()?.Dispose();
                     timer.Stop();
                     ArrayPool<byte>.Shared.Return(buffer);
                     
@@ -127,9 +127,14 @@ namespace  AlviZa.SoldaToServerBLL
                 { "Content-Type", ContentTypes.Lookup(model.LocalFilePath) }
             };
 
-            _raltezaServer.Client.Post<VirtualFileSystemInfo>(Request.CreateRequest("v1", "file", "WriteFile3", queryString.ToUtf8String(), headers: headers), data);
-
-            Interlocked.Add(ref model.ChunksUploading, -1);
+            try
+            {
+                _raltezaServer.Client.Post<VirtualFileSystemInfo>(Request.CreateRequest("v1", "file", "WriteFile3", queryString.ToUtf8String(), headers: headers), data);
+            }
+            finally
+            {
+                Interlocked.Add(ref model.ChunksUploading, -1);
+            }
         }
 
         private void WriteFileWithoutLockSupport(FileUploadModel model, byte[] data, long position, int bytesToWrite)
@@ -178,30 +183,33 @@ namespace  AlviZa.SoldaToServerBLL
             // token source of the upload already in progress for this path. Any other call for a
             // path that is still registered cancels the earlier upload's requests and drops its
             // entry, so a new write starts over with a fresh token source.
-            if (_currentTasks.ContainsKey(model.LocalFilePath) && _currentTasks.TryGetValue(model.LocalFilePath, out var tokenSource))
+            lock (_currentTasks)
             {
-                if (position == 0 && bytesToWrite == 0)
+                if (_currentTasks.ContainsKey(model.LocalFilePath) && _currentTasks.TryGetValue(model.LocalFilePath, out var tokenSource))
                 {
-                    cancellationTokenSource = tokenSource;
-                }
-                else
-                {
-                    if (Log.IsDetailed())
+                    if (position == 0 && bytesToWrite == 0)
                     {
-                        Log.LogInformation($"WriteFileSupport, CancellationRequested, LocalFilePath: {model.LocalFilePath}, position {position}, count: {bytesToWrite}, storageApi: {model.IsStorageApi}, tid: {Thread.CurrentThread.ManagedThreadId}");
+                        cancellationTokenSource = tokenSource;
                     }
-                    tokenSource?.Cancel(false);
-                    _currentTasks.Remove(model.LocalFilePath);
+                    else
+                    {
+                        if (Log.IsDetailed())
+                        {
+                            Log.LogInformation($"WriteFileSupport, CancellationRequested, LocalFilePath: {model.LocalFilePath}, position {position}, count: {bytesToWrite}, storageApi: {model.IsStorageApi}, tid: {Thread.CurrentThread.ManagedThreadId}");
+                        }
+                        tokenSource?.Cancel(false);
+                        _currentTasks.Remove(model.LocalFilePath);
+                    }
                 }
-            }
 
-            // A path gets a token source here whenever none was reused, so every call leaves
-            // exactly one entry for its path until the final Remove below. Add throws on a
-            // duplicate key, so the Remove above has to run before this line.
-            if (cancellationTokenSource == null)
-            {
-                cancellationTokenSource = new CancellationTokenSource(Timeout.InfiniteTimeSpan);
-                _currentTasks.Add(model.LocalFilePath, cancellationTokenSource);
+                // A path gets a token source here whenever none was reused, so every call leaves
+                // exactly one entry for its path until the final Remove below. Add throws on a
+                // duplicate key, so the Remove above has to run before this line.
+                if (cancellationTokenSource == null)
+                {
+                    cancellationTokenSource = new CancellationTokenSource(Timeout.InfiniteTimeSpan);
+                    _currentTasks.Add(model.LocalFilePath, cancellationTokenSource);
+                }
             }
 
             WriteStrategy writeStrategy;
@@ -247,7 +255,13 @@ namespace  AlviZa.SoldaToServerBLL
 
             // The entry is removed even after a failure or a cancel, so the next save of the same
             // path starts with a new token source.
-            _currentTasks.Remove(model.LocalFilePath);
+            lock (_currentTasks)
+            {
+                if (_currentTasks.TryGetValue(model.LocalFilePath, out var currentSource) && currentSource == cancellationTokenSource)
+                {
+                    _currentTasks.Remove(model.LocalFilePath);
+                }
+            }
         }
 
         private async Task<string> WriteFileSupportInternalAsync(FileUploadModel model, byte[] data, long position, long count,
