@@ -45,8 +45,8 @@ namespace AlviZa.VirtualDriveBLL.VirtualDriveCallbacks.Callbacks.EnumerateDirect
             {
                 // For example, 3 shares with MapperClientEnabled and 2 cached root entries means a
                 // refetch.
-                var mapperClientSharesCount = VirtualDriveConfiguration.StackedShares.Count(
-                    share => share.MapperClientEnabled);
+                var mapperClientSharesCount = VirtualDriveConfiguration.StackedShares?.Count(
+                    share => share.MapperClientEnabled) ?? 0;
                 var cachedCount = VirtualDriveService.Services.CachingService.Get(e.DirectoryName)?.Count ?? 0;
                 countIsNotCached = mapperClientSharesCount != cachedCount;
             }
