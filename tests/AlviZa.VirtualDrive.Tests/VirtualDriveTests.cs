@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using AlviZa.FileTransferBLL.DownloadBLL;
 using callback.CBFSConnect;
 using Xunit;
 
@@ -78,6 +79,10 @@ namespace SoldaTo.Tests
                 var info = drive.GetFileInfo(@"\docs\b.txt");
                 Assert.True(info.FileExists);
                 Assert.Equal(6, info.Size);
+                // Past its refresh interval a cached file is asked for again.
+                File.WriteAllText(drive.OnServer(@"\docs\b.txt"), "world, again!");
+                Thread.Sleep(TimeSpan.FromSeconds(FileDownloader.FileCacheTimeout + 0.5));
+                Assert.Equal(13, drive.GetFileInfo(@"\docs\b.txt").Size);
                 Assert.True(drive.GetFileInfo(@"\docs").FileExists);
                 Assert.False(drive.GetFileInfo(@"\docs\none.txt").FileExists);
             }

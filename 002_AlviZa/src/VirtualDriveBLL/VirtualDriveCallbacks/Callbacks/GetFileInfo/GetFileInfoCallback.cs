@@ -147,6 +147,7 @@ namespace AlviZa.VirtualDriveBLL.VirtualDriveCallbacks.Callbacks.GetFileInfo
                                 }
                                 isFile = remoteInfo.IsFile;
                                 lastDownloadTimeUtc = remoteInfo.LastDownloadTimeUtc;
+                                remoteInfo = null;
                             }
                             // Unless the entry is known to be a file, the directory lookup runs
                             // first; the file lookup runs only when that finds nothing.
