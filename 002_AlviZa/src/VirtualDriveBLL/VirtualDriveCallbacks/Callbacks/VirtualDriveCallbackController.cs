@@ -2011,6 +2011,19 @@ namespace AlviZa.VirtualDriveBLL.VirtualDriveCallbacks.Callbacks
             }
             catch (FileIsLockedException exc)
             {
+                if (hStream_is_open)
+                {
+                    try
+                    {
+                        context.hStream = VirtualDriveService.Services.IoService.FileService.OpenOrCreateFile(
+                            e.FileName, FileAccess.ReadWrite);
+                    }
+                    catch (Exception ex)
+                    {
+                        Log.LogException(ex, $"CBRenameOrMoveFile, FileName: {e.FileName}");
+                    }
+                }
+
                 VirtualDriveService.Features.VirtualDriveEventDispatcher.Invoke(this,
                     VirtualDriveEventArgs.Create(
                         "Can not rename " + _virtualDriveConfiguration.ShareName + e.FileName +
@@ -2293,7 +2306,7 @@ namespace AlviZa.VirtualDriveBLL.VirtualDriveCallbacks.Callbacks
                 // never reach the server.
                 if (fileStream is null || fileStream.CanWrite == false || context.WriteIsCompromised)
                 {
-                    e.ResultCode = Marshal.GetLastWin32Error();
+                    e.ResultCode = ERROR_ACCESS_DENIED;
                     return;
                 }
 
@@ -2334,9 +2347,6 @@ namespace AlviZa.VirtualDriveBLL.VirtualDriveCallbacks.Callbacks
                 }
 
                 // Update local file with the new copied/moved/edited data
-                fileStream.Seek(e.Position, SeekOrigin.Begin);
-                long oldStreamPosition = fileStream.Position;
-
                 byte[] buffer = null;
                 // With ApiWriteFile5 the whole request is copied in one block, so one
                 // uploader.Write covers it. Otherwise the block is capped at DownloadBufferSize
@@ -2359,10 +2369,14 @@ namespace AlviZa.VirtualDriveBLL.VirtualDriveCallbacks.Callbacks
 
                     Marshal.Copy(new IntPtr(((IntPtr) e.Buffer).ToInt64() + totalBytesWritten), buffer, 0, length);
 
-                    fileStream.Write(buffer, 0, length);
-                    // Each block is flushed before uploader.Write runs. The uploader reads the
-                    // data back from the local file, so it must already be on disk.
-                    fileStream.Flush();
+                    lock (fileStream)
+                    {
+                        fileStream.Seek(e.Position + totalBytesWritten, SeekOrigin.Begin);
+                        fileStream.Write(buffer, 0, length);
+                        // Each block is flushed before uploader.Write runs. The uploader reads the
+                        // data back from the local file, so it must already be on disk.
+                        fileStream.Flush();
+                    }
 
                     // This flag is what makes HandleClose finish the upload when the last write
                     // handle goes away.
@@ -2370,7 +2384,7 @@ namespace AlviZa.VirtualDriveBLL.VirtualDriveCallbacks.Callbacks
 
                     // BytesWritten tracks progress after every block. If a later block throws, the
                     // caller still sees how much reached the local file.
-                    e.BytesWritten = (int) (fileStream.Position - oldStreamPosition);
+                    e.BytesWritten = totalBytesWritten + length;
 
                     if (!isWindowsSystemFile)
                     {
@@ -2756,212 +2770,215 @@ namespace AlviZa.VirtualDriveBLL.VirtualDriveCallbacks.Callbacks
             // method blocks until it ends. If the apartment cannot be set, the result is no match.
             Thread thread = new Thread(() =>
             {
-                if (System.Windows.Clipboard.ContainsFileDropList())
+                try
                 {
-                    char[] sep = new char[] {'\\'};
-                    string target_root = Path.GetPathRoot(targetPath);
-                    string target = @"\" + targetPath.Substring(target_root.Length).TrimStart(sep);
-                    System.Collections.Specialized.StringCollection paths =
-                        System.Windows.Clipboard.GetFileDropList();
-                    // Only targets already in the cache are compared, since their size and time
-                    // are what is checked against the source.
-                    if (paths != null && VirtualDriveService.Services.CachingService.GetVirtualFileSystemInfo(target,
-                            out VirtualFileSystemInfo targetInfo))
+                    if (System.Windows.Clipboard.ContainsFileDropList())
                     {
-                        bool hasInputLastWriteTime = ctxLastWriteTimeUtc != default;
-
-                        string targetName = Path.GetFileNameWithoutExtension(targetPath);
-                        string targetExt = Path.GetExtension(targetPath);
-
-                        foreach (string clipboardPath in paths)
+                        char[] sep = new char[] {'\\'};
+                        string target_root = Path.GetPathRoot(targetPath);
+                        string target = @"\" + targetPath.Substring(target_root.Length).TrimStart(sep);
+                        System.Collections.Specialized.StringCollection paths =
+                            System.Windows.Clipboard.GetFileDropList();
+                        // Only targets already in the cache are compared, since their size and time
+                        // are what is checked against the source.
+                        if (paths != null && VirtualDriveService.Services.CachingService.GetVirtualFileSystemInfo(target,
+                                out VirtualFileSystemInfo targetInfo))
                         {
-                            string clip_root = Path.GetPathRoot(clipboardPath);
-                            // A source on a CBFS volume is matched through the cache. Share names
-                            // must match for it to count as a copy within the same virtual drive.
-                            if (_cbfs.IsCBFSVolume(clip_root))
+                            bool hasInputLastWriteTime = ctxLastWriteTimeUtc != default;
+
+                            string targetName = Path.GetFileNameWithoutExtension(targetPath);
+                            string targetExt = Path.GetExtension(targetPath);
+
+                            foreach (string clipboardPath in paths)
                             {
-                                string clip = @"\" + clipboardPath.Substring(clip_root.Length).TrimStart(sep);
-                                string srcDrive = null, dstDrive = null;
-                                string clipDrive = clip_root.TrimEnd(RaltezaConstants.BackSlash);
+                                string clip_root = Path.GetPathRoot(clipboardPath);
+                                // A source on a CBFS volume is matched through the cache. Share names
+                                // must match for it to count as a copy within the same virtual drive.
+                                if (_cbfs.IsCBFSVolume(clip_root))
+                                {
+                                    string clip = @"\" + clipboardPath.Substring(clip_root.Length).TrimStart(sep);
+                                    string srcDrive = null, dstDrive = null;
+                                    string clipDrive = clip_root.TrimEnd(RaltezaConstants.BackSlash);
 
-                                if (_virtualDriveConfiguration.ServerConfig.SingleDriveLetterConfiguration?.Shares
-                                        ?.Length > 0)
-                                {
-                                    // In single-drive-letter setups both names are empty, so
-                                    // isVirtualPath is false and such sources take the local file
-                                    // path branch.
-                                    srcDrive = dstDrive = string.Empty;
-                                }
-                                else if (_virtualDriveConfiguration.ServerConfig.mwdShares?.Length > 0)
-                                {
-                                    foreach (MwdShare ms in _virtualDriveConfiguration.ServerConfig.mwdShares)
+                                    if (_virtualDriveConfiguration.ServerConfig.SingleDriveLetterConfiguration?.Shares
+                                            ?.Length > 0)
                                     {
-                                        if (srcDrive == null &&
-                                            ms.DriveLetter.Equals(clipDrive, StringComparison.OrdinalIgnoreCase))
-                                        {
-                                            // Shares with stacked sub-shares give an empty name,
-                                            // which also leads to the local file path branch.
-                                            srcDrive = (ms.StackedShares?.Length ?? 0) == 0 ? ms.GetShareName() : string.Empty;
-                                        }
-
-                                        if (dstDrive == null &&
-                                            ms.DriveLetter.Equals(_virtualDriveConfiguration.DriveLetter,
-                                                StringComparison.OrdinalIgnoreCase))
-                                        {
-                                            dstDrive = (ms.StackedShares?.Length ?? 0) == 0 ? ms.GetShareName() : string.Empty;
-                                        }
+                                        // In single-drive-letter setups both names are empty, so
+                                        // isVirtualPath is false and such sources take the local file
+                                        // path branch.
+                                        srcDrive = dstDrive = string.Empty;
                                     }
-                                }
-
-                                if (srcDrive == null || dstDrive == null)
-                                {
-                                    Log.LogInformation($"IsOnClipboard, no share information");
-                                }
-
-                                bool isVirtualPath = !string.IsNullOrEmpty(srcDrive) &&
-                                                     string.Equals(srcDrive, dstDrive, StringComparison.OrdinalIgnoreCase);
-                                if (isVirtualPath)
-                                {
-                                    // Copy & paste of directories and/or contents
-                                    VirtualFileSystemInfo sourceInfo = isVirtualPath
-                                        ? VirtualDriveService.Services.CachingService.GetVirtualFileSystemInfo(clip)
-                                        : VirtualDriveService.Services.RemoteFileSystemService.FileService.GetFileInfo(
-                                            Combine(RaltezaConstants.BackSlashString, Combine(srcDrive, clip)));
-                                    if (sourceInfo?.Exists != true)
-                                        continue;
-
-                                    if (sourceInfo.IsFolder)
+                                    else if (_virtualDriveConfiguration.ServerConfig.mwdShares?.Length > 0)
                                     {
-                                        // For a copied folder, each trailing part of the target
-                                        // path is tried under the source folder, from the longest
-                                        // to the shortest. For example, target "\d\x\f.txt" tries
-                                        // "\d\x\f.txt", then "\x\f.txt", then "\f.txt".
-                                        for (int iSep = target.IndexOf(@"\");
-                                            iSep >= 0;
-                                            iSep = iSep + 1 >= target.Length ? -1 : target.IndexOf(@"\", iSep + 1))
+                                        foreach (MwdShare ms in _virtualDriveConfiguration.ServerConfig.mwdShares)
                                         {
-                                            string dstChild = target.Substring(iSep);
-
-                                            if (VirtualDriveService.Services.CachingService.GetVirtualFileSystemInfo(
-                                                    clip + dstChild, out VirtualFileSystemInfo targetMatch))
+                                            if (srcDrive == null &&
+                                                ms.DriveLetter.Equals(clipDrive, StringComparison.OrdinalIgnoreCase))
                                             {
-                                                if (checkSize == false || targetInfo.Length == targetMatch.Length)
-                                                {
-                                                    if (checkDate == false ||
-                                                        targetInfo.LastWriteTimeUtc ==
-                                                        targetMatch.LastWriteTimeUtc ||
-                                                        hasInputLastWriteTime &&
-                                                        targetMatch.LastWriteTimeUtc == ctxLastWriteTimeUtc)
-                                                    {
-                                                        sourcePath = Combine(RaltezaConstants.BackSlashString,
-                                                            Combine(srcDrive, Combine(clip, dstChild)));
-                                                        return;
-                                                    }
-                                                }
+                                                // Shares with stacked sub-shares give an empty name,
+                                                // which also leads to the local file path branch.
+                                                srcDrive = (ms.StackedShares?.Length ?? 0) == 0 ? ms.GetShareName() : string.Empty;
                                             }
 
-                                            if (iSep + 1 >= target.Length)
+                                            if (dstDrive == null &&
+                                                ms.DriveLetter.Equals(_virtualDriveConfiguration.DriveLetter,
+                                                    StringComparison.OrdinalIgnoreCase))
                                             {
-                                                break;
+                                                dstDrive = (ms.StackedShares?.Length ?? 0) == 0 ? ms.GetShareName() : string.Empty;
                                             }
                                         }
-
-                                        continue;
                                     }
 
-                                    // File copy
-                                    if (!sourceInfo.IsFile || checkSize && sourceInfo.Length != targetInfo.Length ||
-                                        checkDate && (sourceInfo.LastWriteTimeUtc != targetInfo.LastWriteTimeUtc
-                                                      && (!hasInputLastWriteTime ||
-                                                          sourceInfo.LastWriteTimeUtc != ctxLastWriteTimeUtc)))
+                                    if (srcDrive == null || dstDrive == null)
                                     {
-                                        continue;
+                                        Log.LogInformation($"IsOnClipboard, no share information");
                                     }
 
-                                    // File copy, same name
-                                    if (sourceInfo.Name == targetInfo.Name)
+                                    bool isVirtualPath = !string.IsNullOrEmpty(srcDrive) &&
+                                                         string.Equals(srcDrive, dstDrive, StringComparison.OrdinalIgnoreCase);
+                                    if (isVirtualPath)
                                     {
-                                        sourcePath = Combine(RaltezaConstants.BackSlashString,
-                                            Combine(srcDrive, clip));
-                                        return;
-                                    }
+                                        // Copy & paste of directories and/or contents
+                                        VirtualFileSystemInfo sourceInfo = isVirtualPath
+                                            ? VirtualDriveService.Services.CachingService.GetVirtualFileSystemInfo(clip)
+                                            : VirtualDriveService.Services.RemoteFileSystemService.FileService.GetFileInfo(
+                                                Combine(RaltezaConstants.BackSlashString, Combine(srcDrive, clip)));
+                                        if (sourceInfo?.Exists != true)
+                                            continue;
 
-                                    // Handle copy with new name
-                                    string clipName = Path.GetFileNameWithoutExtension(clip);
-                                    string clipExt = Path.GetExtension(clip);
-                                    if (!SameNameOrCopy(targetName, targetExt, clipName, clipExt))
-                                    {
-                                        continue;
-                                    }
-
-                                    sourcePath =
-                                        Combine(RaltezaConstants.BackSlashString, Combine(srcDrive, clip));
-                                    return;
-                                }
-                                else
-                                {
-                                    // Sources on other drives are read from the local disk. A path
-                                    // that is not an existing file is tried as a folder.
-                                    FileInfo fi = File.Exists(clipboardPath) ? new FileInfo(clipboardPath) : null;
-                                    DirectoryInfo di = fi is null ? new DirectoryInfo(clipboardPath) : null;
-
-                                    if (di is not null)
-                                    {
-                                        for (int iSep = target.IndexOf(@"\");
-                                            iSep >= 0;
-                                            iSep = iSep + 1 >= target.Length ? -1 : target.IndexOf(@"\", iSep + 1))
+                                        if (sourceInfo.IsFolder)
                                         {
-                                            string parentDir = target.Substring(iSep);
-                                            string childPath = di.FullName.TrimEnd(sep) + @"\" + parentDir.TrimStart(sep);
-
-                                            if (File.Exists(childPath))
+                                            // For a copied folder, each trailing part of the target
+                                            // path is tried under the source folder, from the longest
+                                            // to the shortest. For example, target "\d\x\f.txt" tries
+                                            // "\d\x\f.txt", then "\x\f.txt", then "\f.txt".
+                                            for (int iSep = target.IndexOf(@"\");
+                                                iSep >= 0;
+                                                iSep = iSep + 1 >= target.Length ? -1 : target.IndexOf(@"\", iSep + 1))
                                             {
-                                                FileInfo matchingFile = new FileInfo(childPath);
-                                                if (matchingFile != null && matchingFile.Exists)
+                                                string dstChild = target.Substring(iSep);
+
+                                                if (VirtualDriveService.Services.CachingService.GetVirtualFileSystemInfo(
+                                                        clip + dstChild, out VirtualFileSystemInfo targetMatch))
                                                 {
-                                                    if (checkSize == false || matchingFile.Length == targetInfo.Length)
+                                                    if (checkSize == false || targetInfo.Length == targetMatch.Length)
                                                     {
                                                         if (checkDate == false ||
-                                                            matchingFile.LastWriteTimeUtc ==
-                                                            targetInfo.LastWriteTimeUtc ||
-                                                            matchingFile.LastWriteTimeUtc == ctxLastWriteTimeUtc)
+                                                            targetInfo.LastWriteTimeUtc ==
+                                                            targetMatch.LastWriteTimeUtc ||
+                                                            hasInputLastWriteTime &&
+                                                            targetMatch.LastWriteTimeUtc == ctxLastWriteTimeUtc)
                                                         {
                                                             sourcePath = Combine(RaltezaConstants.BackSlashString,
-                                                                Combine(srcDrive, childPath.Substring(clip_root.Length)));
-                                                            break;
+                                                                Combine(srcDrive, Combine(clip, dstChild)));
+                                                            return;
                                                         }
                                                     }
                                                 }
+
+                                                if (iSep + 1 >= target.Length)
+                                                {
+                                                    break;
+                                                }
                                             }
 
-                                            if (iSep + 1 >= target.Length)
+                                            continue;
+                                        }
+
+                                        // File copy
+                                        if (!sourceInfo.IsFile || checkSize && sourceInfo.Length != targetInfo.Length ||
+                                            checkDate && (sourceInfo.LastWriteTimeUtc != targetInfo.LastWriteTimeUtc
+                                                          && (!hasInputLastWriteTime ||
+                                                              sourceInfo.LastWriteTimeUtc != ctxLastWriteTimeUtc)))
+                                        {
+                                            continue;
+                                        }
+
+                                        // File copy, same name
+                                        if (sourceInfo.Name == targetInfo.Name)
+                                        {
+                                            sourcePath = Combine(RaltezaConstants.BackSlashString,
+                                                Combine(srcDrive, clip));
+                                            return;
+                                        }
+
+                                        // Handle copy with new name
+                                        string clipName = Path.GetFileNameWithoutExtension(clip);
+                                        string clipExt = Path.GetExtension(clip);
+                                        if (!SameNameOrCopy(targetName, targetExt, clipName, clipExt))
+                                        {
+                                            continue;
+                                        }
+
+                                        sourcePath =
+                                            Combine(RaltezaConstants.BackSlashString, Combine(srcDrive, clip));
+                                        return;
+                                    }
+                                    else
+                                    {
+                                        // Sources on other drives are read from the local disk. A path
+                                        // that is not an existing file is tried as a folder.
+                                        FileInfo fi = File.Exists(clipboardPath) ? new FileInfo(clipboardPath) : null;
+                                        DirectoryInfo di = fi is null ? new DirectoryInfo(clipboardPath) : null;
+
+                                        if (di is not null)
+                                        {
+                                            for (int iSep = target.IndexOf(@"\");
+                                                iSep >= 0;
+                                                iSep = iSep + 1 >= target.Length ? -1 : target.IndexOf(@"\", iSep + 1))
                                             {
-                                                break;
+                                                string parentDir = target.Substring(iSep);
+                                                string childPath = di.FullName.TrimEnd(sep) + @"\" + parentDir.TrimStart(sep);
+
+                                                if (File.Exists(childPath))
+                                                {
+                                                    FileInfo matchingFile = new FileInfo(childPath);
+                                                    if (matchingFile != null && matchingFile.Exists)
+                                                    {
+                                                        if (checkSize == false || matchingFile.Length == targetInfo.Length)
+                                                        {
+                                                            if (checkDate == false ||
+                                                                matchingFile.LastWriteTimeUtc ==
+                                                                targetInfo.LastWriteTimeUtc ||
+                                                                matchingFile.LastWriteTimeUtc == ctxLastWriteTimeUtc)
+                                                            {
+                                                                sourcePath = Combine(RaltezaConstants.BackSlashString,
+                                                                    Combine(srcDrive, childPath.Substring(clip_root.Length)));
+                                                                break;
+                                                            }
+                                                        }
+                                                    }
+                                                }
+
+                                                if (iSep + 1 >= target.Length)
+                                                {
+                                                    break;
+                                                }
                                             }
                                         }
-                                    }
-                                    else if (fi is not null)
-                                    {
-                                        if (checkSize == false || fi.Length == targetInfo.Length)
+                                        else if (fi is not null)
                                         {
-                                            if (checkDate == false ||
-                                                fi.LastWriteTimeUtc == targetInfo.LastWriteTimeUtc ||
-                                                hasInputLastWriteTime && fi.LastWriteTimeUtc == ctxLastWriteTimeUtc)
+                                            if (checkSize == false || fi.Length == targetInfo.Length)
                                             {
-                                                // File copy, same name
-                                                if (fi.Name == targetInfo.Name)
+                                                if (checkDate == false ||
+                                                    fi.LastWriteTimeUtc == targetInfo.LastWriteTimeUtc ||
+                                                    hasInputLastWriteTime && fi.LastWriteTimeUtc == ctxLastWriteTimeUtc)
                                                 {
-                                                    sourcePath = clip;
-                                                }
-                                                else
-                                                {
-                                                    // Handle copy with new name
-                                                    string clipName = Path.GetFileNameWithoutExtension(clip);
-                                                    string clipExt = Path.GetExtension(clip);
-                                                    if (SameNameOrCopy(targetName, targetExt, clipName, clipExt))
+                                                    // File copy, same name
+                                                    if (fi.Name == targetInfo.Name)
                                                     {
-                                                        sourcePath = Combine(RaltezaConstants.BackSlashString,
-                                                            Combine(srcDrive, clip));
+                                                        sourcePath = clip;
+                                                    }
+                                                    else
+                                                    {
+                                                        // Handle copy with new name
+                                                        string clipName = Path.GetFileNameWithoutExtension(clip);
+                                                        string clipExt = Path.GetExtension(clip);
+                                                        if (SameNameOrCopy(targetName, targetExt, clipName, clipExt))
+                                                        {
+                                                            sourcePath = Combine(RaltezaConstants.BackSlashString,
+                                                                Combine(srcDrive, clip));
+                                                        }
                                                     }
                                                 }
                                             }
@@ -2971,6 +2988,10 @@ namespace AlviZa.VirtualDriveBLL.VirtualDriveCallbacks.Callbacks
                             }
                         }
                     }
+                }
+                catch (Exception ex)
+                {
+                    Log.LogException(ex, $"IsOnClipboard, target: {targetPath}");
                 }
             });
 
