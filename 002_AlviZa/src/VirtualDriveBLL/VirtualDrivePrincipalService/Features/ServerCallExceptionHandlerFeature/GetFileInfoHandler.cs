@@ -41,8 +41,7 @@ public class GetFileInfoHandler
             // The session notice goes out only when this increment brings the counter to exactly
             // 1, so repeated expiry errors after the first are silent until the counter returns to
             // 0.
-            Interlocked.Increment(ref counter);
-            var seen = Interlocked.CompareExchange(ref counter, 1, 1);
+            var seen = Interlocked.Increment(ref counter);
 
             if (seen == 1)
             {
@@ -70,10 +69,8 @@ public class GetFileInfoHandler
         else if (ex.Message.Contains("HTTP Error 404.") || ex.Message.Contains("An error occurred while sending the request."))
         {
             //Remote Access is down... not available
-            Interlocked.Increment(ref counter);
+            var seen = Interlocked.Increment(ref counter);
             //Only display message and start close application after 3 server errors.
-            var seen = Interlocked.CompareExchange(ref counter, 3, 3);
-
             if (seen == 3)
             {
                 _virtualDriveEventDispatcher.Invoke(this,
