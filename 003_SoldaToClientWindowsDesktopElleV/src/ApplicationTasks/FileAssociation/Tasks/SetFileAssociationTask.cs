@@ -87,13 +87,13 @@ namespace SoldaTo.Client.Windows.Desktop.ElleVio.ApplicationTasks.FileAssociatio
 
                 //Should we just set the application path or should we also add %1                
                 if ( _applicationPath.Contains("%1") ) {
-                    // A path that already contains %1 is used as it is. Otherwise " %1" is
-                    // appended so the opened file is passed on. Example: "C:\App\app.exe" becomes
-                    // "C:\App\app.exe %1".
+                    // A path that already contains %1 is used as it is. Otherwise the path is
+                    // quoted and "%1" appended so the opened file is passed on, also from a path
+                    // with spaces. Example: C:\App\app.exe becomes "C:\App\app.exe" "%1".
                     commandString = $"ftype {associationName}={_applicationPath}";
                 }
                 else {
-                    commandString = $"ftype {associationName}={_applicationPath} %1";
+                    commandString = $"ftype {associationName}=\"{_applicationPath.Trim('"')}\" \"%1\"";
                 }
 
                 associationOutput = CMD.Run(commandString);
