@@ -232,7 +232,7 @@ namespace SoldaTo.Client.Windows.Desktop.ElleVio.OS.Registry
               $@"(System.FileAttributes:>={mincomp3} AND System.FileAttributes:<={maxcomp3}) OR " +
               $@"(System.FileAttributes:>={mincomp4} AND System.FileAttributes:<={maxcomp4}) OR " +
               $@"(System.FileAttributes:>={mincomp5} AND System.FileAttributes:<={maxcomp5}) OR " +
-              $@"(System.FileAttributes:>={mincomp6} AND System.FileAttributes:<={maxcomp6}))";
+              $@"(System.FileAttributes:>={mincomp6} AND System.FileAttributes:<={maxcomp6})";
 
             // The files query gets the same attribute range as onDemandMask.
             filesQuery += @$" AND System.FileAttributes:>={noattr1} AND System.FileAttributes:<={noattr2}";
