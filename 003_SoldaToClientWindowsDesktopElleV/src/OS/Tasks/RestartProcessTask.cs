@@ -28,12 +28,13 @@ namespace SoldaTo.Client.Windows.Desktop.ElleVio.OS.Tasks
                     foreach (var item in processNameThree)   
                     {
                         item.Kill();    
+                        item.WaitForExit();
                     }
                 }
                     
                 Process[] processName = Process.GetProcessesByName(_processName);
-                // Kill does not wait for exit, so a killed process may still be listed here. Then
-                // nothing is started, yet the method still returns true.
+                // Each killed process has been waited for above, so only a process started since then
+                // may be listed here. Then nothing is started, yet the method still returns true.
                 if (processName.Length == 0)
                 {
                     Process.Start(_processName + ".exe");
