@@ -163,7 +163,7 @@ namespace SoldaTo.Installer.Offline.BLL
                     OutstandingOperation.Stop();
 
                     Trace.TraceInformation("_download: {0} -> {1}, downloaded: {2}, cancelled: {3}, error: {4}", url, localFile, FileDownloaded, FileDownloadCancelled, FileDownloadError);
-                    ret = new DownloadResponse(FileDownloaded, FileDownloadCancelled, FileDownloadError);
+                    ret = new DownloadResponse(FileDownloaded && !FileDownloadCancelled && !FileDownloadError, FileDownloadCancelled, FileDownloadError);
                 }
             }
             catch (Exception ex)
