@@ -105,9 +105,16 @@ namespace SoldaTo.NamespaceExtension.Items
                 if (!((ExplorerRoot)RootFolder).Login(true))
                     return new NSEItem[0];
 
-                // Retries after a successful re-login. The recursion ends only when access works
-                // or the login is refused.
-                return GetChildren(e);
+                // Retries once after a successful re-login. If access is still denied, the folder
+                // shows as empty.
+                try
+                {
+                    return ItemFactory.Create(ExplorerRoot.ApiClient.GetChildren(Item.Info.FullName), true, true);
+                }
+                catch (UnauthorizedAccessException)
+                {
+                    return new NSEItem[0];
+                }
             }
         }
 
@@ -165,6 +172,8 @@ namespace SoldaTo.NamespaceExtension.Items
             if (e.Children.Length == 1)
             {
                 var file = e.Children[0] as ExplorerFile;
+                if (file == null)
+                    return false;
                 if (Services.Utils.IsFileBlocked(ExplorerRoot.ApiClient, file.Item))
                 {
                     // Returning true tells the shell that opening was handled, so the blocked file
