@@ -443,9 +443,13 @@ namespace SoldaTo.NamespaceExtension.Items
 		{
 			if (e.Children.Length == 1)
 			{
-				// If the single child is not an ExplorerFile, file is null and the blocked-file
-				// check gets it as it is.
+				// If the single child is not an ExplorerFile, the open is left to default
+				// processing so the folder is browsed.
 				var file = e.Children[0] as ExplorerFile;
+				if (file == null)
+				{
+					return false;
+				}
 
 				if (Utils.IsFileBlocked(ApiClient, file.Item))
 				{
