@@ -68,31 +68,43 @@ namespace NamespaceExtensionInstaller
             if (RmStartSession(out var handle, dwSessionFlags: 0, sessionKey) == 0)
             {
                 Console.WriteLine("Restart Manager session created with ID {0}", sessionKey);
-                var processList = GetProcesses("explorer");
-                if (RmRegisterResources(handle, nFiles: 0, null, (uint)processList.Length, processList, nServices: 0, null) == 0)
+                try
                 {
-                    Console.WriteLine("Successfully registered resources.");
-                    if (RmShutdown(handle, RM_SHUTDOWN_TYPE.RmForceShutdown, ReportPercentage) == 0)
+                    var processList = GetProcesses("explorer");
+                    if (RmRegisterResources(handle, nFiles: 0, null, (uint)processList.Length, processList, nServices: 0, null) == 0)
                     {
-                        Console.WriteLine("Applications stopped successfully.\n");
-                        Console.ForegroundColor = ConsoleColor.Yellow;
-                        Console.Write("Installing... ");
-                        // Exceptions from action escape before RmEndSession, leaving the session
-                        // open.
-                        action();
-                        Console.WriteLine("Done.\n");
-                        Console.ResetColor();
-                        if (RmRestart(handle, 0, ReportPercentage) == 0)
+                        Console.WriteLine("Successfully registered resources.");
+                        if (RmShutdown(handle, RM_SHUTDOWN_TYPE.RmForceShutdown, ReportPercentage) == 0)
                         {
-                            Console.WriteLine("Applications restarted successfully.");
+                            Console.WriteLine("Applications stopped successfully.\n");
+                            Console.ForegroundColor = ConsoleColor.Yellow;
+                            Console.Write("Installing... ");
+                            // Exceptions from action still restart the applications and end the
+                            // session before they propagate.
+                            try
+                            {
+                                action();
+                                Console.WriteLine("Done.\n");
+                            }
+                            finally
+                            {
+                                Console.ResetColor();
+                                if (RmRestart(handle, 0, ReportPercentage) == 0)
+                                {
+                                    Console.WriteLine("Applications restarted successfully.");
+                                }
+                            }
                         }
                     }
                 }
-                // Ends the session whenever it was started, even if registration or shutdown
-                // failed.
-                if (RmEndSession(handle) == 0)
+                finally
                 {
-                    Console.WriteLine("Restart Manager session ended.");
+                    // Ends the session whenever it was started, even if registration or shutdown
+                    // failed.
+                    if (RmEndSession(handle) == 0)
+                    {
+                        Console.WriteLine("Restart Manager session ended.");
+                    }
                 }
             }
         }
@@ -110,9 +122,15 @@ namespace NamespaceExtensionInstaller
                 RM_UNIQUE_PROCESS upid = new RM_UNIQUE_PROCESS();
                 upid.dwProcessId = p.Id;
                 System.Runtime.InteropServices.ComTypes.FILETIME pft1, pft2, pft3, pft4;
-                // p.Handle throws for processes this user cannot open, which aborts the whole
-                // list.
-                GetProcessTimes(p.Handle, out pft1, out pft2, out pft3, out pft4);
+                // p.Handle throws for processes this user cannot open; such processes are skipped.
+                try
+                {
+                    GetProcessTimes(p.Handle, out pft1, out pft2, out pft3, out pft4);
+                }
+                catch (System.ComponentModel.Win32Exception)
+                {
+                    continue;
+                }
                 upid.ProcessStartTime = pft1;
                 list.Add(upid);
             }
