@@ -49,10 +49,10 @@ namespace SoldaTo.NamespaceExtension.Services
             catch (Exception ex)
             {
                 // Use event log as fallback
-                using (var eventLog = new EventLog("SoldaTo [restricted]"))
+                using (var eventLog = new EventLog("Application"))
                 {
-                    // The source is registered as "Application" while the log name carries the
-                    // product name.
+                    // The source "Application" is registered to the Application log, which is the
+                    // log opened here.
                     eventLog.Source = "Application";
                     eventLog.WriteEntry("Error on initialize logger.\n" + ex.Message + "\n" + ex.StackTrace, EventLogEntryType.Information, 101, 1);
                 }
