@@ -12,17 +12,17 @@ namespace SoldaTo.Installer.Offline
         [STAThread]
         static void Main(string[] args)
         {
-            string clientId = "None";
-            string ceName = "None";
-            string drives = "None";
+            string serverUrl = "None";
+            string userMode = "None";
+            string driveLetter = "None";
             string cacheExpiresIn = "None";
             string cacheItemsExpireIn = "None";
             string timeoutRequestIn = "None";
-            string isTemporary = "False";
-            string isMonitoringDirectory = "False";
-            string updateBinariesOnly = "True";
-            string overrideLogFolder = "None";
-            string addPreviewHandler = "False";
+            string rememberMe = "False";
+            string mapAtStartUp = "False";
+            string showExplorer = "True";
+            string openOfficeFilesWithRALTEZAClient = "None";
+            string showRecentFilesAndFolders = "False";
             string namespaceExtension = "True";
             string createShortcut = "True";
             string addExplorerMenu = "True";
@@ -47,11 +47,11 @@ namespace SoldaTo.Installer.Offline
 
             if (silentInstall)
             {
-                if (ArgsHaveParam(args, "/a"))  //overrideLogFolder
-                    overrideLogFolder = (ArgsHaveParam(args, "/a")).ToString();
+                if (ArgsHaveParam(args, "/a"))  //openOfficeFilesWithRALTEZAClient
+                    openOfficeFilesWithRALTEZAClient = (ArgsHaveParam(args, "/a")).ToString();
 
-                if (ArgsHaveParam(args, "/d"))  //drives
-                    drives = ArgsGetParamValue(args, "/d");
+                if (ArgsHaveParam(args, "/d"))  //driveLetter
+                    driveLetter = ArgsGetParamValue(args, "/d");
 
                 if (ArgsHaveParam(args, "/f"))  //cacheExpiresIn
                     cacheExpiresIn = ArgsGetParamValue(args, "/f");
@@ -67,8 +67,8 @@ namespace SoldaTo.Installer.Offline
                     addExplorerMenu = "False";
                 }
 
-                if (ArgsHaveParam(args, "/m"))  //isMonitoringDirectory
-                    isMonitoringDirectory = (ArgsHaveParam(args, "/m")).ToString();
+                if (ArgsHaveParam(args, "/m"))  //mapAtStartUp
+                    mapAtStartUp = (ArgsHaveParam(args, "/m")).ToString();
 
                 if (ArgsHaveParam(args, "/n"))  //namespaceExtension
                     namespaceExtension = "False";
@@ -76,22 +76,22 @@ namespace SoldaTo.Installer.Offline
                 if (ArgsHaveParam(args, "/o"))  //createShortcut
                     createShortcut = "False";
 
-                if (ArgsHaveParam(args, "/p"))  //addPreviewHandler
-                    addPreviewHandler = (ArgsHaveParam(args, "/p")).ToString();
+                if (ArgsHaveParam(args, "/p"))  //showRecentFilesAndFolders
+                    showRecentFilesAndFolders = (ArgsHaveParam(args, "/p")).ToString();
 
-                if (ArgsHaveParam(args, "/r"))  //isTemporary
-                    isTemporary = (ArgsHaveParam(args, "/r")).ToString();
+                if (ArgsHaveParam(args, "/r"))  //rememberMe
+                    rememberMe = (ArgsHaveParam(args, "/r")).ToString();
 
-                if (ArgsHaveParam(args, "/s"))  //clientId
-                    clientId = ArgsGetParamValue(args, "/s");
+                if (ArgsHaveParam(args, "/s"))  //serverUrl
+                    serverUrl = ArgsGetParamValue(args, "/s");
 
-                if (ArgsHaveParam(args, "/u"))  //CE Name
-                    ceName = ArgsGetParamValue(args, "/u");
+                if (ArgsHaveParam(args, "/u"))  //userMode
+                    userMode = ArgsGetParamValue(args, "/u");
 
-                if (ArgsHaveParam(args, "/w"))  // updateBinariesOnly
+                if (ArgsHaveParam(args, "/w"))  // showExplorer
                 {
                     string val = ArgsGetParamValue(args, "/w");
-                    updateBinariesOnly = string.IsNullOrWhiteSpace(val) ? "False" : val;
+                    showExplorer = string.IsNullOrWhiteSpace(val) ? "False" : val;
                 }
             }
             else
@@ -149,7 +149,7 @@ namespace SoldaTo.Installer.Offline
 
                         if (silentInstall)
                         {
-                            f.SilentInstall(clientId, ceName, drives, isMonitoringDirectory, isTemporary, overrideLogFolder, addPreviewHandler, updateBinariesOnly,
+                            f.SilentInstall(serverUrl, userMode, driveLetter, mapAtStartUp, rememberMe, openOfficeFilesWithRALTEZAClient, showRecentFilesAndFolders, showExplorer,
                                 namespaceExtension, createShortcut, addExplorerMenu, cacheExpiresIn, cacheItemsExpireIn, timeoutRequestIn);
                         }
                         else
