@@ -112,36 +112,8 @@ namespace SoldaTo.Client.Windows.Desktop
                 // Track the login process
                 string txId = duoAuthResponse.response.txid;
 
-                DuoAuthStatusResponse duoAuthStatusResponse = null;
-
-                // Wait here until success or cancelation
-                Task.Factory.StartNew(() =>
-                {
-                    do
-                    {
-                        duoAuthStatusResponse = _duoServer.AuthStatus(txId);
-
-                        if (true == duoAuthStatusResponse.Valid)
-                        {
-                            if (duoAuthStatusResponse.response.result == DuoAuthResultType.Allow)
-                            {
-                                _authenticated = true;
-                                _txId = txId;
-
-                                this.Dispatcher.Invoke(new Action(() => Close()));
-                            }
-                            else if (duoAuthStatusResponse.response.result == DuoAuthResultType.Deny)
-                            {
-                                string statusMsg = duoAuthStatusResponse.response.status_msg;
-                                this.Dispatcher.Invoke(new Action(() => MessageBox.Show(string.Format("Message: {0}", statusMsg), "Duo Deny Info", MessageBoxButton.OK, MessageBoxImage.Information)));
-                            }
-                            else
-                            {
-                                Thread.Sleep(100);
-                            }
-                        }
-                    } while (duoAuthStatusResponse.response.result == DuoAuthResultType.Waiting);
-                });
+                // Polled until success or cancelation, without blocking the window
+                WaitForAuthStatus(txId);
             }
         }
 
@@ -260,37 +232,46 @@ namespace SoldaTo.Client.Windows.Desktop
                 // Track the login process
                 string txId = duoAuthResponse.response.txid;
 
-                DuoAuthStatusResponse duoAuthStatusResponse = null;
-
-                // Wait here until success or cancelation
-                Task.Factory.StartNew(() =>
-                {
-                    do
-                    {
-                        duoAuthStatusResponse = _duoServer.AuthStatus(txId);
-
-                        if (true == duoAuthStatusResponse.Valid)
-                        {
-                            if (duoAuthStatusResponse.response.result == DuoAuthResultType.Allow)
-                            {
-                                _txId = txId;
-                                _authenticated = true;
-
-                                this.Dispatcher.Invoke(new Action(() => Close()));
-                            }
-                            else if (duoAuthStatusResponse.response.result == DuoAuthResultType.Deny)
-                            {
-                                string statusMsg = duoAuthStatusResponse.response.status_msg;
-                                this.Dispatcher.Invoke(new Action(() => MessageBox.Show(string.Format("Message: {0}", statusMsg), "Duo Deny Info", MessageBoxButton.OK, MessageBoxImage.Information)));
-                            }
-                            else
-                            {
-                                Thread.Sleep(100);
-                            }
-                        }
-                    } while (duoAuthStatusResponse.response.result == DuoAuthResultType.Waiting);
-                });
+                // Polled until success or cancelation, without blocking the window
+                WaitForAuthStatus(txId);
             }
+        }
+
+        /// <summary>
+        /// Polls the transaction's status on a worker thread, so the window stays responsive, until
+        /// it is no longer waiting: Allow closes the window, Deny shows Duo's message.
+        /// </summary>
+        private void WaitForAuthStatus(string txId)
+        {
+            DuoAuthStatusResponse duoAuthStatusResponse = null;
+
+            Task.Factory.StartNew(() =>
+            {
+                do
+                {
+                    duoAuthStatusResponse = _duoServer.AuthStatus(txId);
+
+                    if (true == duoAuthStatusResponse.Valid)
+                    {
+                        if (duoAuthStatusResponse.response.result == DuoAuthResultType.Allow)
+                        {
+                            _authenticated = true;
+                            _txId = txId;
+
+                            this.Dispatcher.Invoke(new Action(() => Close()));
+                        }
+                        else if (duoAuthStatusResponse.response.result == DuoAuthResultType.Deny)
+                        {
+                            string statusMsg = duoAuthStatusResponse.response.status_msg;
+                            this.Dispatcher.Invoke(new Action(() => MessageBox.Show(string.Format("Message: {0}", statusMsg), "Duo Deny Info", MessageBoxButton.OK, MessageBoxImage.Information)));
+                        }
+                        else
+                        {
+                            Thread.Sleep(100);
+                        }
+                    }
+                } while (duoAuthStatusResponse.response.result == DuoAuthResultType.Waiting);
+            });
         }
 
         private void cbDevices_SelectionChanged(object sender, SelectionChangedEventArgs e)
