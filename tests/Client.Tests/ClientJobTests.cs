@@ -9,6 +9,7 @@ using AlviZa.VirtualDriveBLL;
 using callback.CBFSConnect;
 using Microsoft.Win32;
 using SoldaTo.Client.Windows.Desktop.BLL;
+using SoldaTo.Client.Windows.Desktop.BLL.VirtualDrive;
 using SoldaTo.Client.Windows.Desktop.BLL.Window.MainWindow.LogIn;
 using SoldaTo.Client.Windows.Desktop.BLL.Window.MainWindow.LogIn.Tasks;
 using SoldaTo.Client.Windows.Desktop.BLL.Window.MainWindow.LogOff;
@@ -163,6 +164,32 @@ namespace SoldaTo.Tests
                 Assert.Equal(1, Registry.GetValue(@"HKEY_CURRENT_USER\" + hiddenIcons, "{645FF040-5081-101B-9F08-00AA002F954E}", null));
                 var listing = await mwdServer.FolderGetChildren(string.Empty);
                 Assert.False(listing.Success);
+            }
+        }
+
+        [Fact]
+        public async Task FilesCache_ADownloadStoppedAndStartedAgainCountsEachBlockOnce()
+        {
+            using (var server = TestServer.Start())
+            {
+                // Eight blocks of 512 KiB.
+                var content = new byte[8 * 524288];
+                new Random(1).NextBytes(content);
+                System.IO.File.WriteAllBytes(Path.Combine(server.RootFolder, TestServer.ShareName, "cached.bin"), content);
+                var mwdServer = await LogIn(server);
+                const string name = "Share/cached.bin";
+
+                // The file is closed and opened again while its first download is on its way.
+                FilesCache.StartDownload(mwdServer, name, content.Length, new MemoryStream());
+                for (int i = 0; i < 200 && !FilesCache.IsByteDownloaded(name, 1); i++) System.Threading.Thread.Sleep(10);
+                FilesCache.StopDownload(name);
+                FilesCache.StartDownload(mwdServer, name, content.Length, new MemoryStream());
+                for (int i = 0; i < 200 && !FilesCache.IsByteDownloaded(name, content.Length); i++) System.Threading.Thread.Sleep(50);
+                System.Threading.Thread.Sleep(500);
+
+                Assert.False(FilesCache.IsByteDownloaded(name, content.Length + 1));
+                Assert.Equal(content, FilesCache.ReadDownloadedBytes(name, 0, content.Length));
+                FilesCache.StopDownload(name);
             }
         }
 

@@ -23,7 +23,8 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.VirtualDrive
         private static Dictionary<string, int> _downloadedBytes = new Dictionary<string, int>();
         /// <summary>
         /// Per-file busy flag polled by the worker and by readers so that a stream write and a
-        /// stream read never interleave on the same position.
+        /// stream read never interleave on the same position. A lock on this dictionary makes the
+        /// flag's check and set one step, and guards every use of the download dictionaries.
         /// </summary>
         private static Dictionary<string, bool> _locks = new Dictionary<string, bool>();
 
@@ -67,34 +68,41 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.VirtualDrive
         /// </summary>
         public static void StartDownload(MwdServer mwdServer, string fileName, int length, Stream fileStream)
         {
-            
-            _downloadedFiles.Add(fileName, fileStream);
-            _downloadedBytes.Add(fileName, 0);
-            _locks.Add(fileName, false);
-            BackgroundWorker worker = new BackgroundWorker();
-            worker.WorkerSupportsCancellation = true;
-            worker.DoWork += Worker_DoWork;
-            worker.RunWorkerAsync(new TempClass()
+            lock (_locks)
             {
-                MwdServer = mwdServer,
-                FileName = fileName,
-                Length = length
-            });
+                _downloadedFiles.Add(fileName, fileStream);
+                _downloadedBytes.Add(fileName, 0);
+                _locks.Add(fileName, false);
+                BackgroundWorker worker = new BackgroundWorker();
+                worker.WorkerSupportsCancellation = true;
+                worker.DoWork += Worker_DoWork;
+                worker.RunWorkerAsync(new TempClass()
+                {
+                    MwdServer = mwdServer,
+                    FileName = fileName,
+                    Length = length
+                });
 
-            // The worker is added only after RunWorkerAsync, so for a moment it can be running
-            // without an entry here.
-            _backgroundWorkers.Add(fileName, worker);
+                // The worker is added only after RunWorkerAsync; the worker waits for this lock
+                // before it looks up its entries.
+                _backgroundWorkers.Add(fileName, worker);
+            }
         }
 
         private static void Worker_DoWork(object sender, DoWorkEventArgs e)
         {
             try
             {
+                BackgroundWorker worker = (BackgroundWorker)sender;
                 TempClass _temp = e.Argument as TempClass;
                 Guard.NotNull(_temp, nameof(_temp));
                 Guard.NotNull(_temp.FileName, nameof(_temp.FileName));
 
-                Stream fileStream = _downloadedFiles[_temp.FileName];
+                Stream fileStream;
+                lock (_locks)
+                {
+                    fileStream = _downloadedFiles[_temp.FileName];
+                }
 
                 // Reads come in 512 KiB blocks (524288 bytes), rounded up: a 1,200,000 byte file
                 // gives 3 blocks, of 524288, 524288 and 151424 bytes.
@@ -109,19 +117,25 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.VirtualDrive
                     int length = (i + 1) == (numberOfByteArrays) ? _temp.Length - (int)offset : 524288;
                     byte[] fileContent =_temp.MwdServer.ServerCall(() => _temp.MwdServer.FileReadFile(_temp.FileName, offset, length));
 
-                    // Spins in 10 ms sleeps until the flag is clear and then takes it; the check
-                    // and the set are two separate steps.
+                    // Spins in 10 ms sleeps until the flag is clear and then takes it, the check
+                    // and the set under one lock. Once StopDownload has cancelled this worker, the
+                    // entries under its name may belong to a new download, so it stops.
                     while (true)
                     {
-                        if (_locks[_temp.FileName])
+                        lock (_locks)
                         {
-                            Thread.Sleep(10);
+                            if (worker.CancellationPending)
+                            {
+                                e.Cancel = true;
+                                return;
+                            }
+                            if (!_locks[_temp.FileName])
+                            {
+                                _locks[_temp.FileName] = true;
+                                break;
+                            }
                         }
-                        else
-                        {
-                            _locks[_temp.FileName] = true;
-                            break;
-                        }
+                        Thread.Sleep(10);
                     }
 
                     // Each block is written at its own offset, so the stream position is set again
@@ -129,20 +143,29 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.VirtualDrive
                     fileStream.Position = offset;
                     fileStream.Write(fileContent, 0, fileContent.Length);
                     
-                    // StopDownload may already have removed the entry, so the count is added only
-                    // while it is still present.
-                    if (_downloadedBytes.ContainsKey(_temp.FileName))
+                    lock (_locks)
                     {
-                        _downloadedBytes[_temp.FileName] += fileContent.Length;
-                    }
+                        // After StopDownload the entries are gone or a new download's, and the
+                        // block counts for neither.
+                        if (worker.CancellationPending)
+                        {
+                            e.Cancel = true;
+                            return;
+                        }
 
-                    _locks[_temp.FileName] = false;
+                        if (_downloadedBytes.ContainsKey(_temp.FileName))
+                        {
+                            _downloadedBytes[_temp.FileName] += fileContent.Length;
+                        }
+
+                        _locks[_temp.FileName] = false;
+                    }
                 }
             }
             catch
             {
-                // Any failure, including a missing entry after StopDownload, ends the loop and
-                // marks the work as cancelled; the error itself is dropped.
+                // Any failure ends the loop and marks the work as cancelled; the error itself is
+                // dropped.
                 e.Cancel = true;
             }
         }
@@ -155,25 +178,31 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.VirtualDrive
         /// </summary>
         public static void StopDownload(string FileName)
         {
-            BackgroundWorker worker = _backgroundWorkers[FileName];
-            if (worker.IsBusy)
+            lock (_locks)
             {
-                // Only asks for cancellation; the DoWork loop never checks CancellationPending, so
-                // it runs on until an entry it needs is gone.
-                worker.CancelAsync();
-            }
+                BackgroundWorker worker = _backgroundWorkers[FileName];
+                if (worker.IsBusy)
+                {
+                    // Asks for cancellation; the DoWork loop checks it under the same lock before
+                    // it takes the flag or counts a block, so it stops at its next step.
+                    worker.CancelAsync();
+                }
 
-            worker?.Dispose();
-            
-            _backgroundWorkers.Remove(FileName);
-            _downloadedFiles.Remove(FileName);
-            _downloadedBytes.Remove(FileName);
-            _locks.Remove(FileName);
+                worker?.Dispose();
+
+                _backgroundWorkers.Remove(FileName);
+                _downloadedFiles.Remove(FileName);
+                _downloadedBytes.Remove(FileName);
+                _locks.Remove(FileName);
+            }
         }
 
         public static bool FileIsDownloading(string fileName)
         {
-            return _downloadedFiles.ContainsKey(fileName);
+            lock (_locks)
+            {
+                return _downloadedFiles.ContainsKey(fileName);
+            }
         }
 
         /// <summary>
@@ -182,14 +211,20 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.VirtualDrive
         /// </summary>
         public static bool IsByteDownloaded(string fileName, int byteToCheck)
         {
-            return _downloadedBytes[fileName] >= byteToCheck;
+            lock (_locks)
+            {
+                return _downloadedBytes[fileName] >= byteToCheck;
+            }
         }
 
         public static bool StartNewDownload(string fileName, int byteToCheck)
         {
             // True once the requested byte lies more than 2 MiB (2097152 bytes) past what has
             // arrived, for example byte 3,000,000 with 500,000 downloaded.
-            return (byteToCheck - (_downloadedBytes[fileName]) > 2097152);
+            lock (_locks)
+            {
+                return (byteToCheck - (_downloadedBytes[fileName]) > 2097152);
+            }
         }
 
         /// <summary>
@@ -197,29 +232,33 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.VirtualDrive
         /// </summary>
         public static byte[] ReadDownloadedBytes(string fileName, int position, int bytesToRead)
         {
+            Stream fileStream;
             while (true)
             {
-                if (_locks[fileName])
+                lock (_locks)
                 {
-                    Thread.Sleep(10);
+                    if (!_locks[fileName])
+                    {
+                        _locks[fileName] = true;
+                        fileStream = _downloadedFiles[fileName];
+                        break;
+                    }
                 }
-                else
-                {
-                    _locks[fileName] = true;
-                    break;
-                }
+                Thread.Sleep(10);
             }
 
 
             byte[] fileContent = new byte[bytesToRead];
 
-            Stream fileStream = _downloadedFiles[fileName];
             fileStream.Seek(position, SeekOrigin.Begin);
             // The return value of Read is ignored, so bytes past the end of the written data stay
             // zero in the returned array.
             fileStream.Read(fileContent, 0, bytesToRead);
 
-            _locks[fileName] = false;
+            lock (_locks)
+            {
+                _locks[fileName] = false;
+            }
 
             return fileContent;
 
