@@ -57,6 +57,11 @@ namespace ElleVio.Tests
             Assert.Equal(".vsdx=mwdclientVisioVsdX", CMD.Run("assoc .vsdx"));
             Assert.True(File.Exists(settingsFile));
 
+            // A reinstall finds the client's own associations; the recorded originals stay.
+            var reinstall = new AssociateOfficeFilesWithApplication(clientExe, settingsFile);
+            reinstall.AddTask(new SetFileAssociationTask(".docx", "mwdclientWordDocX", clientExe, "", new[] { "docxfile" }));
+            RunWithoutShell(() => reinstall.Run());
+
             // As the uninstaller does it: clear the client's open commands, then restore.
             CMD.Run("ftype mwdclientWordDocX=");
             Assert.True(new AssociateOfficeFilesFromSettingsFile(settingsFile).Run());

@@ -49,8 +49,10 @@ namespace SoldaTo.Client.Windows.Desktop.ElleVio.ApplicationTasks.FileAssociatio
                 originalFileAssociation.OriginalRegistryValue = newFileAssociation.OriginalRegistryValue;
 
                 // Only completed tasks are recorded, so an extension whose task failed has no
-                // entry to restore; nor has one that had no association before.
-                if (task.Status == TaskStatus.Completed && originalFileAssociation.Extension != null) {
+                // entry to restore; nor has one that had no association before. An extension
+                // recorded by an earlier run keeps that entry: its association now is the client's.
+                if (task.Status == TaskStatus.Completed && originalFileAssociation.Extension != null
+                    && !_officeSettingsFile.FileAssociationList.Exists(a => a.Extension == originalFileAssociation.Extension)) {
                     //update settings
                     _officeSettingsFile.FileAssociationList.Add(originalFileAssociation);
                 }
