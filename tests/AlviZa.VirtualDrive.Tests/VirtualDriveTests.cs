@@ -330,9 +330,13 @@ namespace SoldaTo.Tests
         [Fact]
         public void ADriveOfStackedSharesListsThemAtItsRootAndTakesNoFilesThere()
         {
-            using (var drive = new MountedDrive(c => c.StackedShares = new[]
+            using (var drive = new MountedDrive(c =>
                    {
-                       new AlviZa.SoldaToServerBLL.DTO.StackedShare { ShareName = TestServer.ShareName, DownloadEnabled = true, MapperClientEnabled = true }
+                       c.DlpNamespaceExtensionEnabled = true;
+                       c.StackedShares = new[]
+                       {
+                           new AlviZa.SoldaToServerBLL.DTO.StackedShare { ShareName = TestServer.ShareName, DownloadEnabled = true, MapperClientEnabled = true }
+                       };
                    }))
             {
                 Assert.Equal(new[] { TestServer.ShareName }, drive.List(@"\").Select(e => e.FileName));
@@ -344,6 +348,12 @@ namespace SoldaTo.Tests
                 Assert.Equal(0, handle.Write(0, Encoding.UTF8.GetBytes("in the share")));
                 handle.Close();
                 Assert.Equal("in the share", File.ReadAllText(drive.OnServer(@"\inside.txt")));
+
+                // With the namespace extension on, Windows' own files, kept on this computer, are
+                // still refused.
+                drive.Create(@"\Share\desktop.ini").Close();
+                Assert.False(drive.GetFileInfo(@"\Share\desktop.ini").FileExists);
+                Assert.True(drive.GetFileInfo(@"\Share\inside.txt").FileExists);
             }
         }
     }

@@ -49,13 +49,14 @@ namespace AlviZa.VirtualDriveBLL.VirtualDriveCallbacks.Callbacks.EnumerateDirect
                 }
             }
 
-            // DLP takes precedence over the allowed share list.
+            // DLP takes precedence over the allowed share list; the DLP filter works on the
+            // default listing.
             if (virtualDriveConfiguration.DlpNamespaceExtensionEnabled)
             {
                 return new EnumerateDirectoryCallback(
                     virtualDriveConfiguration,
                     virtualDriveService,
-                    new EnumerateFolderDLP(virtualDriveConfiguration, virtualDriveService),
+                    new EnumerateFolderCombined(virtualDriveConfiguration, virtualDriveService),
                     new EnumerateFileDefault(virtualDriveConfiguration, virtualDriveService)).CbEnumerateDirectory;
             }
 

@@ -6,8 +6,8 @@ using System;
 namespace AlviZa.VirtualDriveBLL.VirtualDriveCallbacks.Callbacks.GetFileInfo
 {
     /// <summary>
-    /// Chooses the filter from configuration: DLP mode takes precedence, and the default filter
-    /// alone applies when there is no allowed-shares list.
+    /// Chooses the filter from configuration: DLP mode and an allowed-shares list both take the
+    /// default filter with the DLP one, and the default filter alone applies otherwise.
     /// </summary>
     public class GetFileInfoFactory
     {
@@ -15,7 +15,7 @@ namespace AlviZa.VirtualDriveBLL.VirtualDriveCallbacks.Callbacks.GetFileInfo
         {
             if (virtualDriveConfiguration.DlpNamespaceExtensionEnabled)
             {
-                return new GetFileInfoCallback(virtualDriveConfiguration, virtualDriveService, new GetFileInfoDlp(virtualDriveConfiguration, virtualDriveService)).CBGetFileInfo;
+                return new GetFileInfoCallback(virtualDriveConfiguration, virtualDriveService, new GetFileInfoDefaultAndDlpCombined(virtualDriveConfiguration, virtualDriveService)).CBGetFileInfo;
             }
 
             if (virtualDriveConfiguration.AllowedSharesList == null)
