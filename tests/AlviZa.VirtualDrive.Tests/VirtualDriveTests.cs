@@ -168,6 +168,12 @@ namespace SoldaTo.Tests
                 Assert.Equal("0123", File.ReadAllText(drive.OnServer(@"\target\moved\b.txt")));
                 Assert.False(System.IO.Directory.Exists(drive.OnServer(@"\old")));
 
+                // A folder move that the server refuses, onto a name it already holds, fails.
+                Directory.CreateDirectory(drive.OnServer(@"\taken"));
+                var refused = drive.Open(@"\target", MountedDrive.DeleteAccess, MountedDrive.Directory);
+                Assert.NotEqual(0, drive.Cbfs.Raise(new CBFSRenameOrMoveFileEventArgs { FileName = @"\target", NewFileName = @"\taken", FileContext = refused.FileContext }).ResultCode);
+                refused.Close();
+
                 // A folder that is not empty may not be deleted; once emptied it may.
                 drive.List(@"\target");
                 drive.List(@"\target\moved");

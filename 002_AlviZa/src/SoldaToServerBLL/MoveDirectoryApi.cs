@@ -29,8 +29,7 @@ namespace AlviZa.SoldaToServerBLL
         }
 
         /// <summary>
-        /// The server's boolean reply is discarded, so a refused move does not raise an error here.
-        /// Only failures that Client.Get itself throws reach the caller.
+        /// A move the server refuses (a false reply) throws, as a failure of Client.Get does.
         /// </summary>
         void MoveDirectory(string oldPath, string newPath)
         {
@@ -41,7 +40,8 @@ namespace AlviZa.SoldaToServerBLL
 
             string requestUri = nvc.ToUtf8String();
             Request request = Request.CreateRequest("v1", "folder", "MoveDirectory", requestUri, null, null, null);
-            _raltezaServer.Client.Get<bool>(request);
+            if (!_raltezaServer.Client.Get<bool>(request))
+                throw new InvalidOperationException("Unable to move " + oldPath + " to: " + newPath);
         }
 
         public static MoveDirectoryApi Create(SoldaToServer raltezaServer)
