@@ -41,8 +41,8 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.Window.MainWindow.LogIn.Tasks
             {
                 window.Authenticate();
             }
-            // Read after the null check, so a null window throws here rather than returning false.
-            _sessionId = window.SessionID;
+            // No window gives no session id, so the check fails.
+            _sessionId = window?.SessionID;
 
             bool success = String.IsNullOrEmpty(_sessionId) ? false : true;
             return success;
