@@ -17,8 +17,7 @@ public interface IVirtualDriveCallbackWatcher
 }
 
 /// <summary>
-/// Used when the limit is turned off. Every callback it receives raises the event, so a subscriber
-/// to this variant is notified on each operation.
+/// Used when the limit is turned off: callbacks are not counted and the event never fires.
 /// </summary>
 public class VirtualDriveCallbackWatcherDisabled : IVirtualDriveCallbackWatcher
 {
@@ -26,7 +25,6 @@ public class VirtualDriveCallbackWatcherDisabled : IVirtualDriveCallbackWatcher
 
     public void OperationExecuted(string filePath, Callback callback)
     {
-        ExceedsAllowedFileOperationNumber?.Invoke();
     }
 
     public event EventHandler CanExecuteChanged { add => throw new NotSupportedException(); remove => throw new NotSupportedException(); }
