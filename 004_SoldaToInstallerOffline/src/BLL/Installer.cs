@@ -643,8 +643,9 @@ namespace SoldaTo.Installer.Offline.BLL
                             using (MemoryStream ms = new MemoryStream(Convert.FromBase64String(parse[1].Substring(0, pos))))
                             {
                                 img = Image.FromStream(ms);
+                                // Saved while its stream is open, which Image.FromStream needs.
+                                img.Save(logoPath, ImageFormat.Png);
                             }
-                            img.Save(logoPath, ImageFormat.Png);
                         }
                         else
                         {
