@@ -225,6 +225,7 @@ namespace SoldaTo.Client.Windows.Desktop.BLL.Window.MainWindow.LogIn.Tasks
                     {
                         Log.LogException("LoginUserTask1-> " + u.ErrorMessage);
                         MessageBox.Show(string.Format($"Unable to login, please contact your internal IT Department."), "Login Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                        return null;
                     }
                     else
                     {
